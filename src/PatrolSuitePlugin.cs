@@ -56,10 +56,11 @@ namespace PatrolSuite
             _context.DataStore.LoadOrCreate();
 
             _modules = new ModuleManager(_context);
-            _modules.Add(new CompuProModule());
-            _modules.Add(new PatrolToolsModule());
-            _modules.Add(new VehicleControlModule());
-            _modules.Add(new PatrolHudModule());
+            //_modules.Add(new CompuProModule());
+            //_modules.Add(new PatrolToolsModule());
+            //_modules.Add(new VehicleControlModule());
+            //_modules.Add(new PatrolHudModule());
+            _modules.Add(new AftermathModule());
             _modules.InitializeAll();
 
             _menu = new MenuHost(_context, _modules);

@@ -1,0 +1,141 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using PatrolSuite.Core;
+using RAGENativeUI;
+using RAGENativeUI.Elements;
+
+namespace PatrolSuite.UI
+{
+    /// <summary>
+    /// The main menu (Ctrl+O by default), drawn with RAGENativeUI in the [Menu] colours. It lists
+    /// every registered module with its state; each opens a sub menu that switches the module on
+    /// or off, opens its own screen and holds its options. Changes are saved to Config.ini when
+    /// [Saving] SaveMenuChangesToIni is on.
+    /// </summary>
+    public sealed partial class MenuHost
+    {
+        private readonly PatrolSuiteContext _context;
+        private readonly ModuleManager _modules;
+        private readonly Dictionary<UIMenuItem, Action> _actions = new Dictionary<UIMenuItem, Action>();
+        private readonly Dictionary<UIMenuItem, Func<string>> _labels = new Dictionary<UIMenuItem, Func<string>>();
+        private readonly List<UIMenu> _menus = new List<UIMenu>();
+        private MenuPool _pool;
+        private UIMenu _mainMenu;
+
+        public MenuHost(PatrolSuiteContext context, ModuleManager modules)
+        {
+            _context = context;
+            _modules = modules;
+        }
+
+        public bool IsOpen
+        {
+            get { return _menus.Exists(m => m.Visible); }
+        }
+
+        public void Initialize()
+        {
+            _pool = new MenuPool();
+            _mainMenu = CreateMenu("Patrol Suite", "Main Menu");
+
+            foreach (PatrolSuiteModuleBase module in _modules.Modules)
+            {
+                PatrolSuiteModuleBase current = module;
+                UIMenu moduleMenu = CreateMenu(current.DisplayName, "Module Options");
+                UIMenuItem moduleItem = AddItem(_mainMenu, () => _context.Config.Menu.ShowModuleStatus ? current.DisplayName + " [" + OnOff(current.IsEnabled) + "]" : current.DisplayName, null);
+                _mainMenu.BindMenuToItem(moduleMenu, moduleItem);
+                AddItem(moduleMenu, () => "Enabled: " + OnOff(current.IsEnabled), () => current.SetEnabled(!current.IsEnabled));
+                AddItem(moduleMenu, () => "Open " + current.DisplayName, current.OpenMenu);
+            }
+
+            if (_context.Config.Menu.ShowProviderStatus && _context.Providers != null)
+            {
+                AddItem(_mainMenu, () => "Records: " + _context.Providers.GetRecordsProviderTruthStatusText(),
+                    () => Rage.Game.DisplayNotification("~b~Patrol Suite~s~ " + _context.Providers.GetRecordsProviderAvailabilityText()));
+            }
+
+            RefreshLabels();
+        }
+
+        public void ToggleMainMenu()
+        {
+            if (IsOpen)
+            {
+                foreach (UIMenu menu in _menus) menu.Visible = false;
+                return;
+            }
+
+            RefreshLabels();
+            _mainMenu.Visible = true;
+        }
+
+        /// <summary>Keeps the item texts of an open menu in step with the states they show.</summary>
+        public void Process()
+        {
+            if (IsOpen)
+                RefreshLabels();
+        }
+
+        private UIMenu CreateMenu(string title, string subtitle)
+        {
+            UIMenu menu = new UIMenu(title, subtitle);
+            menu.BannerColor = Color.FromArgb(_context.Config.Menu.PrimaryColorA, _context.Config.Menu.PrimaryColorR, _context.Config.Menu.PrimaryColorG, _context.Config.Menu.PrimaryColorB);
+            menu.BackgroundColor = Color.FromArgb(_context.Config.Menu.SecondaryColorA, _context.Config.Menu.SecondaryColorR, _context.Config.Menu.SecondaryColorG, _context.Config.Menu.SecondaryColorB);
+            menu.OnItemSelect += OnItemSelect;
+            _pool.Add(menu);
+            _menus.Add(menu);
+            return menu;
+        }
+
+        private UIMenuItem AddItem(UIMenu menu, Func<string> label, Action action)
+        {
+            UIMenuItem item = new UIMenuItem(label(), string.Empty);
+            _labels[item] = label;
+            if (action != null)
+                _actions[item] = action;
+            menu.AddItem(item);
+            return item;
+        }
+
+        private void OnItemSelect(UIMenu sender, UIMenuItem selectedItem, int index)
+        {
+            Action action;
+            if (!_actions.TryGetValue(selectedItem, out action))
+                return;
+
+            try
+            {
+                action();
+                if (_context.Config.Saving.SaveMenuChangesToIni)
+                    _context.ConfigManager.Save(_context.Config);
+            }
+            catch (Exception ex)
+            {
+                Logger.Error("Menu action failed: " + selectedItem.Text, ex);
+            }
+
+            RefreshLabels();
+        }
+
+        private void RefreshLabels()
+        {
+            foreach (KeyValuePair<UIMenuItem, Func<string>> label in _labels)
+            {
+                try
+                {
+                    label.Key.Text = label.Value();
+                }
+                catch (Exception)
+                {
+                    label.Key.Text = "Unavailable";
+                }
+            }
+        }
+
+        private static string OnOff(bool value)
+        {
+            return value ? "On" : "Off";
+        }
+    }
+}

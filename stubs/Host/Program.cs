@@ -1,0 +1,208 @@
+// The host example: does the game's and the police mod's part and no more. It builds a small
+// world, loads the Plugin class from PatrolSuite.dll as the police mod does, calls Initialize and
+// runs frames on the commands read from standard input, printing what the game would show.
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using LSPD_First_Response.Engine.Scripting.Entities;
+using LSPD_First_Response.Mod.API;
+using Rage;
+
+namespace Host
+{
+    public static class Program
+    {
+        public static int Main(string[] args)
+        {
+            Plugin plugin = Start(args.Length > 0 ? args[0] : "game");
+
+            string line;
+            while ((line = Console.ReadLine()) != null)
+            {
+                line = line.Trim();
+                if (line.Length == 0 || line.StartsWith("#")) continue;
+                if (line == "quit") break;
+                try
+                {
+                    Commands.Run(line);
+                }
+                catch (Exception ex)
+                {
+                    Console.WriteLine("ERROR: " + ex.Message);
+                }
+            }
+
+            plugin.Finally();
+            HostControl.RunFrame();
+            return 0;
+        }
+
+        /// <summary>
+        /// Makes the game folder the working directory, builds the world, finds the Plugin class
+        /// in PatrolSuite.dll and calls Initialize.
+        /// </summary>
+        public static Plugin Start(string gameFolder)
+        {
+            gameFolder = Path.GetFullPath(gameFolder);
+            Directory.CreateDirectory(gameFolder);
+            Environment.CurrentDirectory = gameFolder;
+
+            HostControl.Reset();
+            PoliceModHost.Reset();
+            World.Build();
+
+            Assembly assembly = Assembly.LoadFrom(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "PatrolSuite.dll"));
+            Type pluginType = assembly.GetTypes().First(t => typeof(Plugin).IsAssignableFrom(t) && !t.IsAbstract);
+            Plugin plugin = (Plugin)Activator.CreateInstance(pluginType);
+            plugin.Initialize();
+            return plugin;
+        }
+    }
+
+    /// <summary>The small world: the player on duty in a police car, traffic ahead and behind, peds near by.</summary>
+    public static class World
+    {
+        public static void Build()
+        {
+            Rage.World.Streets.Add(new Street { Name = "Alta Street", Point = new Vector3(0f, 0f, 0f) });
+            Rage.World.Streets.Add(new Street { Name = "Vespucci Boulevard", Point = new Vector3(0f, 400f, 0f) });
+
+            Vehicle police = new Vehicle(new Model("police"), new Vector3(0f, 0f, 0f), 0f)
+            {
+                LicensePlate = "LSPD 042", IsPoliceVehicle = true, Class = 18, HasSiren = true, IsEngineOn = true,
+            };
+            Ped player = new Ped(new Model("s_m_y_cop_01"), police.Position, 0f);
+            Game.LocalPlayer.Character = player;
+            player.WarpIntoVehicle(police, -1);
+            PoliceModHost.Cops.Add(player);
+
+            AddCar("sultan", "4ABC123", new Vector3(0f, 40f, 0f), 0f, 20f, "Marcus Hale", false);
+            AddCar("blista", "7XYZ890", new Vector3(3.5f, 90f, 0f), 0f, 36f, "Dana Whitfield", true);
+            AddCar("pounder", "2TRK555", new Vector3(0f, -35f, 0f), 0f, 15f, "Victor Osei", false);
+
+            AddPed(new Vector3(3f, 5f, 0f), "Lena Ortiz", false, false);
+            AddPed(new Vector3(-4f, 8f, 0f), "Tom Becker", true, true);
+            AddPed(new Vector3(6f, -3f, 0f), "Ruth Kim", false, false);
+        }
+
+        private static void AddCar(string model, string plate, Vector3 position, float heading, float speed, string driverName, bool stolen)
+        {
+            Vehicle vehicle = new Vehicle(new Model(model), position, heading) { LicensePlate = plate, IsStolen = stolen, IsEngineOn = true };
+            Ped driver = AddPed(position, driverName, true, false);
+            driver.WarpIntoVehicle(vehicle, -1);
+            vehicle.Speed = speed;
+        }
+
+        private static Ped AddPed(Vector3 position, string name, bool male, bool wanted)
+        {
+            Ped ped = new Ped(new Model(male ? "a_m_y_business_01" : "a_f_y_business_01"), position, 180f) { IsMale = male };
+            PoliceModHost.SetPersona(ped, new Persona
+            {
+                FullName = name,
+                Birthday = new DateTime(1984, 5, 17).AddDays(name.Length * 97),
+                Gender = male ? "Male" : "Female",
+                ELicenseState = "Valid",
+                Wanted = wanted,
+            });
+            return ped;
+        }
+    }
+
+    public static class Commands
+    {
+        public static void Run(string line)
+        {
+            string[] parts = line.Split(new[] { ' ' }, 2);
+            string argument = parts.Length > 1 ? parts[1].Trim() : string.Empty;
+            switch (parts[0])
+            {
+                case "press":
+                    HostControl.Press(argument.Split('+').Select(ParseKey).ToArray());
+                    HostControl.RunFrames(2);
+                    break;
+                case "hold":
+                    HostControl.Hold(ParseKey(argument));
+                    break;
+                case "release":
+                    HostControl.Release(ParseKey(argument));
+                    break;
+                case "type":
+                    foreach (char c in argument) TypeCharacter(c);
+                    break;
+                case "control":
+                    HostControl.PressControl(ParseControl(argument));
+                    HostControl.RunFrames(2);
+                    break;
+                case "mouse":
+                    int[] point = ParsePoint(argument);
+                    HostControl.MoveMouse(point[0], point[1]);
+                    break;
+                case "click":
+                    int[] click = ParsePoint(argument);
+                    HostControl.Click(click[0], click[1]);
+                    HostControl.RunFrames(2);
+                    break;
+                case "wait":
+                    HostControl.RunFrames(int.Parse(argument));
+                    break;
+                case "pullover":
+                    Vehicle stopped = PoliceModHost.StartPullover();
+                    Console.WriteLine(stopped == null ? "PULLOVER: no vehicle ahead" : "PULLOVER: " + stopped.Model.Name + " " + stopped.LicensePlate);
+                    HostControl.RunFrame();
+                    break;
+                case "weapon":
+                    Game.LocalPlayer.Character.Inventory.GiveNewWeapon(new WeaponAsset(argument), 100, true);
+                    HostControl.RunFrame();
+                    break;
+                case "screen":
+                    foreach (string text in HostControl.LastFrameText) Console.WriteLine("SCREEN: " + text);
+                    break;
+                case "natives":
+                    HostControl.PrintNatives = argument == "on";
+                    break;
+                default:
+                    Console.WriteLine("ERROR: unknown command " + parts[0]);
+                    break;
+            }
+        }
+
+        private static Keys ParseKey(string name)
+        {
+            return (Keys)Enum.Parse(typeof(Keys), name.Trim(), true);
+        }
+
+        private static int ParseControl(string name)
+        {
+            int number;
+            return int.TryParse(name, out number) ? number : (int)(GameControl)Enum.Parse(typeof(GameControl), name, true);
+        }
+
+        private static int[] ParsePoint(string text)
+        {
+            return text.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).Select(int.Parse).ToArray();
+        }
+
+        /// <summary>One frame down, one frame up; capitals hold Shift.</summary>
+        private static void TypeCharacter(char c)
+        {
+            Keys key;
+            if (char.IsLetter(c)) key = (Keys)char.ToUpperInvariant(c);
+            else if (char.IsDigit(c)) key = Keys.D0 + (c - '0');
+            else if (c == ' ') key = Keys.Space;
+            else if (c == '-') key = Keys.OemMinus;
+            else if (c == '.') key = Keys.OemPeriod;
+            else if (c == ',') key = Keys.Oemcomma;
+            else if (c == '\'') key = Keys.OemQuotes;
+            else return;
+
+            bool shift = char.IsUpper(c);
+            if (shift) HostControl.Hold(Keys.LShiftKey);
+            HostControl.Press(key);
+            HostControl.RunFrame();
+            if (shift) HostControl.Release(Keys.LShiftKey);
+            HostControl.RunFrame();
+        }
+    }
+}

@@ -1,0 +1,135 @@
+// Stand-in for the script hook's Rage.Native (not the real one). Every call is recorded; a call that
+// reads or writes state this stand-in keeps (controls, entities, vehicles, weapons, camera, screen
+// text) is answered from it, and every other call returns the default of the asked type.
+using System;
+using System.Collections.Generic;
+using System.Dynamic;
+using System.Linq;
+using System.Reflection;
+
+namespace Rage.Native
+{
+    public static class NativeFunction
+    {
+        public static dynamic Natives { get; } = new NativeDispatcher();
+    }
+
+    internal sealed class NativeDispatcher : DynamicObject
+    {
+        private static readonly uint UnarmedHash = Game.GetHashKey("WEAPON_UNARMED");
+        private static readonly Dictionary<string, Func<object[], object>> Handlers = new Dictionary<string, Func<object[], object>>
+        {
+            { "IS_CONTROL_PRESSED", a => Held(a) && !Disabled(a) },
+            { "IS_DISABLED_CONTROL_PRESSED", a => Held(a) },
+            { "IS_CONTROL_JUST_PRESSED", a => JustPressed(a) && !Disabled(a) },
+            { "IS_DISABLED_CONTROL_JUST_PRESSED", a => JustPressed(a) },
+            { "GET_DISABLED_CONTROL_NORMAL", a => Held(a) ? 1f : 0f },
+            { "GET_CONTROL_VALUE", a => Held(a) ? 254 : 127 },
+            { "DISABLE_CONTROL_ACTION", a => HostControl.DisabledControls.Add(Int(a[1])) },
+            { "DISABLE_ALL_CONTROL_ACTIONS", a => HostControl.AllControlsDisabled = true },
+            { "GET_HASH_KEY", a => Game.GetHashKey((string)a[0]) },
+            { "SET_GAME_PAUSED", a => Game.IsPaused = Bool(a[0]) },
+            { "GET_ENTITY_HEADING", a => E(a).Heading },
+            { "GET_ENTITY_FORWARD_VECTOR", a => E(a).ForwardVector },
+            { "GET_ENTITY_SPEED_VECTOR", a => Bool(a[1]) ? E(a).GetPositionOffset(E(a).Position + E(a).Velocity) : E(a).Velocity },
+            { "GET_OFFSET_FROM_ENTITY_GIVEN_WORLD_COORDS", a => E(a).GetPositionOffset(new Vector3(Float(a[1]), Float(a[2]), Float(a[3]))) },
+            { "GET_ENTITY_INVINCIBLE", a => E(a).IsInvincible },
+            { "SET_ENTITY_VISIBLE", a => E(a).IsVisible = Bool(a[1]) },
+            { "HAS_ENTITY_CLEAR_LOS_TO_ENTITY", a => !World.TraceLine(E(a).Position, ((Entity)a[1]).Position, TraceFlags.IntersectEverything, E(a), (Entity)a[1]).Hit },
+            { "PLACE_OBJECT_ON_GROUND_PROPERLY", a => E(a).Position = new Vector3(E(a).Position.X, E(a).Position.Y, 0f) },
+            { "REQUEST_ANIM_DICT", a => null },
+            { "HAS_ANIM_DICT_LOADED", a => true },
+            { "HAS_NAMED_PTFX_ASSET_LOADED", a => true },
+            { "TASK_PLAY_ANIM", a => { P(a).Tasks.PlayAnimation((string)a[1], (string)a[2], 1f, AnimationFlags.None); return null; } },
+            { "IS_ENTITY_PLAYING_ANIM", a => a[0] is Ped && P(a).Tasks.CurrentTask == "PlayAnimation " + a[1] + " " + a[2] },
+            { "STOP_ANIM_TASK", a => { P(a).Tasks.Clear(); return null; } },
+            { "CLEAR_PED_TASKS", a => { P(a).Tasks.Clear(); return null; } },
+            { "IS_PED_IN_ANY_VEHICLE", a => P(a).IsInAnyVehicle(false) },
+            { "IS_PED_HUMAN", a => P(a).IsHuman },
+            { "IS_PED_CUFFED", a => P(a).IsCuffed },
+            { "IS_PED_ARMED", a => P(a).Inventory.EquippedWeapon != null },
+            { "SET_PED_TO_RAGDOLL", a => P(a).IsRagdoll = true },
+            { "SET_PED_INTO_VEHICLE", a => { P(a).WarpIntoVehicle((Vehicle)a[1], Int(a[2])); return null; } },
+            { "GET_SELECTED_PED_WEAPON", a => P(a).Inventory.EquippedWeapon != null ? P(a).Inventory.EquippedWeapon.Asset.Hash : UnarmedHash },
+            { "HAS_PED_GOT_WEAPON", a => P(a).Inventory.Find(UInt(a[1])) != null },
+            { "GET_AMMO_IN_PED_WEAPON", a => P(a).Inventory.Find(UInt(a[1])) == null ? 0 : (int)P(a).Inventory.Find(UInt(a[1])).Ammo },
+            { "SET_PED_AMMO", a => { if (P(a).Inventory.Find(UInt(a[1])) != null) P(a).Inventory.Find(UInt(a[1])).Ammo = (short)Int(a[2]); return null; } },
+            { "GET_PED_BONE_COORDS", a => P(a).GetOffsetPosition(new Vector3(Float(a[2]), Float(a[3]), Float(a[4]))) + new Vector3(0f, 0f, 1f) },
+            { "GET_VEHICLE_CLASS", a => V(a).Class },
+            { "GET_IS_VEHICLE_ENGINE_RUNNING", a => V(a).IsEngineOn },
+            { "SET_VEHICLE_ENGINE_ON", a => V(a).IsEngineOn = Bool(a[1]) },
+            { "IS_VEHICLE_SIREN_ON", a => V(a).IsSirenOn },
+            { "SET_VEHICLE_HAS_MUTED_SIRENS", a => V(a).IsSirenSilent = Bool(a[1]) },
+            { "IS_HORN_ACTIVE", a => V(a).IsHornActive || (V(a).Driver != null && V(a).Driver.IsPlayer && Game.LocalPlayer.IsPressingHorn) },
+            { "SET_VEHICLE_BRAKE_LIGHTS", a => V(a).AreBrakeLightsOn = Bool(a[1]) },
+            { "IS_VEHICLE_TYRE_BURST", a => V(a).Wheels[Int(a[1])].IsBurst },
+            { "SET_VEHICLE_TYRE_BURST", a => V(a).Wheels[Int(a[1])].IsBurst = true },
+            { "ROLL_DOWN_WINDOW", a => V(a).Windows[Int(a[1])] = true },
+            { "ROLL_UP_WINDOW", a => V(a).Windows[Int(a[1])] = false },
+            { "SET_VEHICLE_FORWARD_SPEED", a => V(a).Speed = Float(a[1]) },
+            { "SET_VEHICLE_UNDRIVEABLE", a => V(a).IsDriveable = !Bool(a[1]) },
+            { "GET_VEHICLE_BODY_HEALTH", a => V(a).BodyHealth },
+            { "IS_VEHICLE_STOPPED", a => V(a).Speed < 0.05f },
+            { "GET_DISPLAY_NAME_FROM_VEHICLE_MODEL", a => World.GetAllEntities().Where(e => e.Model.Hash == UInt(a[0])).Select(e => e.Model.Name.ToUpperInvariant()).FirstOrDefault() ?? "CARNOTFOUND" },
+            { "GET_LABEL_TEXT", a => a[0] },
+            { "GET_GAMEPLAY_CAM_ROT", a => new Vector3(HostControl.CameraPitch, 0f, (Game.LocalPlayer.Character != null ? Game.LocalPlayer.Character.Heading : 0f) + HostControl.CameraYawOffset) },
+            { "GET_GAMEPLAY_CAM_COORD", a => Game.LocalPlayer.Character != null ? Game.LocalPlayer.Character.Position + new Vector3(0f, 0f, 1.6f) : Vector3.Zero },
+            { "BEGIN_TEXT_COMMAND_DISPLAY_TEXT", a => _pendingText = string.Empty },
+            { "ADD_TEXT_COMPONENT_SUBSTRING_PLAYER_NAME", a => _pendingText += a[0] },
+            { "END_TEXT_COMMAND_DISPLAY_TEXT", a => { HostControl.RecordText(_pendingText, Float(a[0]) * HostControl.ScreenWidth, Float(a[1]) * HostControl.ScreenHeight); return null; } },
+        };
+
+        private static string _pendingText = string.Empty;
+
+        public override bool TryInvokeMember(InvokeMemberBinder binder, object[] args, out object result)
+        {
+            HostControl.RecordNative(binder.Name, args);
+            Type wanted = GetTypeArgument(binder);
+            result = null;
+
+            Func<object[], object> handler;
+            if (binder.Name == "GET_ACTIVE_SCREEN_RESOLUTION" && args.Length == 2)
+            {
+                args[0] = HostControl.ScreenWidth;
+                args[1] = HostControl.ScreenHeight;
+            }
+            else if (Handlers.TryGetValue(binder.Name, out handler))
+            {
+                result = handler(args);
+            }
+
+            if (wanted != null)
+            {
+                result = result == null ? (wanted.IsValueType ? Activator.CreateInstance(wanted) : null)
+                    : (wanted.IsInstanceOfType(result) ? result : Convert.ChangeType(result, wanted));
+            }
+
+            return true;
+        }
+
+        /// <summary>The T of a generic call such as Natives.X&lt;bool&gt;(...), or null.</summary>
+        private static Type GetTypeArgument(InvokeMemberBinder binder)
+        {
+            foreach (Type type in new[] { binder.GetType() }.Concat(binder.GetType().GetInterfaces()))
+            {
+                PropertyInfo property = type.GetProperty("TypeArguments", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+                if (property == null) continue;
+                IList<Type> types = property.GetValue(binder, null) as IList<Type>;
+                return types != null && types.Count > 0 ? types[0] : null;
+            }
+
+            return null;
+        }
+
+        private static int Int(object value) { return Convert.ToInt32(value); }
+        private static uint UInt(object value) { return value is int ? unchecked((uint)(int)value) : Convert.ToUInt32(value); }
+        private static float Float(object value) { return Convert.ToSingle(value); }
+        private static bool Bool(object value) { return Convert.ToBoolean(value); }
+        private static Entity E(object[] args) { return (Entity)args[0]; }
+        private static Ped P(object[] args) { return (Ped)args[0]; }
+        private static Vehicle V(object[] args) { return (Vehicle)args[0]; }
+        private static bool Held(object[] a) { return HostControl.IsControlHeld(Int(a[1])); }
+        private static bool JustPressed(object[] a) { return HostControl.ControlsPressedThisFrame.Contains(Int(a[1])); }
+        private static bool Disabled(object[] a) { return HostControl.AllControlsDisabled || HostControl.DisabledControls.Contains(Int(a[1])); }
+    }
+}
