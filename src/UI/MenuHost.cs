@@ -42,9 +42,7 @@ namespace PatrolSuite.UI
             foreach (PatrolSuiteModuleBase module in _modules.Modules)
             {
                 PatrolSuiteModuleBase current = module;
-                UIMenu moduleMenu = CreateMenu(current.DisplayName, "Module Options");
-                UIMenuItem moduleItem = AddItem(_mainMenu, () => _context.Config.Menu.ShowModuleStatus ? current.DisplayName + " [" + OnOff(current.IsEnabled) + "]" : current.DisplayName, null);
-                _mainMenu.BindMenuToItem(moduleMenu, moduleItem);
+                UIMenu moduleMenu = AddSubMenu(_mainMenu, () => _context.Config.Menu.ShowModuleStatus ? current.DisplayName + " [" + OnOff(current.IsEnabled) + "]" : current.DisplayName, current.DisplayName, "Module Options");
                 AddItem(moduleMenu, () => "Enabled: " + OnOff(current.IsEnabled), () => current.SetEnabled(!current.IsEnabled));
                 AddItem(moduleMenu, () => "Open " + current.DisplayName, current.OpenMenu);
             }
@@ -88,6 +86,15 @@ namespace PatrolSuite.UI
             return menu;
         }
 
+        /// <summary>An item of the parent menu that opens a new menu.</summary>
+        private UIMenu AddSubMenu(UIMenu parent, Func<string> label, string title, string subtitle)
+        {
+            UIMenu menu = CreateMenu(title, subtitle);
+            parent.BindMenuToItem(menu, AddItem(parent, label, null));
+            return menu;
+        }
+
+        /// <summary>An item whose text is label() and that runs the action when selected.</summary>
         private UIMenuItem AddItem(UIMenu menu, Func<string> label, Action action)
         {
             UIMenuItem item = new UIMenuItem(label(), string.Empty);
