@@ -74,6 +74,8 @@ namespace Rage.Native
             { "GET_LABEL_TEXT", a => a[0] },
             { "GET_GAMEPLAY_CAM_ROT", a => new Vector3(HostControl.CameraPitch, 0f, (Game.LocalPlayer.Character != null ? Game.LocalPlayer.Character.Heading : 0f) + HostControl.CameraYawOffset) },
             { "GET_GAMEPLAY_CAM_COORD", a => Game.LocalPlayer.Character != null ? Game.LocalPlayer.Character.Position + new Vector3(0f, 0f, 1.6f) : Vector3.Zero },
+            { "GET_ACTIVE_SCREEN_RESOLUTION", a => { a[0] = HostControl.ScreenWidth; a[1] = HostControl.ScreenHeight; return null; } },
+            { "GET_SCREEN_COORD_FROM_WORLD_COORD", a => ProjectToScreen(new Vector3(Float(a[0]), Float(a[1]), Float(a[2])), a) },
             { "BEGIN_TEXT_COMMAND_DISPLAY_TEXT", a => _pendingText = string.Empty },
             { "ADD_TEXT_COMPONENT_SUBSTRING_PLAYER_NAME", a => _pendingText += a[0] },
             { "END_TEXT_COMMAND_DISPLAY_TEXT", a => { HostControl.RecordText(_pendingText, Float(a[0]) * HostControl.ScreenWidth, Float(a[1]) * HostControl.ScreenHeight); return null; } },
@@ -88,12 +90,7 @@ namespace Rage.Native
             result = null;
 
             Func<object[], object> handler;
-            if (binder.Name == "GET_ACTIVE_SCREEN_RESOLUTION" && args.Length == 2)
-            {
-                args[0] = HostControl.ScreenWidth;
-                args[1] = HostControl.ScreenHeight;
-            }
-            else if (Handlers.TryGetValue(binder.Name, out handler))
+            if (Handlers.TryGetValue(binder.Name, out handler))
             {
                 result = handler(args);
             }
@@ -119,6 +116,30 @@ namespace Rage.Native
             }
 
             return null;
+        }
+
+        /// <summary>
+        /// Projects a world point through the gameplay camera (50 degrees high, 16:9) into 0-1
+        /// screen coordinates in args[3] and args[4]; false when it is behind or off the screen.
+        /// </summary>
+        private static bool ProjectToScreen(Vector3 point, object[] args)
+        {
+            Vector3 camera = (Vector3)Handlers["GET_GAMEPLAY_CAM_COORD"](args);
+            Vector3 rotation = (Vector3)Handlers["GET_GAMEPLAY_CAM_ROT"](args);
+            double yaw = rotation.Z * Math.PI / 180.0;
+            double pitch = rotation.X * Math.PI / 180.0;
+            Vector3 forward = new Vector3((float)(-Math.Sin(yaw) * Math.Cos(pitch)), (float)(Math.Cos(yaw) * Math.Cos(pitch)), (float)Math.Sin(pitch));
+            Vector3 right = new Vector3((float)Math.Cos(yaw), (float)Math.Sin(yaw), 0f);
+            Vector3 up = new Vector3(right.Y * forward.Z, -right.X * forward.Z, right.X * forward.Y - right.Y * forward.X);
+            Vector3 d = point - camera;
+            float f = d.X * forward.X + d.Y * forward.Y + d.Z * forward.Z;
+            if (f <= 0.1f) return false;
+            double tanHalf = Math.Tan(25.0 * Math.PI / 180.0);
+            float x = (float)(0.5 + (d.X * right.X + d.Y * right.Y) / f / (tanHalf * 16.0 / 9.0) / 2.0);
+            float y = (float)(0.5 - (d.X * up.X + d.Y * up.Y + d.Z * up.Z) / f / tanHalf / 2.0);
+            args[3] = x;
+            args[4] = y;
+            return x >= 0f && x <= 1f && y >= 0f && y <= 1f;
         }
 
         private static int Int(object value) { return Convert.ToInt32(value); }
