@@ -4,8 +4,8 @@ using PatrolSuite.VehicleControl;
 namespace PatrolSuite.Modules
 {
     /// <summary>
-    /// Window and fuel controls. Only the fuel service gets Shutdown; the vehicle control service
-    /// has none called here.
+    /// Window and fuel controls. At the end only the fuel service gets Shutdown; switching the
+    /// module off stops both services.
     /// </summary>
     public sealed class VehicleControlModule : PatrolSuiteModuleBase
     {
@@ -77,6 +77,12 @@ namespace PatrolSuite.Modules
         {
             Context.Config.Modules.EnableVehicleControl = enabled;
             Context.Config.VehicleControl.Enabled = enabled;
+            // A module that is off is no longer ticked, so both services are stopped here.
+            if (!enabled)
+            {
+                if (_service != null) _service.Shutdown();
+                Shutdown();
+            }
         }
 
         public void ToggleDriverWindow() { if (_service != null) _service.ToggleDriverWindow(); }

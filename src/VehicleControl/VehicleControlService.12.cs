@@ -77,20 +77,6 @@ namespace PatrolSuite.VehicleControl
             public HardwareInput hi;
         }
 
-        private struct NativePoint
-        {
-            public int X;
-            public int Y;
-        }
-
-        private struct NativeRect
-        {
-            public int Left;
-            public int Top;
-            public int Right;
-            public int Bottom;
-        }
-
         /// <summary>
         /// Hazards is kept apart from Left and Right so that both signals can flash at once.
         /// </summary>

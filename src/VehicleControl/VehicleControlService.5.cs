@@ -236,13 +236,13 @@ namespace PatrolSuite.VehicleControl
         {
             ScanKey scanKey = GetScanKey((uint)key);
             Input input = new Input();
-            input.dwType = INPUT_KEYBOARD;
+            input.dwType = InputKeyboard;
             input.mkhi.ki.wScan = (short)scanKey.ScanCode;
             input.mkhi.ki.dwExtraInfo = System.IntPtr.Zero;
             // Scan-code input is sent rather than a virtual key, so the extended flag must be set
             // for keys that share a scan code with a numpad key; without it, an arrow key would
             // arrive as its numpad twin.
-            input.mkhi.ki.dwFlags = KEYEVENTF_SCANCODE | (scanKey.Extended ? KEYEVENTF_EXTENDEDKEY : 0u) | (keyUp ? KEYEVENTF_KEYUP : 0u);
+            input.mkhi.ki.dwFlags = KeyEventScancode | (scanKey.Extended ? KeyEventExtendedKey : 0) | (keyUp ? KeyEventKeyUp : 0);
             SendInput(1, ref input, System.Runtime.InteropServices.Marshal.SizeOf(typeof(Input)));
         }
 

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Windows.Forms;
 using Rage;
 using Rage.Native;
-using RageColor = Rage.Color;
 using PatrolSuite.Core;
 using PatrolSuite.Utilities;
 
@@ -321,7 +320,7 @@ namespace PatrolSuite.VehicleControl
 
         private void ReleaseExternalRepairLockIfHealthy(Rage.Vehicle vehicle)
         {
-            if (!(_context.Config.VehicleControl.EnableVehicleDamageSystem && SafeEntity.Exists(vehicle)) || IsDamageIgnored(vehicle))
+            if (!(_context.Config.VehicleControl.EnableVehicleDamageSystem && SafeEntity.Exists(vehicle)) || IsDamageIgnored(vehicle) || SameVehicle(_manualEngineOffVehicle, vehicle))
             {
                 return;
             }

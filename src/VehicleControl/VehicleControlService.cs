@@ -724,7 +724,7 @@ public sealed partial class VehicleControlService
         try
         {
             // PED_FLAG_CAN_FLY_THRU_WINDSCREEN / native config flag 32.
-            NativeFunction.Natives.SET_PED_CONFIG_FLAG(player, 32, _seatbeltFastened);
+            NativeFunction.Natives.SET_PED_CONFIG_FLAG(player, 32, !_seatbeltFastened);
         }
         catch { }
     }

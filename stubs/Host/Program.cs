@@ -159,6 +159,30 @@ namespace Host
                 case "screen":
                     foreach (string text in HostControl.LastFrameText) Console.WriteLine("SCREEN: " + text);
                     break;
+                case "walk":
+                    int[] to = ParsePoint(argument);
+                    Ped walker = Game.LocalPlayer.Character;
+                    if (walker.IsInAnyVehicle(false)) throw new InvalidOperationException("the player is in a vehicle");
+                    Vector3 step = new Vector3(to[0], to[1], walker.Position.Z) - walker.Position;
+                    walker.Heading = (float)(Math.Atan2(-step.X, step.Y) * 180.0 / Math.PI);
+                    walker.Position += step;
+                    HostControl.RunFrame();
+                    break;
+                case "siren":
+                    Vehicle car = Game.LocalPlayer.Character.CurrentVehicle;
+                    if (car == null || !car.HasSiren) throw new InvalidOperationException("the player is in no vehicle with a siren");
+                    car.IsSirenOn = !car.IsSirenOn;
+                    Console.WriteLine("SIREN: " + (car.IsSirenOn ? "on" : "off"));
+                    HostControl.RunFrame();
+                    break;
+                case "car":
+                    Vehicle shown = Game.LocalPlayer.Character.CurrentVehicle;
+                    Console.WriteLine(shown == null ? "CAR: on foot" : string.Format("CAR: {0} {1:0.0} m/s, engine {2}, fuel {3:0.0}, indicators {4}, siren {5}, windows down {6}",
+                        shown.Model.Name, shown.Speed, shown.IsEngineOn ? "on" : "off", shown.FuelLevel, shown.IndicatorLightsStatus, shown.IsSirenOn ? "on" : "off", string.Join(",", shown.Windows.Select(w => w ? "1" : "0"))));
+                    break;
+                case "map":
+                    foreach (Blip blip in Rage.World.Blips) Console.WriteLine("MAP: " + blip.Name + " at " + blip.Position + (blip.IsRouteEnabled ? " [route]" : string.Empty));
+                    break;
                 case "natives":
                     HostControl.PrintNatives = argument == "on";
                     break;
