@@ -1439,7 +1439,7 @@ namespace PatrolSuite.HUD
             }
         }
 
-        private static void ApplyPlacementControlLock()
+        internal static void ApplyPlacementControlLock()
         {
             ApplyNativeCursorFrame();
             // Stops look, attack/aim and vehicle aim controls while the editor owns the mouse, so
@@ -1700,7 +1700,7 @@ namespace PatrolSuite.HUD
             }
         }
 
-        private static float ConvertSpeed(float metersPerSecond, bool metric)
+        internal static float ConvertSpeed(float metersPerSecond, bool metric)
         {
             return Math.Abs(metersPerSecond) * (metric ? 3.6f : 2.23694f);
         }

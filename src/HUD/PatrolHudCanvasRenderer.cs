@@ -7,6 +7,8 @@ using Rage;
 using RawCanvasUI;
 using RawCanvasUI.Interfaces;
 using RawCanvasUI.Widgets;
+using Graphics = Rage.Graphics;
+using ISpatial = RawCanvasUI.Interfaces.ISpatial;
 
 namespace PatrolSuite.HUD
 {

@@ -6,6 +6,7 @@ using RawCanvasUI.Interfaces;
 using RawCanvasUI.Widgets;
 using PatrolSuite.Core;
 using Graphics = Rage.Graphics;
+using ISpatial = RawCanvasUI.Interfaces.ISpatial;
 
 namespace PatrolSuite.HUD
 {

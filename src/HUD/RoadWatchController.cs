@@ -5,7 +5,6 @@ using System.Linq;
 using System.Windows.Forms;
 using LSPD_First_Response.Mod.API;
 using PatrolSuite.Core;
-using PatrolSuite.Models;
 using PatrolSuite.Providers.Records;
 using PatrolSuite.Utilities;
 using Rage;
@@ -1130,7 +1129,7 @@ namespace PatrolSuite.HUD
         /// <summary>
         /// Shortest angular distance in the range 0–180; for example headings 350 and 10 give 20.
         /// </summary>
-        private static double HeadingOffset(float a, float b)
+        internal static double HeadingOffset(float a, float b)
         {
             float diff = Math.Abs(a - b);
             return diff <= 180f ? diff : 360f - diff;
@@ -1810,13 +1809,13 @@ namespace PatrolSuite.HUD
             _statusLine = status;
         }
 
-        private static bool IsPointInside(int x, int y, int left, int top, int width, int height)
+        internal static bool IsPointInside(int x, int y, int left, int top, int width, int height)
         {
             // The right and bottom edges are inclusive.
             return x >= left && y >= top && x <= left + width && y <= top + height;
         }
 
-        private static bool IsLeftMouseDown()
+        internal static bool IsLeftMouseDown()
         {
             try { if (Game.IsKeyDownRightNow(Keys.LButton)) return true; } catch { }
             // Also reads the game's attack control (0, 24) in case the Windows key state for the
@@ -1824,7 +1823,7 @@ namespace PatrolSuite.HUD
             try { return NativeFunction.Natives.IS_DISABLED_CONTROL_PRESSED<bool>(0, 24); } catch { return false; }
         }
 
-        private static void ApplyNativeCursorFrame()
+        internal static void ApplyNativeCursorFrame()
         {
             try
             {
@@ -1846,7 +1845,7 @@ namespace PatrolSuite.HUD
         /// client with the cursor at 1280 maps to 960. The client size is floored at 1 to avoid
         /// division by zero.
         /// </summary>
-        private static bool TryGetWindowMousePosition(out int x, out int y)
+        internal static bool TryGetWindowMousePosition(out int x, out int y)
         {
             x = 0;
             y = 0;
@@ -2101,7 +2100,7 @@ namespace PatrolSuite.HUD
             return (float)Math.Sqrt((dx * dx) + (dy * dy) + (dz * dz));
         }
 
-        private static string SafePlate(Vehicle vehicle)
+        internal static string SafePlate(Vehicle vehicle)
         {
             try
             {
@@ -2126,7 +2125,7 @@ namespace PatrolSuite.HUD
         /// Prefers the localised label and falls back to the raw display code when the label lookup
         /// returns blank or "NULL".
         /// </summary>
-        private static string SafeVehicleName(Vehicle vehicle)
+        internal static string SafeVehicleName(Vehicle vehicle)
         {
             try
             {
@@ -2156,21 +2155,21 @@ namespace PatrolSuite.HUD
             catch { return false; }
         }
 
-        private static int Clamp(int value, int min, int max)
+        internal static int Clamp(int value, int min, int max)
         {
             if (value < min) return min;
             if (value > max) return max;
             return value;
         }
 
-        private static void Rect(float px, float py, float pw, float ph, int r, int g, int b, int a)
+        internal static void Rect(float px, float py, float pw, float ph, int r, int g, int b, int a)
         {
             // Converts top-left pixel boxes to the centre-based normalised coordinates the
             // renderer expects.
             PatrolSuite.UI.TerminalRenderer.DrawRect((px + (pw / 2f)) / 1920f, (py + (ph / 2f)) / 1080f, pw / 1920f, ph / 1080f, r, g, b, a);
         }
 
-        private static void Border(float px, float py, float pw, float ph, int r, int g, int b, int a)
+        internal static void Border(float px, float py, float pw, float ph, int r, int g, int b, int a)
         {
             float t = 2f;
             Rect(px, py, pw, t, r, g, b, a);
@@ -2184,7 +2183,7 @@ namespace PatrolSuite.HUD
             Rect(px, py, pw, ph, r, g, b, a);
         }
 
-        private static void Txt(string text, float px, float py, float scale, int r, int g, int b, bool centered)
+        internal static void Txt(string text, float px, float py, float scale, int r, int g, int b, bool centered)
         {
             PatrolSuite.UI.TerminalRenderer.DrawText(Safe(text, " "), px / 1920f, py / 1080f, scale, r, g, b, 255, centered);
         }

@@ -179,7 +179,8 @@ namespace PatrolSuite.Modules
         }
 
         /// <summary>
-        /// Disabling closes both panels at once; Tick alone closes only the plate reader.
+        /// Disabling closes both panels, the speed limit sign and the radar lock at once, since a
+        /// disabled module is not ticked; Tick alone closes only the plate reader.
         /// </summary>
         public override void SetEnabled(bool enabled)
         {
@@ -192,6 +193,14 @@ namespace PatrolSuite.Modules
             if (!enabled && _roadWatch != null)
             {
                 _roadWatch.ForceClose();
+            }
+            if (!enabled && _hudService != null)
+            {
+                _hudService.CancelPlacement();
+            }
+            if (!enabled && _radar != null)
+            {
+                _radar.Shutdown();
             }
         }
 

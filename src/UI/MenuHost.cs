@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using PatrolSuite.Core;
+using PatrolSuite.Modules;
 using RAGENativeUI;
 using RAGENativeUI.Elements;
 
@@ -45,6 +46,7 @@ namespace PatrolSuite.UI
                 UIMenu moduleMenu = AddSubMenu(_mainMenu, () => _context.Config.Menu.ShowModuleStatus ? current.DisplayName + " [" + OnOff(current.IsEnabled) + "]" : current.DisplayName, current.DisplayName, "Module Options");
                 AddItem(moduleMenu, () => "Enabled: " + OnOff(current.IsEnabled), () => current.SetEnabled(!current.IsEnabled));
                 AddItem(moduleMenu, () => "Open " + current.DisplayName, current.OpenMenu);
+                if (current is PatrolHudModule) AddPatrolHudOptions(moduleMenu, (PatrolHudModule)current);
             }
 
             if (_context.Config.Menu.ShowProviderStatus && _context.Providers != null)

@@ -68,6 +68,9 @@ namespace Host
         {
             Rage.World.Streets.Add(new Street { Name = "Alta Street", Point = new Vector3(0f, 0f, 0f) });
             Rage.World.Streets.Add(new Street { Name = "Vespucci Boulevard", Point = new Vector3(0f, 400f, 0f) });
+            Rage.World.Zones.Add(new Zone { Name = "Pillbox Hill", Point = new Vector3(0f, 0f, 0f) });
+            Rage.World.Zones.Add(new Zone { Name = "Little Seoul", Point = new Vector3(0f, 400f, 0f) });
+            Rage.World.TimeOfDay = new TimeSpan(9, 0, 0);
 
             Vehicle police = new Vehicle(new Model("police"), new Vector3(0f, 0f, 0f), 0f)
             {
@@ -142,6 +145,10 @@ namespace Host
                 case "click":
                     int[] click = ParsePoint(argument);
                     HostControl.Click(click[0], click[1]);
+                    HostControl.RunFrames(2);
+                    break;
+                case "scroll":
+                    HostControl.Scroll(int.Parse(argument));
                     HostControl.RunFrames(2);
                     break;
                 case "wait":

@@ -112,11 +112,22 @@ namespace Rage
         public Vector3 Point;
     }
 
+    /// <summary>A named zone (area) of the host's world, found by its nearest point.</summary>
+    public sealed class Zone
+    {
+        public string Name;
+        public Vector3 Point;
+    }
+
     public static class World
     {
         internal static readonly List<Entity> Entities = new List<Entity>();
         public static readonly List<Blip> Blips = new List<Blip>();
         public static readonly List<Street> Streets = new List<Street>();
+        public static readonly List<Zone> Zones = new List<Zone>();
+
+        /// <summary>The game's clock; a game minute passes every 2 s of game time.</summary>
+        public static TimeSpan TimeOfDay { get; set; }
 
         internal static void Register(Entity entity) { Entities.Add(entity); }
         internal static void Unregister(Entity entity) { Entities.Remove(entity); }
@@ -139,6 +150,18 @@ namespace Rage
         public static string GetStreetName(Vector3 position)
         {
             Street nearest = Streets.OrderBy(s => Vector3.Distance(s.Point, position)).FirstOrDefault();
+            return nearest == null ? string.Empty : nearest.Name;
+        }
+
+        /// <summary>The streets by distance: the nearest is the street, the next one its crossing.</summary>
+        internal static Street[] StreetsNear(Vector3 position)
+        {
+            return Streets.OrderBy(s => Vector3.Distance(s.Point, position)).ToArray();
+        }
+
+        internal static string GetZoneName(Vector3 position)
+        {
+            Zone nearest = Zones.OrderBy(z => Vector3.Distance(z.Point, position)).FirstOrDefault();
             return nearest == null ? string.Empty : nearest.Name;
         }
 

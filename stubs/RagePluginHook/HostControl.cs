@@ -85,6 +85,8 @@ namespace Rage
             foreach (Entity entity in World.Entities.ToArray()) entity.Delete();
             World.Blips.Clear();
             World.Streets.Clear();
+            World.Zones.Clear();
+            World.TimeOfDay = TimeSpan.Zero;
             GameFiber.Reset();
             Drawers.Clear();
             KeysHeld.Clear();
@@ -192,6 +194,7 @@ namespace Rage
 
             Game.GameTime += FrameStepMs;
             if (!Game.IsPaused) MoveVehicles(FrameStepMs / 1000f);
+            if (!Game.IsPaused) World.TimeOfDay = TimeSpan.FromMilliseconds((World.TimeOfDay.TotalMilliseconds + FrameStepMs * 30.0) % TimeSpan.FromDays(1).TotalMilliseconds);
             GameFiber.RunAll();
 
             Graphics graphics = new Graphics();
