@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using PatrolSuite.Core;
+using PatrolSuite.Modules;
 using RAGENativeUI;
 using RAGENativeUI.Elements;
 
@@ -45,7 +46,8 @@ namespace PatrolSuite.UI
                 UIMenu moduleMenu = AddSubMenu(_mainMenu, () => _context.Config.Menu.ShowModuleStatus ? current.DisplayName + " [" + OnOff(current.IsEnabled) + "]" : current.DisplayName, current.DisplayName, "Module Options");
                 AddItem(moduleMenu, () => "Enabled: " + OnOff(current.IsEnabled), () => current.SetEnabled(!current.IsEnabled));
                 AddItem(moduleMenu, () => "Open " + current.DisplayName, current.OpenMenu);
-                if (current is Modules.VehicleControlModule) AddVehicleControlOptions(moduleMenu, (Modules.VehicleControlModule)current);
+                if (current is VehicleControlModule) AddVehicleControlOptions(moduleMenu, (VehicleControlModule)current);
+                if (current is PatrolHudModule) AddPatrolHudOptions(moduleMenu, (PatrolHudModule)current);
             }
 
             if (_context.Config.Menu.ShowProviderStatus && _context.Providers != null)
