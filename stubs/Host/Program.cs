@@ -39,6 +39,19 @@ namespace Host
             return 0;
         }
 
+        /// <summary>Copies the plug-in's game files (its plugins folder) into the game folder, keeping what is there.</summary>
+        private static void Install(string gameFolder)
+        {
+            string source = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "plugins");
+            foreach (string file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
+            {
+                string target = Path.Combine(gameFolder, "plugins", file.Substring(source.Length + 1));
+                if (File.Exists(target)) continue;
+                Directory.CreateDirectory(Path.GetDirectoryName(target));
+                File.Copy(file, target);
+            }
+        }
+
         /// <summary>
         /// Makes the game folder the working directory, builds the world, finds the Plugin class
         /// in PatrolSuite.dll and calls Initialize.
@@ -49,6 +62,7 @@ namespace Host
             Directory.CreateDirectory(gameFolder);
             Environment.CurrentDirectory = gameFolder;
 
+            Install(gameFolder);
             HostControl.Reset();
             PoliceModHost.Reset();
             World.Build();
