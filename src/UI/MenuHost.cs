@@ -45,7 +45,9 @@ namespace PatrolSuite.UI
                 PatrolSuiteModuleBase current = module;
                 UIMenu moduleMenu = AddSubMenu(_mainMenu, () => _context.Config.Menu.ShowModuleStatus ? current.DisplayName + " [" + OnOff(current.IsEnabled) + "]" : current.DisplayName, current.DisplayName, "Module Options");
                 AddItem(moduleMenu, () => "Enabled: " + OnOff(current.IsEnabled), () => current.SetEnabled(!current.IsEnabled));
-                AddItem(moduleMenu, () => "Open " + current.DisplayName, current.OpenMenu);
+                // Only a module with a screen of its own overrides OpenMenu.
+                if (current.GetType().GetMethod("OpenMenu").DeclaringType != typeof(PatrolSuiteModuleBase))
+                    AddItem(moduleMenu, () => "Open " + current.DisplayName, current.OpenMenu);
                 if (current is VehicleControlModule) AddVehicleControlOptions(moduleMenu, (VehicleControlModule)current);
                 if (current is PatrolHudModule) AddPatrolHudOptions(moduleMenu, (PatrolHudModule)current);
             }
