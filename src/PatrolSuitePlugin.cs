@@ -57,7 +57,7 @@ namespace PatrolSuite
 
             _modules = new ModuleManager(_context);
             //_modules.Add(new CompuProModule());
-            //_modules.Add(new PatrolToolsModule());
+            _modules.Add(new PatrolToolsModule());
             //_modules.Add(new VehicleControlModule());
             //_modules.Add(new PatrolHudModule());
             _modules.Add(new AftermathModule());

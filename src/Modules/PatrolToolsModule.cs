@@ -223,6 +223,11 @@ namespace PatrolSuite.Modules
         {
             Context.Config.Modules.EnablePatrolTools = enabled;
             Context.Config.PatrolTools.Enabled = enabled;
+            // A module that no longer ticks must not leave its gear, displays or strips behind.
+            if (!enabled)
+            {
+                Shutdown();
+            }
         }
 
         /// <summary>

@@ -10,55 +10,6 @@ namespace PatrolSuite.Tools
     public sealed partial class OCSprayService
     {
         /// <summary>
-        /// Beyond this distance along the stream a point scores false. Face and head points use the
-        /// shorter FaceSprayRange instead.
-        /// </summary>
-        private const float SprayRange = 3.45f;
-        private const float FaceSprayRange = 3.15f;
-        /// <summary>
-        /// This is the minimum cosine between the aim and the target. IsValidSprayTarget loosens it
-        /// by 0.16 to 0.42 for its quick prefilter.
-        /// </summary>
-        private const float SprayConeDot = 0.58f;
-        /// <summary>
-        /// This throttles canister use, hit scans and exposure growth to at most one pass per 165
-        /// ms. It is also the floor for one exposure tick.
-        /// </summary>
-        private const int SprayApplyIntervalMs = 165;
-        /// <summary>
-        /// Once 12 states are tracked, new peds are not affected. Peds already tracked can still be
-        /// refreshed.
-        /// </summary>
-        private const int StateHardLimit = 12;
-        private const int SymptomFaceMinMs = 8500;
-        private const int RefreshBonusFaceMs = 3200;
-        private const int RefreshBonusBodyMs = 1800;
-        private const int InputAttack = 24;
-        private const int InputAttack2 = 257;
-        private const int InputVehicleAttack = 69;
-        private const int InputVehicleAttack2 = 70;
-        private const int InputVehiclePassengerAttack = 92;
-        private const int InputMeleeAttackLight = 140;
-        private const int InputMeleeAttackHeavy = 141;
-        private const int InputMeleeAttackAlternate = 142;
-        private const int InputReload = 45;
-
-        private const float SprayStreamRadiusGrowth = 0.045f;
-
-        private uint _weaponHash;
-        private uint _lastCandidateRefresh;
-        private uint _lastSprayApply;
-        private float _lastSpraySignalQuality;
-        private uint _lastSprayVisualUntil;
-        private readonly Random _random;
-        private readonly List<AffectedPedState> _affectedStates;
-        private readonly List<Ped> _candidatePeds;
-        private string _debugLastHitText;
-        private string _debugLastExposureText;
-        private string _lastSprayTargetName;
-        private string _lastSprayModeText;
-
-        /// <summary>
         /// Each native call sits in its own try, so one failing input does not leave the rest
         /// enabled.
         /// </summary>

@@ -12,29 +12,6 @@ namespace PatrolSuite.Tools
 {
     public sealed partial class OCSprayService
     {
-        private const int SprayApplyIntervalMs = 165;
-        private const int StateHardLimit = 12;
-        private const int RefillVehicleScanIntervalMs = 500;
-        private const int SelfContamExposureThresholdMs = 1250;
-
-        private const int InputAttack = 24;
-        private const int InputVehicleAttack2 = 70;
-        private const int InputAim = 25;
-        private const int InputMeleeAttackLight = 140;
-        private const int InputPhoneUp = 172;
-        private const float SprayStreamRadiusGrowth = 0.045f;
-        private readonly PatrolSuiteContext _context;
-        private int _selfContamExposureMs;
-        private uint _lastSelfContamTickAt;
-        private uint _lastSelfContamNoticeAt;
-        private bool _ocSprayDebug;
-        private uint _lastDebugRefreshAt;
-        private float _lastSpraySignalQuality;
-        private uint _lastSprayVisualUntil;
-        private string _debugLastHitText;
-        private string _debugLastExposureText;
-        private string _lastSprayTargetName;
-        private string _lastSprayModeText;
 
         private void DrawOCCanisterNativeMiniDisplay(uint now)
         {

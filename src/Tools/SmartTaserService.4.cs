@@ -4,7 +4,6 @@ using System.Windows.Forms;
 using Rage;
 using Rage.Native;
 using PatrolSuite.Core;
-using PatrolSuite.Settings;
 using PatrolSuite.Utilities;
 
 namespace PatrolSuite.Tools

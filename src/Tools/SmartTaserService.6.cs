@@ -182,7 +182,7 @@ namespace PatrolSuite.Tools
 
                         Vector3 contactPoint = GetDriveStunContactPoint(currentPlayer, target);
 
-                        this.DrawDriveStunContactEffect(contactPoint);
+                        DrawDriveStunContactEffect(contactPoint);
                     }
                 }
                 catch

@@ -10,7 +10,6 @@ using RAGENativeUI.PauseMenu;
 using System.Windows.Forms;
 using PatrolSuite.Config;
 using PatrolSuite.Core;
-using PatrolSuite.Patrol;
 
 namespace PatrolSuite.Tools
 {
@@ -369,6 +368,172 @@ namespace PatrolSuite.Tools
             catch
             {
                 return 0.0f;
+            }
+        }
+
+        /// <summary>
+        /// Shows the cartridge display (CID) through the canvas widget. Unless forced, as the
+        /// placement editor does, it follows SmartTaserShowCartridgeCount. After one canvas
+        /// failure the display stays off for the session.
+        /// </summary>
+        private void DrawCidDisplay(Boolean force = false)
+        {
+            if (_cidCanvasUnavailable || _context == null || _context.Config == null)
+            {
+                return;
+            }
+
+            if (!force && !_context.Config.PatrolTools.SmartTaserShowCartridgeCount)
+            {
+                HideCidDisplay();
+                return;
+            }
+
+            try
+            {
+                if (_cidCanvasRenderer == null) _cidCanvasRenderer = new SmartTaserCanvasRenderer();
+
+                uint now = Game.GameTime;
+                Boolean reloadBlocked = IsReloadBlockActive();
+                Int32 remaining = ShotsRemaining;
+                // The charge fills over the 850 ms reload block after each shot.
+                Single charge = reloadBlocked ? Math.Min(1f, (now - _lastShotTime) / (Single)ShotReloadBlockMs) : 1f;
+
+                _cidCanvasRenderer.Update(new SmartTaserCanvasState
+                {
+                    Visible = true,
+                    PlacementMode = _displayPlacementMode,
+                    X = _context.Config.PatrolTools.SmartTaserDisplayX,
+                    Y = _context.Config.PatrolTools.SmartTaserDisplayY,
+                    Scale = ClampInt(_context.Config.PatrolTools.SmartTaserDisplayScale, 60, 150),
+                    CursorVisible = _displayPlacementMode,
+                    CursorX = _virtualCursorX,
+                    CursorY = _virtualCursorY,
+                    MaxCartridges = GetConfiguredCartridges(),
+                    RemainingCartridges = remaining,
+                    ChargeProgress = remaining <= 0 ? 0f : charge,
+                    Empty = remaining <= 0,
+                    ReloadBlocked = reloadBlocked,
+                    HasActiveBarbs = HasActiveBarbs,
+                    ActiveProbes = ActiveProbeCount(),
+                    ActiveTargets = ActiveBarbedTargetCount(),
+                    Reactivating = now < _reactivationVisualUntil,
+                    DriveStunActive = now < _driveStunVisualUntil,
+                    FlashlightEnabled = _flashlightEnabled,
+                    Status = StatusText.ToUpperInvariant(),
+                    Detail = HasActiveBarbs ? BarbStatusText : null
+                });
+            }
+            catch (Exception ex)
+            {
+                _cidCanvasUnavailable = true;
+                HideCidDisplay();
+                Logger.Warn("Smart Taser display failed: " + ex.Message);
+            }
+        }
+
+        private void HideCidDisplay()
+        {
+            if (_cidCanvasRenderer != null)
+            {
+                _cidCanvasRenderer.Hide();
+            }
+        }
+
+        private void DisposeCidRenderer()
+        {
+            try
+            {
+                if (_cidCanvasRenderer != null)
+                {
+                    _cidCanvasRenderer.Dispose();
+                }
+            }
+            catch
+            {
+            }
+
+            _cidCanvasRenderer = null;
+        }
+
+        private static Int32 ClampInt(Int32 value, Int32 min, Int32 max)
+        {
+            return value < min ? min : (value > max ? max : value);
+        }
+
+        private static Boolean IsLeftMouseDown()
+        {
+            try
+            {
+                if (Game.IsKeyDownRightNow(Keys.LButton))
+                {
+                    return true;
+                }
+            }
+            catch
+            {
+            }
+
+            try
+            {
+                return NativeFunction.Natives.IS_DISABLED_CONTROL_PRESSED<Boolean>(0, InputAttack);
+            }
+            catch
+            {
+                return false;
+            }
+        }
+
+        private static Boolean IsPointInside(Int32 x, Int32 y, Int32 left, Int32 top, Int32 width, Int32 height)
+        {
+            return x >= left && x <= left + width && y >= top && y <= top + height;
+        }
+
+        /// <summary>
+        /// The cursor in the game window's client area, scaled to 1920x1080; the game's mouse
+        /// state is used when the window cannot be read.
+        /// </summary>
+        private static Boolean TryGetMousePosition(out Int32 x, out Int32 y)
+        {
+            x = 0;
+            y = 0;
+
+            try
+            {
+                IntPtr hwnd = GetForegroundWindow();
+                NativePoint point;
+                NativeRect rect;
+                if (hwnd != IntPtr.Zero && GetCursorPos(out point) && ScreenToClient(hwnd, ref point) && GetClientRect(hwnd, out rect))
+                {
+                    Int32 clientWidth = Math.Max(1, rect.Right - rect.Left);
+                    Int32 clientHeight = Math.Max(1, rect.Bottom - rect.Top);
+                    if (point.X >= 0 && point.Y >= 0 && point.X <= clientWidth && point.Y <= clientHeight)
+                    {
+                        x = ClampInt((Int32)Math.Round((point.X / (Single)clientWidth) * VirtualScreenWidth), 0, VirtualScreenWidth - 1);
+                        y = ClampInt((Int32)Math.Round((point.Y / (Single)clientHeight) * VirtualScreenHeight), 0, VirtualScreenHeight - 1);
+                        return true;
+                    }
+                }
+            }
+            catch
+            {
+            }
+
+            try
+            {
+                MouseState state = Game.GetMouseState();
+                if (state == null)
+                {
+                    return false;
+                }
+
+                x = state.X;
+                y = state.Y;
+                return true;
+            }
+            catch
+            {
+                return false;
             }
         }
     }

@@ -128,6 +128,58 @@ namespace PatrolSuite.Tools
         private int _virtualCursorY;
         private uint _lastPlacementHelpTime;
 
+        /// <summary>Where one probe of a shot landed; Target is null for a miss.</summary>
+        private struct ProbeAttachment
+        {
+            public bool Attached;
+            public Ped Target;
+            public Vector3 WorldPoint;
+            public Vector3 Offset;
+            public int BoneId;
+            public Vector3 BoneOffset;
+        }
+
+        private struct DualProbeShotResult
+        {
+            public ProbeAttachment Left;
+            public ProbeAttachment Right;
+
+            public int AttachedCount
+            {
+                get { return (Left.Attached ? 1 : 0) + (Right.Attached ? 1 : 0); }
+            }
+
+            /// <summary>Distinct peds hit, so two probes on one ped count as 1.</summary>
+            public int TargetCount
+            {
+                get
+                {
+                    if (Left.Attached && Right.Attached)
+                    {
+                        return ReferenceEquals(Left.Target, Right.Target) ? 1 : 2;
+                    }
+
+                    return AttachedCount;
+                }
+            }
+        }
+
+        [StructLayout(LayoutKind.Sequential)]
+        private struct NativePoint
+        {
+            public int X;
+            public int Y;
+        }
+
+        [StructLayout(LayoutKind.Sequential)]
+        private struct NativeRect
+        {
+            public int Left;
+            public int Top;
+            public int Right;
+            public int Bottom;
+        }
+
         [DllImport("user32.dll", EntryPoint = "GetForegroundWindow")]
         private static extern IntPtr GetForegroundWindow();
 

@@ -123,10 +123,20 @@ namespace Host
                     HostControl.RunFrames(2);
                     break;
                 case "hold":
-                    HostControl.Hold(ParseKey(argument));
+                    if (argument.StartsWith("control ")) HostControl.HoldControl(ParseControl(argument.Substring(8).Trim()));
+                    else HostControl.Hold(ParseKey(argument));
                     break;
                 case "release":
-                    HostControl.Release(ParseKey(argument));
+                    if (argument.StartsWith("control ")) HostControl.ReleaseControl(ParseControl(argument.Substring(8).Trim()));
+                    else HostControl.Release(ParseKey(argument));
+                    break;
+                case "aim":
+                    Aim(argument);
+                    HostControl.RunFrame();
+                    break;
+                case "walk":
+                    float[] to = argument.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).Select(v => float.Parse(v, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
+                    Walk(new Vector3(to[0], to[1], 0f));
                     break;
                 case "type":
                     foreach (char c in argument) TypeCharacter(c);
@@ -165,6 +175,56 @@ namespace Host
                 default:
                     Console.WriteLine("ERROR: unknown command " + parts[0]);
                     break;
+            }
+        }
+
+        /// <summary>
+        /// Holds the aim control (25) and faces the ped (by name) or vehicle (by plate): on foot
+        /// the player turns to it, in a vehicle the camera does; the camera pitch points at its
+        /// middle. "aim off" lets go.
+        /// </summary>
+        private static void Aim(string name)
+        {
+            Ped player = Game.LocalPlayer.Character;
+            if (name == "off")
+            {
+                HostControl.ReleaseControl(25);
+                player.IsAiming = false;
+                Game.LocalPlayer.AimTarget = null;
+                HostControl.CameraYawOffset = 0f;
+                HostControl.CameraPitch = 0f;
+                return;
+            }
+
+            Entity target = Rage.World.GetAllEntities().FirstOrDefault(e =>
+                (e is Vehicle && ((Vehicle)e).LicensePlate == name) || (e is Ped && e != player && PoliceModHost.GetPersona((Ped)e).FullName == name));
+            if (target == null) throw new ArgumentException("nothing named " + name);
+
+            Vector3 d = target.Position + new Vector3(0f, 0f, target is Vehicle ? 0.65f : 1f) - (player.Position + new Vector3(0f, 0f, 1.6f));
+            float yaw = (float)(Math.Atan2(-d.X, d.Y) * 180.0 / Math.PI);
+            if (player.CurrentVehicle == null) player.Heading = yaw;
+            HostControl.CameraYawOffset = yaw - player.Heading;
+            HostControl.CameraPitch = (float)(Math.Atan2(d.Z, Math.Sqrt(d.X * d.X + d.Y * d.Y)) * 180.0 / Math.PI);
+            HostControl.HoldControl(25);
+            player.IsAiming = true;
+            Game.LocalPlayer.AimTarget = target;
+        }
+
+        /// <summary>The player walks on foot (1.5 m/s, one step a frame) to the point and faces it.</summary>
+        private static void Walk(Vector3 point)
+        {
+            Ped player = Game.LocalPlayer.Character;
+            if (player.CurrentVehicle != null) throw new InvalidOperationException("the player is in a vehicle");
+            Vector3 d = point - player.Position;
+            d.Z = 0f;
+            if (d.Length() > 0.01f) player.Heading = (float)(Math.Atan2(-d.X, d.Y) * 180.0 / Math.PI);
+            while (d.Length() > 0.01f)
+            {
+                float step = Math.Min(d.Length(), 1.5f * HostControl.FrameStepMs / 1000f);
+                player.Position += d / d.Length() * step;
+                HostControl.RunFrame();
+                d = point - player.Position;
+                d.Z = 0f;
             }
         }
 

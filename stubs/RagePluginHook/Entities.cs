@@ -140,11 +140,13 @@ namespace Rage
         public int Ammo { get; set; }
         public Entity AttachedTo { get; private set; }
         public int AttachedBone { get; private set; }
+        public Rotator AttachedRotation { get; private set; }
 
         public void AttachTo(Entity entity, int boneIndex, Vector3 offset, Rotator rotation)
         {
             AttachedTo = entity;
             AttachedBone = boneIndex;
+            AttachedRotation = rotation;
             Position = entity.GetOffsetPosition(offset);
         }
     }

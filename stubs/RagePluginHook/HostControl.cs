@@ -193,6 +193,7 @@ namespace Rage
             Game.GameTime += FrameStepMs;
             if (!Game.IsPaused) MoveVehicles(FrameStepMs / 1000f);
             GameFiber.RunAll();
+            LetPlayerInOrOut();
 
             Graphics graphics = new Graphics();
             foreach (Action<Graphics> drawer in Drawers.ToArray()) drawer(graphics);
@@ -257,6 +258,25 @@ namespace Rage
                 if (!vehicle.IsPositionFrozen) vehicle.Position += vehicle.Velocity * seconds;
                 foreach (Ped ped in vehicle.Seats.Values) ped.Position = vehicle.Position;
             }
+        }
+
+        /// <summary>
+        /// The exit control (F), unless a script disabled it this frame, lets the player out of
+        /// the vehicle, or on foot into the driver's seat of an empty vehicle within 3 m.
+        /// </summary>
+        private static void LetPlayerInOrOut()
+        {
+            Ped player = Game.LocalPlayer.Character;
+            int exit = (int)GameControl.VehicleExit;
+            if (player == null || !ControlsPressedThisFrame.Contains(exit) || AllControlsDisabled || DisabledControls.Contains(exit)) return;
+            if (player.CurrentVehicle != null)
+            {
+                player.LeaveVehicle();
+                return;
+            }
+
+            Vehicle vehicle = World.GetAllVehicles().Where(v => v.Driver == null && v.DistanceTo(player.Position) <= 3f).OrderBy(v => v.DistanceTo(player.Position)).FirstOrDefault();
+            if (vehicle != null) player.WarpIntoVehicle(vehicle, -1);
         }
 
         internal static void Log(string text)

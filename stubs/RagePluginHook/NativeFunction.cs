@@ -53,6 +53,7 @@ namespace Rage.Native
             { "GET_SELECTED_PED_WEAPON", a => P(a).Inventory.EquippedWeapon != null ? P(a).Inventory.EquippedWeapon.Asset.Hash : UnarmedHash },
             { "HAS_PED_GOT_WEAPON", a => P(a).Inventory.Find(UInt(a[1])) != null },
             { "GET_AMMO_IN_PED_WEAPON", a => P(a).Inventory.Find(UInt(a[1])) == null ? 0 : (int)P(a).Inventory.Find(UInt(a[1])).Ammo },
+            { "REMOVE_WEAPON_FROM_PED", a => { P(a).Inventory.Remove(UInt(a[1])); return null; } },
             { "SET_PED_AMMO", a => { if (P(a).Inventory.Find(UInt(a[1])) != null) P(a).Inventory.Find(UInt(a[1])).Ammo = (short)Int(a[2]); return null; } },
             { "GET_PED_BONE_COORDS", a => P(a).GetOffsetPosition(new Vector3(Float(a[2]), Float(a[3]), Float(a[4]))) + new Vector3(0f, 0f, 1f) },
             { "GET_VEHICLE_CLASS", a => V(a).Class },
