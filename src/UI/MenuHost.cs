@@ -48,6 +48,7 @@ namespace PatrolSuite.UI
                 // Only a module with a screen of its own overrides OpenMenu.
                 if (current.GetType().GetMethod("OpenMenu").DeclaringType != typeof(PatrolSuiteModuleBase))
                     AddItem(moduleMenu, () => "Open " + current.DisplayName, current.OpenMenu);
+                if (current is PatrolToolsModule) AddPatrolToolsOptions(moduleMenu, (PatrolToolsModule)current);
                 if (current is VehicleControlModule) AddVehicleControlOptions(moduleMenu, (VehicleControlModule)current);
                 if (current is PatrolHudModule) AddPatrolHudOptions(moduleMenu, (PatrolHudModule)current);
             }
