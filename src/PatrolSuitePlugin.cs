@@ -56,7 +56,7 @@ namespace PatrolSuite
             _context.DataStore.LoadOrCreate();
 
             _modules = new ModuleManager(_context);
-            //_modules.Add(new CompuProModule());
+            _modules.Add(new CompuProModule());
             //_modules.Add(new PatrolToolsModule());
             //_modules.Add(new VehicleControlModule());
             //_modules.Add(new PatrolHudModule());

@@ -11,6 +11,7 @@ using PatrolSuite.Providers.Records;
 using Rage;
 using Rage.Native;
 using RawCanvasUI;
+using CourtCaseRecord = PatrolSuite.Data.CourtCaseRecord;
 
 namespace PatrolSuite.CAD
 {
@@ -66,6 +67,28 @@ namespace PatrolSuite.CAD
                 }
 
                 OpenNavigationPage(label);
+                return true;
+            }
+
+            return false;
+        }
+
+        /// <summary>
+        /// The Home page lists the home items on the main rows, in _homeItems order; a click acts
+        /// as selecting that item with the keys.
+        /// </summary>
+        private bool TryHandleHomeClick(int mouseX, int mouseY)
+        {
+            for (int i = 0; i < _homeItems.Count; i++)
+            {
+                if (!IsInsideMainRow(mouseX, mouseY, 0.225f + (i * 0.045f)))
+                {
+                    continue;
+                }
+
+                _selectedIndex = i;
+                _selectedAlprAlertIndex = -1;
+                SelectCurrent();
                 return true;
             }
 

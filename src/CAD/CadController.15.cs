@@ -1,10 +1,7 @@
 using PatrolSuite.Data;
-using PatrolSuite.CAD.Ui;
 using PatrolSuite.Core;
 using PatrolSuite.Providers;
-using PatrolSuite.Providers.Documents;
 using PatrolSuite.Providers.Records;
-using PatrolSuite.Providers.Storage;
 using PatrolSuite.Utilities;
 using Rage;
 using Rage.Native;

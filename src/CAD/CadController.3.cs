@@ -6,7 +6,6 @@ using Rage;
 using RAGENativeUI.Elements;
 using PatrolSuite;
 using PatrolSuite.Core;
-using PatrolSuite.Data.CalloutJson;
 using PatrolSuite.Data.Models;
 using PatrolSuite.Providers.Records;
 using PatrolSuite.Data;

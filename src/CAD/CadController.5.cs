@@ -10,6 +10,7 @@ using PatrolSuite.Providers.Records;
 using Rage;
 using RAGENativeUI;
 using RAGENativeUI.Elements;
+using CourtCaseRecord = PatrolSuite.Data.CourtCaseRecord;
 
 namespace PatrolSuite.CAD {
     public sealed partial class CadController {

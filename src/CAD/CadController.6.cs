@@ -17,8 +17,6 @@ namespace PatrolSuite.CAD
 {
     public sealed partial class CadController
     {
-        private readonly PatrolSuiteContext _context;
-
         /// <summary>
         /// Any error leaves the menu with whatever was added before the failure.
         /// </summary>

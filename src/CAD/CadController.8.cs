@@ -4,6 +4,7 @@ using System.Reflection;
 using System.Drawing;
 using System.Windows.Forms;
 using Rage;
+using Rage.Native;
 using RAGENativeUI.Elements;
 using PatrolSuite.CAD.Models;
 using PatrolSuite.Core;
@@ -488,6 +489,118 @@ namespace PatrolSuite.CAD
         }
 
         /// <summary>
+        /// A main-column panel: x and y are its top-left corner, with the title in a header strip
+        /// of MainHeaderHeight.
+        /// </summary>
+        private void DrawWindow(float x, float y, float width, float height, string title)
+        {
+            CadPalette p = GetCurrentPalette();
+            TerminalRenderer.DrawRect(x + (width / 2.0f), y + (height / 2.0f), width, height, p.PanelR, p.PanelG, p.PanelB, (int)MainPanelAlpha);
+            TerminalRenderer.DrawRect(x + (width / 2.0f), y + (MainHeaderHeight / 2.0f), width, MainHeaderHeight, p.HeaderR, p.HeaderG, p.HeaderB, 240);
+            TerminalRenderer.DrawRect(x + (width / 2.0f), y + MainHeaderHeight, width, 0.002f, p.AccentR, p.AccentG, p.AccentB, 220);
+            TerminalRenderer.DrawText(title, x + 0.012f, y + 0.007f, 0.235f, p.AccentTextR, p.AccentTextG, p.AccentTextB, 245, false);
+        }
+
+        private void DrawRecordRow(string label, string value, float y)
+        {
+            DrawRecordRow(label, value, y, 210, 225, 238);
+        }
+
+        /// <summary>
+        /// One label/value line of a main window, centred on y; the value takes the given colour.
+        /// </summary>
+        private void DrawRecordRow(string label, string value, float y, int r, int g, int b)
+        {
+            TerminalRenderer.DrawRect(MainLeft + (MainWidth / 2.0f), y, MainWidth - 0.020f, 0.038f, 10, 26, 40, 205);
+            TerminalRenderer.DrawText(label, MainLeft + 0.020f, y - 0.012f, 0.220f, 130, 160, 185, 235, false);
+            TerminalRenderer.DrawText(Shorten(value, 48), MainLeft + 0.110f, y - 0.012f, 0.220f, r, g, b, 245, false);
+        }
+
+        /// <summary>
+        /// A flat cell with x and y as its top-left corner.
+        /// </summary>
+        private static void DrawSharpPanelCell(float x, float y, float width, float height, int r, int g, int b, int a)
+        {
+            TerminalRenderer.DrawRect(x + (width / 2.0f), y + (height / 2.0f), width, height, r, g, b, a);
+        }
+
+        /// <summary>
+        /// The ped's headshot in the top-right of the person window, or a placeholder while there
+        /// is no live ped or the headshot is not ready.
+        /// </summary>
+        private void DrawPedPhotoPanel(Ped ped)
+        {
+            float x = MainLeft + MainWidth - 0.105f;
+            float y = 0.215f;
+            DrawSharpPanelCell(x, y, 0.090f, 0.160f, 8, 20, 32, 235);
+            string texture = GetPedHeadshotTexture(ped);
+            if (!string.IsNullOrEmpty(texture))
+            {
+                TerminalRenderer.DrawSprite(texture, texture, x + 0.045f, y + 0.080f, 0.084f, 0.150f, 0f, 255, 255, 255, 255);
+                return;
+            }
+
+            TerminalRenderer.DrawText(SafeEntity.Exists(ped) ? "PHOTO LOADING" : "NO PHOTO", x + 0.045f, y + 0.070f, 0.200f, 150, 175, 195, 225, true);
+        }
+
+        /// <summary>
+        /// The vehicle's class and name in the top-right of the vehicle window; an open ALPR hit
+        /// adds its return in the hit's status colour.
+        /// </summary>
+        private void DrawVehicleImagePanel(AlprHitRecord hit)
+        {
+            float x = MainLeft + MainWidth - 0.105f;
+            float y = 0.215f;
+            DrawSharpPanelCell(x, y, 0.090f, 0.160f, 8, 20, 32, 235);
+            if (hit == null)
+            {
+                TerminalRenderer.DrawText("MANUAL LOOKUP", x + 0.045f, y + 0.070f, 0.200f, 150, 175, 195, 225, true);
+                return;
+            }
+
+            Color status = GetAlprStatusColor(hit.ReturnStatus);
+            TerminalRenderer.DrawText(GetVehicleClassLabel(hit).ToUpperInvariant(), x + 0.045f, y + 0.040f, 0.220f, 210, 225, 238, 240, true);
+            TerminalRenderer.DrawText(Shorten(GetVehicleDisplayName(hit), 16), x + 0.045f, y + 0.075f, 0.200f, 185, 205, 220, 235, true);
+            TerminalRenderer.DrawText(Shorten(hit.ReturnStatus, 16), x + 0.045f, y + 0.110f, 0.200f, status.R, status.G, status.B, 245, true);
+        }
+
+        private void DrawDivider(float y)
+        {
+            CadPalette p = GetCurrentPalette();
+            TerminalRenderer.DrawRect(MainLeft + (MainWidth / 2.0f), y, MainWidth - 0.020f, 0.002f, p.AccentR, p.AccentG, p.AccentB, 180);
+        }
+
+        /// <summary>
+        /// The header's second line: who is signed in and where records come from, e.g. "Unit
+        /// 7-NORA-10 / Officer II #56842 / Records: Native / Live".
+        /// </summary>
+        private string GetHeaderStatusText()
+        {
+            string records = _context.Providers == null ? "Native" : _context.Providers.GetRecordsProviderStatusText();
+            return "Unit " + SafeText(_context.Config.PatrolLinkCad.OfficerCallsign)
+                + " / " + SafeText(_context.Config.PatrolLinkCad.OfficerRank) + " #" + SafeText(_context.Config.PatrolLinkCad.OfficerBadgeNumber)
+                + " / Records: " + records
+                + " / " + GetCompuProDisplayMode();
+        }
+
+        /// <summary>
+        /// The in-game time of day as HH:mm.
+        /// </summary>
+        private static string GetGameClockText()
+        {
+            try
+            {
+                int hours = NativeFunction.Natives.GET_CLOCK_HOURS<int>();
+                int minutes = NativeFunction.Natives.GET_CLOCK_MINUTES<int>();
+                return hours.ToString("00") + ":" + minutes.ToString("00");
+            }
+            catch
+            {
+                return "--:--";
+            }
+        }
+
+        /// <summary>
         /// An open ALPR hit overrides any typed plate in the label, matching the lookup precedence.
         /// </summary>
         private string GetVehicleSearchLabel()
@@ -777,6 +890,230 @@ namespace PatrolSuite.CAD
                 Notes = "Search a serial number or attach a firearm to a case file.",
                 IsFlagged = false
             };
+        }
+
+        private CompuProVehicleRecord FindCachedVehicleRecord(string plate)
+        {
+            try
+            {
+                return _context != null && _context.DataStore != null ? _context.DataStore.FindCachedVehicleRecordByPlate(plate) : null;
+            }
+            catch
+            {
+                return null;
+            }
+        }
+
+        private CompuProPedRecord FindCachedPedRecord(string name)
+        {
+            try
+            {
+                return _context != null && _context.DataStore != null ? _context.DataStore.FindCachedPedRecordByName(name) : null;
+            }
+            catch
+            {
+                return null;
+            }
+        }
+
+        private void CacheVehicleRecordIfUseful(CompuProVehicleRecord record)
+        {
+            try
+            {
+                if (_context != null && _context.DataStore != null && record != null)
+                {
+                    _context.DataStore.CacheVehicleRecord(record);
+                }
+            }
+            catch
+            {
+            }
+        }
+
+        private void CachePedRecordIfUseful(CompuProPedRecord record)
+        {
+            try
+            {
+                if (_context != null && _context.DataStore != null && record != null)
+                {
+                    _context.DataStore.CachePedRecord(record);
+                }
+            }
+            catch
+            {
+            }
+        }
+
+        /// <summary>
+        /// A cached vehicle counts as stable when a full records provider wrote it, not only a
+        /// camera-style source (ALPR, Radar, RoadWatch...), by the same rule the data store uses.
+        /// </summary>
+        private static bool IsStableProviderVehicleCache(CompuProVehicleRecord record)
+        {
+            return record != null && RuntimeDataStore.IsProviderBackedVehicleCacheSource(record.ProviderName);
+        }
+
+        /// <summary>
+        /// The placeholder carries only the typed plate; every provider field stays unknown until a
+        /// live vehicle or the cache matches.
+        /// </summary>
+        private CompuProVehicleRecord CreateManualVehicleLookupRecord(string plate)
+        {
+            return new CompuProVehicleRecord
+            {
+                ProviderName = "Manual Search",
+                Plate = string.IsNullOrWhiteSpace(plate) ? "No vehicle selected" : plate.Trim().ToUpperInvariant(),
+                Model = "Unknown Vehicle",
+                OwnerName = "Unknown Owner",
+                RegistrationStatus = "No provider match",
+                RegistrationExpiration = "Unknown",
+                InsuranceStatus = "Unknown",
+                InsuranceExpiration = "Unknown",
+                Vin = "Unknown",
+                Flags = "No flags",
+                Notes = "Manual plate search staged. Provider/cache data appears when available.",
+                IsFlagged = false,
+                HasActiveVehicle = false
+            };
+        }
+
+        private CompuProVehicleRecord CreateEmptyVehicleLookupRecord()
+        {
+            return new CompuProVehicleRecord
+            {
+                ProviderName = "None",
+                Plate = "No vehicle selected",
+                Model = "Unknown Vehicle",
+                OwnerName = "Unknown Owner",
+                RegistrationStatus = "No lookup loaded",
+                RegistrationExpiration = "Unknown",
+                InsuranceStatus = "Unknown",
+                InsuranceExpiration = "Unknown",
+                Vin = "Unknown",
+                Flags = "No flags",
+                Notes = "Search a plate or open an ALPR alert.",
+                IsFlagged = false,
+                HasActiveVehicle = false
+            };
+        }
+
+        private CompuProPedRecord CreateManualPedLookupRecord(string name)
+        {
+            return new CompuProPedRecord
+            {
+                ProviderName = "Manual Search",
+                FullName = string.IsNullOrWhiteSpace(name) ? "No person selected" : name.Trim(),
+                DateOfBirth = "Unknown",
+                Gender = "Unknown",
+                Address = "Unknown",
+                LicenseStatus = "No provider match",
+                LicenseExpiration = "Unknown",
+                WarrantStatus = "Unknown",
+                AlcoholStatus = "Unknown",
+                DrugStatus = "Unknown",
+                Notes = "Manual name search staged. Provider/cache data appears when available.",
+                Ped = null
+            };
+        }
+
+        private CompuProPedRecord CreateEmptyPedLookupRecord()
+        {
+            return new CompuProPedRecord
+            {
+                ProviderName = "None",
+                FullName = "No person selected",
+                DateOfBirth = "Unknown",
+                Gender = "Unknown",
+                Address = "Unknown",
+                LicenseStatus = "No lookup loaded",
+                LicenseExpiration = "Unknown",
+                WarrantStatus = "Unknown",
+                AlcoholStatus = "Unknown",
+                DrugStatus = "Unknown",
+                Notes = "Search a name or identify a subject.",
+                Ped = null
+            };
+        }
+
+        /// <summary>
+        /// Plates are compared by letters and digits only, so a typed "LSPD042" finds "LSPD 042".
+        /// </summary>
+        private static Vehicle FindLiveVehicleByPlate(string plate)
+        {
+            string wanted = NormalizeCadPlate(plate);
+            if (string.IsNullOrWhiteSpace(wanted))
+                return null;
+
+            try
+            {
+                foreach (Vehicle vehicle in Rage.World.GetAllVehicles())
+                {
+                    if (SafeEntity.Exists(vehicle) && string.Equals(NormalizeCadPlate(vehicle.LicensePlate), wanted, StringComparison.OrdinalIgnoreCase))
+                        return vehicle;
+                }
+            }
+            catch
+            {
+            }
+
+            return null;
+        }
+
+        /// <summary>
+        /// Asks the records provider (native as fallback) who each live ped other than the player
+        /// is. A full-name match wins over a ped whose name only contains the typed text.
+        /// </summary>
+        private CompuProPedRecord FindLivePedRecordByName(string name, out Ped ped)
+        {
+            ped = null;
+            string wanted = NormalizeSubjectName(name);
+            if (string.IsNullOrWhiteSpace(wanted))
+                return null;
+
+            CompuProPedRecord partial = null;
+            Ped partialPed = null;
+            try
+            {
+                Ped player = Game.LocalPlayer.Character;
+                foreach (Ped candidate in Rage.World.GetAllPeds())
+                {
+                    if (!SafeEntity.Exists(candidate) || candidate == player)
+                        continue;
+
+                    CompuProPedRecord record = null;
+                    try
+                    {
+                        if (_context != null && _context.Providers != null && _context.Providers.RecordsProvider != null)
+                            record = _context.Providers.RecordsProvider.GetPedRecord(candidate);
+                    }
+                    catch
+                    {
+                    }
+
+                    if (record == null)
+                        record = new NativeRecordsProvider().GetPedRecord(candidate);
+                    if (record == null || IsEmptyPersonRecord(record))
+                        continue;
+
+                    if (IsSameSubject(wanted, record.FullName))
+                    {
+                        ped = candidate;
+                        return record;
+                    }
+
+                    if (partial == null && NormalizeSubjectName(record.FullName).IndexOf(wanted, StringComparison.OrdinalIgnoreCase) >= 0)
+                    {
+                        partial = record;
+                        partialPed = candidate;
+                    }
+                }
+            }
+            catch
+            {
+            }
+
+            ped = partialPed;
+            return partial;
         }
 
         /// <summary>

@@ -7,6 +7,7 @@ using PatrolSuite.CAD.Models;
 using PatrolSuite.Data;
 using PatrolSuite.Data.Models;
 using PatrolSuite.Providers.Records;
+using CourtCaseRecord = PatrolSuite.Data.CourtCaseRecord;
 
 namespace PatrolSuite.CAD
 {

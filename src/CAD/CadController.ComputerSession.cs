@@ -429,6 +429,10 @@ namespace PatrolSuite.CAD
             _pauseComputerRowIndex = 0;
             _rawCanvasRenderer.HideNow();
             ClosePauseComputerMenus();
+            // The open key (Q by default) is also a tab key of the shell; a tab key held now counts
+            // as already down, so opening does not also switch away from the dashboard.
+            _pauseQWasDown = Game.IsKeyDownRightNow(Keys.Q);
+            _pauseEWasDown = Game.IsKeyDownRightNow(Keys.E);
             SetCadInputCaptured(true);
             ApplyCadPauseIfNeeded();
         }

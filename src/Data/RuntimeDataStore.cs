@@ -2497,7 +2497,7 @@ namespace PatrolSuite.Data
         /// other named provider counts as a full record. Matching is by substring, so "Radar Link"
         /// is weak.
         /// </summary>
-        private static bool IsProviderBackedVehicleCacheSource(string provider)
+        internal static bool IsProviderBackedVehicleCacheSource(string provider)
         {
             if (IsNonCacheProvider(provider)) return false;
             if (provider.IndexOf("ALPR", StringComparison.OrdinalIgnoreCase) >= 0) return false;

@@ -45,6 +45,7 @@ namespace PatrolSuite.UI
                 UIMenu moduleMenu = AddSubMenu(_mainMenu, () => _context.Config.Menu.ShowModuleStatus ? current.DisplayName + " [" + OnOff(current.IsEnabled) + "]" : current.DisplayName, current.DisplayName, "Module Options");
                 AddItem(moduleMenu, () => "Enabled: " + OnOff(current.IsEnabled), () => current.SetEnabled(!current.IsEnabled));
                 AddItem(moduleMenu, () => "Open " + current.DisplayName, current.OpenMenu);
+                if (current is Modules.CompuProModule) AddCompuProOptions(moduleMenu, (Modules.CompuProModule)current);
             }
 
             if (_context.Config.Menu.ShowProviderStatus && _context.Providers != null)

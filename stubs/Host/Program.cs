@@ -51,6 +51,7 @@ namespace Host
 
             HostControl.Reset();
             PoliceModHost.Reset();
+            StopThePed.API.StopThePedHost.Reset();
             World.Build();
 
             Assembly assembly = Assembly.LoadFrom(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "PatrolSuite.dll"));
@@ -128,6 +129,10 @@ namespace Host
                 case "release":
                     HostControl.Release(ParseKey(argument));
                     break;
+                case "walk":
+                    float[] to = argument.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).Select(v => float.Parse(v, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
+                    Walk(new Vector3(to[0], to[1], 0f));
+                    break;
                 case "type":
                     foreach (char c in argument) TypeCharacter(c);
                     break;
@@ -144,12 +149,23 @@ namespace Host
                     HostControl.Click(click[0], click[1]);
                     HostControl.RunFrames(2);
                     break;
+                case "scroll":
+                    HostControl.Scroll(int.Parse(argument));
+                    HostControl.RunFrames(2);
+                    break;
                 case "wait":
                     HostControl.RunFrames(int.Parse(argument));
                     break;
                 case "pullover":
                     Vehicle stopped = PoliceModHost.StartPullover();
                     Console.WriteLine(stopped == null ? "PULLOVER: no vehicle ahead" : "PULLOVER: " + stopped.Model.Name + " " + stopped.LicensePlate);
+                    HostControl.RunFrame();
+                    break;
+                case "askid":
+                    Ped subject = Functions.GetPulloverSuspect(Functions.GetCurrentPullover());
+                    if (subject == null) throw new InvalidOperationException("no traffic stop");
+                    StopThePed.API.StopThePedHost.AskForId(subject);
+                    Console.WriteLine("ASKID: " + PoliceModHost.GetPersona(subject).FullName);
                     HostControl.RunFrame();
                     break;
                 case "weapon":
@@ -165,6 +181,24 @@ namespace Host
                 default:
                     Console.WriteLine("ERROR: unknown command " + parts[0]);
                     break;
+            }
+        }
+
+        /// <summary>The player walks on foot (1.5 m/s, one step a frame) to the point and faces it.</summary>
+        private static void Walk(Vector3 point)
+        {
+            Ped player = Game.LocalPlayer.Character;
+            if (player.CurrentVehicle != null) throw new InvalidOperationException("the player is in a vehicle");
+            Vector3 d = point - player.Position;
+            d.Z = 0f;
+            if (d.Length() > 0.01f) player.Heading = (float)(Math.Atan2(-d.X, d.Y) * 180.0 / Math.PI);
+            while (d.Length() > 0.01f)
+            {
+                float step = Math.Min(d.Length(), 1.5f * HostControl.FrameStepMs / 1000f);
+                player.Position += d / d.Length() * step;
+                HostControl.RunFrame();
+                d = point - player.Position;
+                d.Z = 0f;
             }
         }
 

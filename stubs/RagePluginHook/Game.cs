@@ -50,7 +50,8 @@ namespace Rage
         public static void DisplayHelp(string text, int durationMs) { HostControl.Show("HELP", text); }
 
         public static bool IsKeyDown(Keys key) { return HostControl.KeysPressedThisFrame.Contains(key); }
-        public static bool IsKeyDownRightNow(Keys key) { return HostControl.KeysHeld.Contains(key); }
+        /// <summary>The left mouse button reads as Keys.LButton.</summary>
+        public static bool IsKeyDownRightNow(Keys key) { return HostControl.KeysHeld.Contains(key) || (key == Keys.LButton && HostControl.MouseLeftDown); }
 
         public static bool IsControlPressed(int index, GameControl control)
         {

@@ -33,7 +33,6 @@ namespace Rage
         private static readonly HashSet<int> ControlsHeldLastFrame = new HashSet<int>();
         private static readonly List<Action<Graphics>> Drawers = new List<Action<Graphics>>();
         private static List<string> _frameText = new List<string>();
-        private static bool _clickPending;
 
         internal static readonly HashSet<Keys> KeysHeld = new HashSet<Keys>();
         internal static readonly HashSet<Keys> KeysPressedThisFrame = new HashSet<Keys>();
@@ -156,7 +155,6 @@ namespace Rage
         {
             MoveMouse(x, y);
             MouseLeftDown = true;
-            _clickPending = true;
         }
 
         public static void Scroll(int delta) { MouseWheelDelta += delta; }
@@ -193,6 +191,7 @@ namespace Rage
             Game.GameTime += FrameStepMs;
             if (!Game.IsPaused) MoveVehicles(FrameStepMs / 1000f);
             GameFiber.RunAll();
+            LetPlayerInOrOut();
 
             Graphics graphics = new Graphics();
             foreach (Action<Graphics> drawer in Drawers.ToArray()) drawer(graphics);
@@ -207,14 +206,7 @@ namespace Rage
             foreach (int control in ControlsPressedOnce) ControlsHeldByCommand.Remove(control);
             ControlsPressedOnce.Clear();
             MouseWheelDelta = 0;
-            if (_clickPending)
-            {
-                _clickPending = false;
-            }
-            else
-            {
-                MouseLeftDown = false;
-            }
+            MouseLeftDown = false;
         }
 
         public static void RunFrames(int count)
@@ -257,6 +249,25 @@ namespace Rage
                 if (!vehicle.IsPositionFrozen) vehicle.Position += vehicle.Velocity * seconds;
                 foreach (Ped ped in vehicle.Seats.Values) ped.Position = vehicle.Position;
             }
+        }
+
+        /// <summary>
+        /// The exit control (F), unless a script disabled it this frame, lets the player out of
+        /// the vehicle, or on foot into the driver's seat of an empty vehicle within 3 m.
+        /// </summary>
+        private static void LetPlayerInOrOut()
+        {
+            Ped player = Game.LocalPlayer.Character;
+            int exit = (int)GameControl.VehicleExit;
+            if (player == null || !ControlsPressedThisFrame.Contains(exit) || AllControlsDisabled || DisabledControls.Contains(exit)) return;
+            if (player.CurrentVehicle != null)
+            {
+                player.LeaveVehicle();
+                return;
+            }
+
+            Vehicle vehicle = World.GetAllVehicles().Where(v => v.Driver == null && v.DistanceTo(player.Position) <= 3f).OrderBy(v => v.DistanceTo(player.Position)).FirstOrDefault();
+            if (vehicle != null) player.WarpIntoVehicle(vehicle, -1);
         }
 
         internal static void Log(string text)

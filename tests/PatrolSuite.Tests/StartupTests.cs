@@ -59,7 +59,7 @@ namespace PatrolSuite.Tests
             using (GameSession session = new GameSession())
             {
                 session.Run("press LControlKey+O");
-                Assert.Contains("> Aftermath Control [Off]", session.Screen);
+                Assert.Contains("Aftermath Control [Off]", session.Screen);
                 Assert.Contains("Records: Native active / Auto provider selection", session.Screen);
 
                 session.Select("Aftermath Control");
