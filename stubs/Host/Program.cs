@@ -65,6 +65,7 @@ namespace Host
             Install(gameFolder);
             HostControl.Reset();
             PoliceModHost.Reset();
+            StopThePed.API.StopThePedHost.Reset();
             World.Build();
 
             Assembly assembly = Assembly.LoadFrom(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "PatrolSuite.dll"));
@@ -181,6 +182,13 @@ namespace Host
                 case "pullover":
                     Vehicle stopped = PoliceModHost.StartPullover();
                     Console.WriteLine(stopped == null ? "PULLOVER: no vehicle ahead" : "PULLOVER: " + stopped.Model.Name + " " + stopped.LicensePlate);
+                    HostControl.RunFrame();
+                    break;
+                case "askid":
+                    Ped subject = Functions.GetPulloverSuspect(Functions.GetCurrentPullover());
+                    if (subject == null) throw new InvalidOperationException("no traffic stop");
+                    StopThePed.API.StopThePedHost.AskForId(subject);
+                    Console.WriteLine("ASKID: " + PoliceModHost.GetPersona(subject).FullName);
                     HostControl.RunFrame();
                     break;
                 case "weapon":

@@ -33,7 +33,6 @@ namespace Rage
         private static readonly HashSet<int> ControlsHeldLastFrame = new HashSet<int>();
         private static readonly List<Action<Graphics>> Drawers = new List<Action<Graphics>>();
         private static List<string> _frameText = new List<string>();
-        private static bool _clickPending;
 
         internal static readonly HashSet<Keys> KeysHeld = new HashSet<Keys>();
         internal static readonly HashSet<Keys> KeysPressedThisFrame = new HashSet<Keys>();
@@ -158,7 +157,6 @@ namespace Rage
         {
             MoveMouse(x, y);
             MouseLeftDown = true;
-            _clickPending = true;
         }
 
         public static void Scroll(int delta) { MouseWheelDelta += delta; }
@@ -211,14 +209,7 @@ namespace Rage
             foreach (int control in ControlsPressedOnce) ControlsHeldByCommand.Remove(control);
             ControlsPressedOnce.Clear();
             MouseWheelDelta = 0;
-            if (_clickPending)
-            {
-                _clickPending = false;
-            }
-            else
-            {
-                MouseLeftDown = false;
-            }
+            MouseLeftDown = false;
         }
 
         public static void RunFrames(int count)
