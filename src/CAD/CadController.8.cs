@@ -586,7 +586,7 @@ namespace PatrolSuite.CAD
         /// <summary>
         /// The in-game time of day as HH:mm.
         /// </summary>
-        private static string GetGameClockText()
+        internal static string GetGameClockText()
         {
             try
             {

@@ -122,7 +122,7 @@ namespace PatrolSuite.HUD
                 rows.Add(new[] { "HEADING", heading });
 
             if (Settings.ShowTime)
-                rows.Add(new[] { "TIME", World.TimeOfDay.Hours.ToString("00") + ":" + World.TimeOfDay.Minutes.ToString("00") });
+                rows.Add(new[] { "TIME", CAD.CadController.GetGameClockText() });
             if (Settings.ShowVehicleInfo && SafeEntity.Exists(vehicle))
                 rows.Add(new[] { "VEHICLE", RoadWatchController.SafeVehicleName(vehicle) + "  " + RoadWatchController.SafePlate(vehicle) + "  " + (int)Math.Round(AlprController.ConvertSpeed(vehicle.Speed, Settings.RadarUseMetric)) + (Settings.RadarUseMetric ? " KPH" : " MPH") });
             if (Settings.ShowAgencyProfile)

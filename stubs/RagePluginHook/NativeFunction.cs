@@ -73,6 +73,8 @@ namespace Rage.Native
             { "IS_VEHICLE_STOPPED", a => V(a).Speed < 0.05f },
             { "GET_DISPLAY_NAME_FROM_VEHICLE_MODEL", a => World.GetAllEntities().Where(e => e.Model.Hash == UInt(a[0])).Select(e => e.Model.Name.ToUpperInvariant()).FirstOrDefault() ?? "CARNOTFOUND" },
             { "GET_LABEL_TEXT", a => a[0] },
+            { "GET_CLOCK_HOURS", a => World.TimeOfDay.Hours },
+            { "GET_CLOCK_MINUTES", a => World.TimeOfDay.Minutes },
             { "GET_NAME_OF_ZONE", a => World.GetZoneName(new Vector3(Float(a[0]), Float(a[1]), Float(a[2]))) },
             { "GET_STREET_NAME_AT_COORD", a => { Street[] near = World.StreetsNear(new Vector3(Float(a[0]), Float(a[1]), Float(a[2]))); a[3] = near.Length > 0 ? Game.GetHashKey(near[0].Name) : 0u; a[4] = near.Length > 1 ? Game.GetHashKey(near[1].Name) : 0u; return null; } },
             { "GET_STREET_NAME_FROM_HASH_KEY", a => World.Streets.Where(s => Game.GetHashKey(s.Name) == UInt(a[0])).Select(s => s.Name).FirstOrDefault() ?? string.Empty },
