@@ -32,10 +32,7 @@ namespace PatrolSuite.HUD
 
         private bool _placementMode;
         private bool _signPlacement;
-        private bool _dragging;
-        private int _dragOffsetX;
-        private int _dragOffsetY;
-        private bool _leftMouseWasDown;
+        private readonly PlacementEditorInput _placementInput = new PlacementEditorInput();
 
         public PatrolHudService(PatrolSuiteContext context)
         {
@@ -66,7 +63,7 @@ namespace PatrolSuite.HUD
         public void CancelPlacement()
         {
             _placementMode = false;
-            _dragging = false;
+            _placementInput.Reset();
             _signRenderer.Update(null);
         }
 
@@ -100,8 +97,7 @@ namespace PatrolSuite.HUD
         {
             _placementMode = true;
             _signPlacement = sign;
-            _dragging = false;
-            _leftMouseWasDown = RoadWatchController.IsLeftMouseDown();
+            _placementInput.Reset();
             Game.DisplaySubtitle(title + ": drag it, mouse wheel resizes, arrow keys nudge, Enter/Backspace/Esc saves.", 4200);
         }
 
@@ -289,33 +285,12 @@ namespace PatrolSuite.HUD
 
         private void HandlePlacementEditor(int rowCount)
         {
-            AlprController.ApplyPlacementControlLock();
-
             int left, top, width, height;
             if (_signPlacement) GetSignBounds(out left, out top, out width, out height);
             else GetHudBounds(rowCount, out left, out top, out width, out height);
 
-            int mouseX, mouseY;
-            bool hasMouse = RoadWatchController.TryGetWindowMousePosition(out mouseX, out mouseY);
-            bool leftDown = RoadWatchController.IsLeftMouseDown();
-            if (leftDown && !_leftMouseWasDown)
-            {
-                _dragging = hasMouse && RoadWatchController.IsPointInside(mouseX, mouseY, left, top, width, height);
-                _dragOffsetX = mouseX - left;
-                _dragOffsetY = mouseY - top;
-            }
-
-            if (!leftDown) _dragging = false;
-
-            int dx = _dragging && hasMouse ? mouseX - _dragOffsetX - left : 0;
-            int dy = _dragging && hasMouse ? mouseY - _dragOffsetY - top : 0;
-            int step = Game.IsKeyDownRightNow(Keys.LShiftKey) || Game.IsKeyDownRightNow(Keys.RShiftKey) ? 12 : 3;
-            if (Game.IsKeyDownRightNow(Keys.Left)) dx -= step;
-            if (Game.IsKeyDownRightNow(Keys.Right)) dx += step;
-            if (Game.IsKeyDownRightNow(Keys.Up)) dy -= step;
-            if (Game.IsKeyDownRightNow(Keys.Down)) dy += step;
-            int wheel = Game.GetMouseWheelDelta();
-            int resize = wheel > 0 ? 5 : wheel < 0 ? -5 : 0;
+            int dx, dy, resize;
+            bool done = _placementInput.Read(left, top, width, height, out dx, out dy, out resize);
 
             if (_signPlacement)
             {
@@ -335,15 +310,12 @@ namespace PatrolSuite.HUD
                 Settings.HudY = top;
             }
 
-            if (Game.IsKeyDown(Keys.Return) || Game.IsKeyDown(Keys.Back) || Game.IsKeyDown(Keys.Escape))
+            if (done)
             {
                 _placementMode = false;
-                _dragging = false;
                 if (_context.ConfigManager != null) _context.ConfigManager.Save(_context.Config);
                 Game.DisplaySubtitle((_signPlacement ? "Speed limit sign" : "Patrol HUD") + " placement saved.", 1200);
             }
-
-            _leftMouseWasDown = leftDown;
         }
     }
 }

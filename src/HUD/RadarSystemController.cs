@@ -38,10 +38,7 @@ namespace PatrolSuite.HUD
         private bool _lockIsAuto;
         private Blip _lockBlip;
         private bool _placementMode;
-        private bool _dragging;
-        private int _dragOffsetX;
-        private int _dragOffsetY;
-        private bool _leftMouseWasDown;
+        private readonly PlacementEditorInput _placementInput = new PlacementEditorInput();
 
         public RadarSystemController(PatrolSuiteContext context)
         {
@@ -249,15 +246,14 @@ namespace PatrolSuite.HUD
         public void OpenDisplayPlacementEditor()
         {
             _placementMode = true;
-            _dragging = false;
-            _leftMouseWasDown = RoadWatchController.IsLeftMouseDown();
+            _placementInput.Reset();
             Game.DisplaySubtitle("Move radar display: drag it, mouse wheel resizes, arrow keys nudge, Enter/Backspace/Esc saves.", 4200);
         }
 
         public void Shutdown()
         {
             _placementMode = false;
-            _dragging = false;
+            _placementInput.Reset();
             ClearTargets();
             ClearLock();
         }
@@ -542,49 +538,25 @@ namespace PatrolSuite.HUD
 
         private void HandlePlacementEditor()
         {
-            AlprController.ApplyPlacementControlLock();
-
             int left, top, width, height;
             GetDisplayBounds(out left, out top, out width, out height);
-            int mouseX, mouseY;
-            bool hasMouse = RoadWatchController.TryGetWindowMousePosition(out mouseX, out mouseY);
-            bool leftDown = RoadWatchController.IsLeftMouseDown();
+            int dx, dy, resize;
+            bool done = _placementInput.Read(left, top, width, height, out dx, out dy, out resize);
 
-            if (leftDown && !_leftMouseWasDown)
-            {
-                _dragging = hasMouse && RoadWatchController.IsPointInside(mouseX, mouseY, left, top, width, height);
-                _dragOffsetX = mouseX - left;
-                _dragOffsetY = mouseY - top;
-            }
-
-            if (!leftDown) _dragging = false;
-
-            int x = _dragging && hasMouse ? mouseX - _dragOffsetX : left;
-            int y = _dragging && hasMouse ? mouseY - _dragOffsetY : top;
-            int step = Game.IsKeyDownRightNow(Keys.LShiftKey) || Game.IsKeyDownRightNow(Keys.RShiftKey) ? 12 : 3;
-            if (Game.IsKeyDownRightNow(Keys.Left)) x -= step;
-            if (Game.IsKeyDownRightNow(Keys.Right)) x += step;
-            if (Game.IsKeyDownRightNow(Keys.Up)) y -= step;
-            if (Game.IsKeyDownRightNow(Keys.Down)) y += step;
-
-            int wheel = Game.GetMouseWheelDelta();
-            if (wheel != 0) Settings.RadarDisplayScale = RoadWatchController.Clamp(Settings.RadarDisplayScale + (wheel > 0 ? 5 : -5), 50, 150);
-            Settings.RadarDisplayX = x;
-            Settings.RadarDisplayY = y;
+            if (resize != 0) Settings.RadarDisplayScale = RoadWatchController.Clamp(Settings.RadarDisplayScale + resize, 50, 150);
+            Settings.RadarDisplayX = left + dx;
+            Settings.RadarDisplayY = top + dy;
             // Re-clamped against the size at the new scale, so the display stays on screen.
             GetDisplayBounds(out left, out top, out width, out height);
             Settings.RadarDisplayX = left;
             Settings.RadarDisplayY = top;
 
-            if (Game.IsKeyDown(Keys.Return) || Game.IsKeyDown(Keys.Back) || Game.IsKeyDown(Keys.Escape))
+            if (done)
             {
                 _placementMode = false;
-                _dragging = false;
                 if (_context.ConfigManager != null) _context.ConfigManager.Save(_context.Config);
                 Game.DisplaySubtitle("Radar display placement saved.", 1200);
             }
-
-            _leftMouseWasDown = leftDown;
         }
     }
 }
