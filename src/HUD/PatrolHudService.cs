@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Windows.Forms;
 using LSPD_First_Response.Mod.API;
 using PatrolSuite.Config;
 using PatrolSuite.Core;
