@@ -219,9 +219,17 @@ namespace PatrolSuite.Modules
             }
         }
 
+        /// <summary>
+        /// With road watch on, the plate reader is part of its panel, so road watch's placement
+        /// opens; otherwise the standalone plate reader's.
+        /// </summary>
         public void OpenAlprPlacementEditor()
         {
-            if (_alpr != null)
+            if (Context.Config.PatrolHud.EnableRoadWatch && _roadWatch != null)
+            {
+                _roadWatch.BeginPlacement();
+            }
+            else if (_alpr != null)
             {
                 _alpr.OpenPlacementEditor();
             }

@@ -11,11 +11,7 @@ namespace PatrolSuite.UI
         /// </summary>
         private void AddCompuProOptions(UIMenu menu, CompuProModule module)
         {
-            AddItem(menu, () => "Display Placement Editor" + (module.IsCadPlacementActive ? " [Editing]" : string.Empty), () =>
-            {
-                module.OpenCadPlacementEditor();
-                ToggleMainMenu();
-            });
+            AddItem(menu, () => "Display Placement Editor" + Editing(module.IsCadPlacementActive), ClosingMenus(module.OpenCadPlacementEditor));
         }
     }
 }

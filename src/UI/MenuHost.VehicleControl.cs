@@ -27,16 +27,8 @@ namespace PatrolSuite.UI
             AddItem(fuel, () => "Route to Nearest Pump", module.RouteToNearestFuelPump);
             AddItem(fuel, () => "Status: " + module.FuelStatusText, null);
 
-            AddItem(menu, () => "Move Vehicle Status Display" + (module.IsVehicleStatusDisplayPlacementActive ? " [Active]" : string.Empty), () =>
-            {
-                module.OpenVehicleStatusDisplayPlacementEditor();
-                ToggleMainMenu();
-            });
-            AddItem(menu, () => "Move Fuel Display" + (module.IsFuelDisplayPlacementActive ? " [Active]" : string.Empty), () =>
-            {
-                module.OpenFuelDisplayPlacementEditor();
-                ToggleMainMenu();
-            });
+            AddItem(menu, () => "Move Vehicle Status Display" + Editing(module.IsVehicleStatusDisplayPlacementActive), ClosingMenus(module.OpenVehicleStatusDisplayPlacementEditor));
+            AddItem(menu, () => "Move Fuel Display" + Editing(module.IsFuelDisplayPlacementActive), ClosingMenus(module.OpenFuelDisplayPlacementEditor));
         }
     }
 }

@@ -23,6 +23,7 @@ namespace PatrolSuite.UI
         private readonly List<UIMenu> _menus = new List<UIMenu>();
         private MenuPool _pool;
         private UIMenu _mainMenu;
+        private Action _openOnNextTick;
 
         public MenuHost(PatrolSuiteContext context, ModuleManager modules)
         {
@@ -45,9 +46,9 @@ namespace PatrolSuite.UI
                 PatrolSuiteModuleBase current = module;
                 UIMenu moduleMenu = AddSubMenu(_mainMenu, () => _context.Config.Menu.ShowModuleStatus ? current.DisplayName + " [" + OnOff(current.IsEnabled) + "]" : current.DisplayName, current.DisplayName, "Module Options");
                 AddItem(moduleMenu, () => "Enabled: " + OnOff(current.IsEnabled), () => current.SetEnabled(!current.IsEnabled));
-                // Only a module with a screen of its own overrides OpenMenu.
-                if (current.GetType().GetMethod("OpenMenu").DeclaringType != typeof(PatrolSuiteModuleBase))
-                    AddItem(moduleMenu, () => "Open " + current.DisplayName, current.OpenMenu);
+                // Only the computer and road watch have a screen of their own for OpenMenu to open.
+                if (current is CompuProModule || current is PatrolHudModule)
+                    AddItem(moduleMenu, () => "Open " + current.DisplayName, ClosingMenus(current.OpenMenu));
                 if (current is CompuProModule) AddCompuProOptions(moduleMenu, (CompuProModule)current);
                 if (current is PatrolToolsModule) AddPatrolToolsOptions(moduleMenu, (PatrolToolsModule)current);
                 if (current is VehicleControlModule) AddVehicleControlOptions(moduleMenu, (VehicleControlModule)current);
@@ -67,7 +68,7 @@ namespace PatrolSuite.UI
         {
             if (IsOpen)
             {
-                foreach (UIMenu menu in _menus) menu.Visible = false;
+                CloseMenus();
                 return;
             }
 
@@ -75,11 +76,41 @@ namespace PatrolSuite.UI
             _mainMenu.Visible = true;
         }
 
-        /// <summary>Keeps the item texts of an open menu in step with the states they show.</summary>
+        /// <summary>
+        /// Keeps the item texts of an open menu in step with the states they show, then lets
+        /// RAGENativeUI answer the menu keys and draw the open menu.
+        /// </summary>
         public void Process()
         {
+            if (_openOnNextTick != null)
+            {
+                Action open = _openOnNextTick;
+                _openOnNextTick = null;
+                open();
+            }
+
             if (IsOpen)
                 RefreshLabels();
+            _pool.ProcessMenus();
+        }
+
+        private void CloseMenus()
+        {
+            foreach (UIMenu menu in _menus) menu.Visible = false;
+        }
+
+        /// <summary>
+        /// Closes the menus and runs the action on the next tick, so that the keys of the screen,
+        /// editor or choice it opens (arrows, Enter, Backspace) reach that alone, and the Enter
+        /// that selected the item is not read again by what it opens.
+        /// </summary>
+        private Action ClosingMenus(Action open)
+        {
+            return delegate
+            {
+                CloseMenus();
+                _openOnNextTick = open;
+            };
         }
 
         private UIMenu CreateMenu(string title, string subtitle)
@@ -150,6 +181,12 @@ namespace PatrolSuite.UI
         private static string OnOff(bool value)
         {
             return value ? "On" : "Off";
+        }
+
+        /// <summary>The mark of a placement editor's item while that editor is open.</summary>
+        private static string Editing(bool active)
+        {
+            return active ? " [Editing]" : string.Empty;
         }
     }
 }

@@ -1,7 +1,7 @@
 // Stand-in for the RAGENativeUI library (not the real one): menus that keep their items and
-// selection. Each MenuPool draws its visible menus every host frame as text lines and answers the
-// menu keys: Up/Down move, Enter selects (fires OnItemSelect, or opens a bound sub menu),
-// Back/Escape goes back to the parent menu or closes.
+// selection. MenuPool.ProcessMenus, called by the plug-in each tick, answers the menu keys of the
+// visible menu and draws it as text lines: Up/Down move, Enter selects (fires OnItemSelect, or opens
+// a bound sub menu), Back/Escape goes back to the parent menu or closes.
 using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
@@ -17,19 +17,13 @@ namespace RAGENativeUI
     {
         private readonly List<UIMenu> _menus = new List<UIMenu>();
 
-        public MenuPool()
-        {
-            HostControl.AddDrawer(Process);
-        }
-
         public void Add(UIMenu menu)
         {
             if (!_menus.Contains(menu)) _menus.Add(menu);
         }
 
-        public bool IsAnyMenuOpen() { return _menus.Any(m => m.Visible); }
-
-        private void Process(Rage.Graphics graphics)
+        /// <summary>Called by the plug-in once a tick: the open menu answers its keys, then draws.</summary>
+        public void ProcessMenus()
         {
             UIMenu menu = _menus.LastOrDefault(m => m.Visible);
             if (menu != null) menu.ProcessKeys();

@@ -200,7 +200,7 @@ namespace PatrolSuite.Tests
 
         private static void Place(GameSession session, string editor, params string[] commands)
         {
-            OpenMenu(session, "Display placement", editor);
+            OpenMenu(session, "Display Placement", editor);
             Assert.DoesNotContain("MENU", session.Screen);
             session.Run(commands);
         }

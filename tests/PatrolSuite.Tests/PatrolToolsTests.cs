@@ -65,12 +65,12 @@ namespace PatrolSuite.Tests
                 Vehicle police = session.Player.CurrentVehicle;
                 Open(session, "Traffic Stop Moves [Idle]");
                 session.Select("Move To Selected Location");
-                Assert.Contains("> Confirm New Location", session.Screen);
-                session.Run("press NumPad8", "wait 6");
-                session.Select("Confirm New Location");
+                Assert.DoesNotContain("MENU", session.Screen);
+                session.Run("press NumPad8", "wait 6", "press Return");
                 Assert.True(WaitFor(session, () => session.Messages.Contains("Traffic stop repositioned."), 1500));
                 Assert.True(Vector3.Distance(sultan.Position, new Vector3(0.5f, 9f, 0f)) < 8f);
 
+                Open(session, "Traffic Stop Moves [Idle]");
                 session.Select("Mimic Move: Off");
                 session.Run("hold W", "wait 120", "release W");
                 Assert.Equal("DriveToPosition", sultan.Driver.Tasks.CurrentTask);
@@ -80,8 +80,9 @@ namespace PatrolSuite.Tests
                 Assert.Equal(0f, sultan.Speed);
 
                 session.Select("Move To Selected Location");
-                session.Select("Cancel Move");
+                session.Run("press Back");
                 Assert.Contains("Traffic stop movement cancelled.", session.Messages);
+                Assert.Single(HostControl.Messages, m => m.Contains("Suspect moving"));
             }
         }
 
@@ -204,7 +205,7 @@ namespace PatrolSuite.Tests
 
                 Open(session, "Smart Taser [Ready 2/2]");
                 session.Select("Display Placement");
-                Close(session);
+                Assert.DoesNotContain("MENU", session.Screen);
                 session.Run("mouse 1660 880", "hold LButton", "wait 2", "mouse 1000 500", "wait 2", "release LButton", "wait 2");
                 Assert.Contains("MOVE SMART TASER UI", session.Screen);
                 session.Run("press Return");
@@ -231,7 +232,7 @@ namespace PatrolSuite.Tests
 
                 Open(session, "OC Spray [Affecting 1 (");
                 session.Select("Display Placement");
-                Close(session);
+                Assert.DoesNotContain("MENU", session.Screen);
                 session.Run("hold control 190", "wait 10", "release control 190", "press Escape");
                 Assert.Contains("OC Spray display position saved.", session.ReadLog());
                 session.Stop();
@@ -272,8 +273,7 @@ namespace PatrolSuite.Tests
                 session.Select("Reset Reading (");
                 Assert.Contains("Reset Reading (None)", session.Screen);
                 session.Select("Display Placement");
-                Assert.Contains("Display Placement (editing)", session.Screen);
-                Close(session);
+                Assert.DoesNotContain("MENU", session.Screen);
                 session.Run("press Return", "wait 30", "aim 2TRK555", "wait 10");
                 Assert.Contains("054 @", session.Screen);
                 Assert.Contains("KPH", session.Screen);

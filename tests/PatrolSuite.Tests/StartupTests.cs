@@ -74,6 +74,14 @@ namespace PatrolSuite.Tests
 
                 session.Run("press LControlKey+O");
                 Assert.DoesNotContain("MENU", session.Screen);
+
+                // Opening the computer closes the menu, so the next keys move the computer alone.
+                session.Run("wait 25", "press LControlKey+O");
+                session.Select("CompuPro");
+                session.Select("Open CompuPro");
+                Assert.DoesNotContain("MENU", session.Screen);
+                session.Run("press Down", "press Return");
+                Assert.Contains("PERSON SEARCH", session.Screen);
             }
         }
     }
