@@ -95,6 +95,7 @@ namespace Host
             Game.LocalPlayer.Character = player;
             player.WarpIntoVehicle(police, -1);
             PoliceModHost.Cops.Add(player);
+            PoliceModHost.PlayerAgency = "lspd";
 
             AddCar("sultan", "4ABC123", new Vector3(0f, 40f, 0f), 0f, 20f, "Marcus Hale", false);
             AddCar("blista", "7XYZ890", new Vector3(3.5f, 90f, 0f), 0f, 36f, "Dana Whitfield", true);
@@ -182,6 +183,13 @@ namespace Host
                 case "pullover":
                     Vehicle stopped = PoliceModHost.StartPullover();
                     Console.WriteLine(stopped == null ? "PULLOVER: no vehicle ahead" : "PULLOVER: " + stopped.Model.Name + " " + stopped.LicensePlate);
+                    HostControl.RunFrame();
+                    break;
+                case "callout":
+                    string[] call = argument.Split(new[] { ' ' }, 4, StringSplitOptions.RemoveEmptyEntries);
+                    Vector3 at = new Vector3(float.Parse(call[1], System.Globalization.CultureInfo.InvariantCulture), float.Parse(call[2], System.Globalization.CultureInfo.InvariantCulture), 0f);
+                    PoliceModHost.StartCallout(call[0], call[3], at);
+                    Console.WriteLine("CALLOUT: " + call[0] + " at " + at);
                     HostControl.RunFrame();
                     break;
                 case "askid":

@@ -1,6 +1,6 @@
-// Stand-in for the police mod's API (not the real one): the plug-in base class, the traffic stop
-// and pursuit queries and ped personas the plug-in calls, kept as plain state. PoliceModHost is the
-// one class through which the host example and tests drive it.
+// Stand-in for the police mod's API (not the real one): the plug-in base class, the traffic stop,
+// pursuit and callout queries and ped personas the plug-in calls, kept as plain state.
+// PoliceModHost is the one class through which the host example and tests drive it.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -15,11 +15,33 @@ namespace LSPD_First_Response.Mod.API
         public abstract void Finally();
     }
 
-    /// <summary>A handle to a traffic stop.</summary>
+    /// <summary>A handle to a traffic stop or a callout.</summary>
     public sealed class LHandle
     {
         internal LHandle(Ped suspect) { Suspect = suspect; }
+        internal LHandle(Callout callout) { Callout = callout; AcceptanceState = CalloutAcceptanceState.Running; }
         internal Ped Suspect { get; private set; }
+        public Callout Callout { get; private set; }
+        internal CalloutAcceptanceState AcceptanceState { get; private set; }
+    }
+
+    /// <summary>A callout as its script set it up.</summary>
+    public sealed class Callout
+    {
+        public string FriendlyName { get; internal set; }
+        public string CalloutMessage { get; internal set; }
+        public Vector3 CalloutPosition { get; internal set; }
+    }
+
+    public enum CalloutAcceptanceState
+    {
+        Running,
+    }
+
+    /// <summary>A zone of the game's world.</summary>
+    public sealed class WorldZone
+    {
+        public string RealAreaName { get; internal set; }
     }
 
     public sealed class PedPursuitAttributes
@@ -36,6 +58,16 @@ namespace LSPD_First_Response.Mod.API
         public static Engine.Scripting.Entities.Persona GetPersonaForPed(Ped ped) { return PoliceModHost.GetPersona(ped); }
         public static bool IsPedACop(Ped ped) { return PoliceModHost.Cops.Contains(ped); }
         public static bool IsPedInPursuit(Ped ped) { return PoliceModHost.PedsInPursuit.Contains(ped); }
+        public static LHandle GetCurrentCallout() { return PoliceModHost.CurrentCallout; }
+        public static CalloutAcceptanceState GetCalloutAcceptanceState(LHandle callout) { return callout.AcceptanceState; }
+        public static string GetCurrentAgencyScriptName() { return PoliceModHost.PlayerAgency; }
+
+        /// <summary>The host world's zone nearest the position, or null where it has none.</summary>
+        public static WorldZone GetZoneAtPosition(Vector3 position)
+        {
+            Zone nearest = World.Zones.OrderBy(z => Vector3.Distance(z.Point, position)).FirstOrDefault();
+            return nearest == null ? null : new WorldZone { RealAreaName = nearest.Name };
+        }
 
         public static PedPursuitAttributes GetPedPursuitAttributes(Ped ped)
         {
@@ -57,8 +89,8 @@ namespace LSPD_First_Response.Mod.API
     }
 
     /// <summary>
-    /// Drives the stand-in: personas, cops and pursuits of the host's world, and the traffic stop
-    /// the police mod would start.
+    /// Drives the stand-in: personas, cops and pursuits of the host's world, the player's agency,
+    /// and the traffic stop and callout the police mod would start.
     /// </summary>
     public static class PoliceModHost
     {
@@ -72,6 +104,10 @@ namespace LSPD_First_Response.Mod.API
         public static readonly Dictionary<Ped, PedPursuitAttributes> PursuitAttributes = new Dictionary<Ped, PedPursuitAttributes>();
 
         public static LHandle CurrentPullover { get; private set; }
+        public static LHandle CurrentCallout { get; private set; }
+
+        /// <summary>The script name of the agency the player is on duty with.</summary>
+        public static string PlayerAgency { get; set; }
 
         public static void Reset()
         {
@@ -81,6 +117,14 @@ namespace LSPD_First_Response.Mod.API
             PedsWithPursuitAIDisabled.Clear();
             PursuitAttributes.Clear();
             CurrentPullover = null;
+            CurrentCallout = null;
+            PlayerAgency = null;
+        }
+
+        /// <summary>Starts a callout with the name, message and position its script would give; it runs at once.</summary>
+        public static void StartCallout(string name, string message, Vector3 position)
+        {
+            CurrentCallout = new LHandle(new Callout { FriendlyName = name, CalloutMessage = message, CalloutPosition = position });
         }
 
         public static void SetPersona(Ped ped, Engine.Scripting.Entities.Persona persona) { Personas[ped] = persona; }
