@@ -276,6 +276,32 @@ namespace PatrolSuite.Tests
         }
 
         [Fact]
+        public void ActiveCalloutShowsTheRunningCalloutAndACitationFromItLinksIt()
+        {
+            using (GameSession session = new GameSession())
+            {
+                session.Run("callout Burglary 20 380 Alarm at a jewelry store");
+                Cad.Open(session);
+                Cad.Click(session, "Active Callout");
+                Assert.Contains("Burglary @760,300", session.Screen);
+                Assert.Contains("Running @760,334", session.Screen);
+                Cad.Click(session, "Details");
+                Assert.Contains("Alarm at a jewelry store @760,334", session.Screen);
+                Assert.Contains("lspd @760,402", session.Screen);
+                Cad.Click(session, "Location");
+                Assert.Contains("Vespucci Boulevard @760,334", session.Screen);
+                Assert.Contains("Little Seoul @760,368", session.Screen);
+                Assert.Contains("381 m @760,402", session.Screen);
+
+                Cad.Click(session, "Write Citation");
+                Cad.Click(session, "Traffic Violations");
+                Cad.Click(session, "+ Speeding / $250");
+                Cad.Click(session, "Submit Citation");
+                Assert.Contains("Linked Callout: Burglary / Running / Vespucci Boulevard", (string)Cad.Data(session).Element("Citations").Element("Citation").Attribute("notes"));
+            }
+        }
+
+        [Fact]
         public void ATrafficStopShowsItsSessionAndTheServeKeyServesTheCitation()
         {
             using (GameSession session = new GameSession())
