@@ -48,6 +48,12 @@ namespace PatrolSuite.Tests
             return string.Concat(HostControl.LastFrameText.Where(t => Regex.IsMatch(t, @"^\S @")).Select(t => t[0]));
         }
 
+        /// <summary>The road watch readouts (target, lock, patrol) draw each character as the image named after it.</summary>
+        private static string Readouts()
+        {
+            return string.Concat(HostControl.LastFrameText.Select(t => Regex.Match(t, @"^\[(.)\.png\] @")).Where(m => m.Success).Select(m => m.Groups[1].Value));
+        }
+
         private static RuntimeDataStore DataStore()
         {
             object plugin = typeof(EntryPoint).GetField("_plugin", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
@@ -184,8 +190,11 @@ namespace PatrolSuite.Tests
                 Assert.Equal("NOREAD", PlateShown(session));
 
                 // A radar lock goes to the plate reader and is kept once a traffic stop on it starts.
-                session.Run("press NumPad9", "press NumPad0", "press NumPad4", "pullover", "wait 70");
+                session.Run("press NumPad9");
+                Assert.Equal("HLD[]", Readouts());
+                session.Run("press NumPad0", "press NumPad4", "pullover", "wait 70");
                 Assert.Contains("XMIT @", session.Screen);
+                Assert.Equal("0810450", Readouts());
                 Assert.Equal("4ABC123", PlateShown(session));
                 Assert.Contains("Radar-locked plate captured from Front Antenna. LSPDFR traffic stop active.", RuntimeData(session));
 

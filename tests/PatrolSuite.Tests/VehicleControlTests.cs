@@ -15,7 +15,7 @@ namespace PatrolSuite.Tests
         private const string BeltFlag = "SET_PED_CONFIG_FLAG(Ped s_m_y_cop_01, 32, ";
 
         /// <summary>A session whose Config.ini starts with the given lines (and the pump file, when given).</summary>
-        private static GameSession Start(string ini = "", string pumpXml = null, bool chime = false)
+        private static GameSession Start(string ini = "", string pumpXml = null)
         {
             return new GameSession(folder =>
             {
@@ -24,11 +24,6 @@ namespace PatrolSuite.Tests
                 File.WriteAllText(Path.Combine(plugin, "Config.ini"), ini);
                 if (pumpXml != null)
                     File.WriteAllText(Path.Combine(plugin, "Runtime", "PatrolSuite.Fuel.xml"), pumpXml);
-                if (chime)
-                {
-                    Directory.CreateDirectory(Path.Combine(plugin, "Audio", "Seatbelt"));
-                    File.WriteAllText(Path.Combine(plugin, "Audio", "Seatbelt", "Seatbelt_Chime.wav"), "RIFF");
-                }
             });
         }
 
@@ -83,7 +78,7 @@ namespace PatrolSuite.Tests
         [Fact]
         public void SeatbeltKeyFastensAndStopsTheChimeThatPlaysWhenDrivingUnbelted()
         {
-            using (GameSession session = Start("[VehicleControl]\nSeatbeltChime=true\n", chime: true))
+            using (GameSession session = Start("[VehicleControl]\nSeatbeltChime=true\n"))
             {
                 session.Run("hold W", "wait 190", "release W", "wait 100");
                 Assert.DoesNotContain("play PatrolSuiteSeatbeltChime", HostControl.MediaCommands);
