@@ -76,6 +76,7 @@ namespace PatrolSuite.VehicleControl
             if (!settings.EnableFuelSystem)
             {
                 ReleaseNozzle();
+                _vehicle = null;
                 return;
             }
 

@@ -292,7 +292,7 @@ namespace PatrolSuite.Tests
         }
 
         [Fact]
-        public void FuelBurnsByTheDistanceDrivenAgainstTheRangeTimesTheMultiplier()
+        public void FuelBurnsByTheDistanceDrivenWhileOnAgainstTheRangeTimesTheMultiplier()
         {
             using (GameSession session = Start("[VehicleControl]\nEnableFuelSystem=true\nFuelRangeKm=2\nFuelConsumptionMultiplier=250\n"))
             {
@@ -305,6 +305,14 @@ namespace PatrolSuite.Tests
                 Assert.InRange(meters, 40f, 60f);
                 // 65 units over 2 km, burnt 2.5 times as fast: 0.08125 a metre.
                 Assert.Equal(65f - meters * 0.08125f, car.FuelLevel, 2);
+
+                // Nothing burns for the distance driven while the system is off.
+                float level = car.FuelLevel;
+                OpenMenu(session, "Fuel", "Fuel System: On");
+                session.Run("press Escape", "hold W", "wait 100", "release W", "hold S", "wait 100", "release S");
+                OpenMenu(session, "Fuel", "Fuel System: Off");
+                session.Run("wait 2");
+                Assert.Equal(level, car.FuelLevel);
 
                 car.FuelLevel = 0.2f;
                 session.Run("hold W", "wait 100", "release W");
