@@ -1061,7 +1061,7 @@ namespace PatrolSuite.CAD
 
         /// <summary>
         /// Asks the records provider (native as fallback) who each live ped other than the player
-        /// is. A full-name match wins over a ped whose name only contains the typed text.
+        /// is, and returns the first whose full name is the typed name.
         /// </summary>
         private CompuProPedRecord FindLivePedRecordByName(string name, out Ped ped)
         {
@@ -1070,8 +1070,6 @@ namespace PatrolSuite.CAD
             if (string.IsNullOrWhiteSpace(wanted))
                 return null;
 
-            CompuProPedRecord partial = null;
-            Ped partialPed = null;
             try
             {
                 Ped player = Game.LocalPlayer.Character;
@@ -1100,20 +1098,13 @@ namespace PatrolSuite.CAD
                         ped = candidate;
                         return record;
                     }
-
-                    if (partial == null && NormalizeSubjectName(record.FullName).IndexOf(wanted, StringComparison.OrdinalIgnoreCase) >= 0)
-                    {
-                        partial = record;
-                        partialPed = candidate;
-                    }
                 }
             }
             catch
             {
             }
 
-            ped = partialPed;
-            return partial;
+            return null;
         }
 
         /// <summary>

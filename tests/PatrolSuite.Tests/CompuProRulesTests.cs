@@ -54,12 +54,19 @@ namespace PatrolSuite.Tests
         }
 
         [Fact]
-        public void NameLookupsTakeALivePedByFullOrPartNameThenTheCacheThenAManualRecord()
+        public void NameLookupsTakeALivePedByFullNameThenTheCacheThenAManualRecord()
         {
             using (GameSession session = new GameSession())
             {
                 Cad.Open(session);
+                // Part of a live ped's name gives the manual record.
                 SearchName(session, "becker");
+                Assert.Contains("becker @760,336", session.Screen);
+                Assert.Contains("No provider match / Unknown @760,438", session.Screen);
+                Assert.Contains("Manual Search @760,540", session.Screen);
+                Assert.DoesNotContain(Cached(session, "PedRecordCache", "name"), n => n.StartsWith("BECKER"));
+
+                SearchName(session, "Tom Becker");
                 Assert.Contains("Tom Becker @760,336", session.Screen);
                 Assert.Contains("Active Warrant @760,472", session.Screen);
 
@@ -69,12 +76,6 @@ namespace PatrolSuite.Tests
                 SearchName(session, "Lena Ortiz");
                 Assert.Contains("LENA ORTIZ @760,336", session.Screen);
                 Assert.Contains("CompuPro Cache / Native / limited @760,540", session.Screen);
-
-                SearchName(session, "Nobody Here");
-                Assert.Contains("Nobody Here @760,336", session.Screen);
-                Assert.Contains("No provider match / Unknown @760,438", session.Screen);
-                Assert.Contains("Manual Search @760,540", session.Screen);
-                Assert.DoesNotContain(Cached(session, "PedRecordCache", "name"), n => n.StartsWith("NOBODY"));
             }
         }
 
