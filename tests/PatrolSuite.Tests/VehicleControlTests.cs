@@ -15,7 +15,7 @@ namespace PatrolSuite.Tests
         private const string BeltFlag = "SET_PED_CONFIG_FLAG(Ped s_m_y_cop_01, 32, ";
 
         /// <summary>A session whose Config.ini starts with the given lines (and the pump file, when given).</summary>
-        private static GameSession Start(string ini = "", string pumpXml = null, bool chime = false)
+        private static GameSession Start(string ini = "", string pumpXml = null)
         {
             return new GameSession(folder =>
             {
@@ -24,11 +24,6 @@ namespace PatrolSuite.Tests
                 File.WriteAllText(Path.Combine(plugin, "Config.ini"), ini);
                 if (pumpXml != null)
                     File.WriteAllText(Path.Combine(plugin, "Runtime", "PatrolSuite.Fuel.xml"), pumpXml);
-                if (chime)
-                {
-                    Directory.CreateDirectory(Path.Combine(plugin, "Audio", "Seatbelt"));
-                    File.WriteAllText(Path.Combine(plugin, "Audio", "Seatbelt", "Seatbelt_Chime.wav"), "RIFF");
-                }
             });
         }
 
@@ -83,7 +78,7 @@ namespace PatrolSuite.Tests
         [Fact]
         public void SeatbeltKeyFastensAndStopsTheChimeThatPlaysWhenDrivingUnbelted()
         {
-            using (GameSession session = Start("[VehicleControl]\nSeatbeltChime=true\n", chime: true))
+            using (GameSession session = Start("[VehicleControl]\nSeatbeltChime=true\n"))
             {
                 session.Run("hold W", "wait 190", "release W", "wait 100");
                 Assert.DoesNotContain("play PatrolSuiteSeatbeltChime", HostControl.MediaCommands);
@@ -297,7 +292,7 @@ namespace PatrolSuite.Tests
         }
 
         [Fact]
-        public void FuelBurnsByTheDistanceDrivenAgainstTheRangeTimesTheMultiplier()
+        public void FuelBurnsByTheDistanceDrivenWhileOnAgainstTheRangeTimesTheMultiplier()
         {
             using (GameSession session = Start("[VehicleControl]\nEnableFuelSystem=true\nFuelRangeKm=2\nFuelConsumptionMultiplier=250\n"))
             {
@@ -310,6 +305,14 @@ namespace PatrolSuite.Tests
                 Assert.InRange(meters, 40f, 60f);
                 // 65 units over 2 km, burnt 2.5 times as fast: 0.08125 a metre.
                 Assert.Equal(65f - meters * 0.08125f, car.FuelLevel, 2);
+
+                // Nothing burns for the distance driven while the system is off.
+                float level = car.FuelLevel;
+                OpenMenu(session, "Fuel", "Fuel System: On");
+                session.Run("press Escape", "hold W", "wait 100", "release W", "hold S", "wait 100", "release S");
+                OpenMenu(session, "Fuel", "Fuel System: Off");
+                session.Run("wait 2");
+                Assert.Equal(level, car.FuelLevel);
 
                 car.FuelLevel = 0.2f;
                 session.Run("hold W", "wait 100", "release W");
