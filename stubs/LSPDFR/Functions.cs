@@ -169,8 +169,6 @@ namespace LSPD_First_Response.Mod.API
             CurrentPullover = new LHandle(target.Driver);
             return target;
         }
-
-        public static void EndPullover() { CurrentPullover = null; }
     }
 }
 

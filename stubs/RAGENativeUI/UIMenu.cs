@@ -131,11 +131,9 @@ namespace RAGENativeUI.Elements
         public UIMenuItem(string text, string description)
         {
             Text = text;
-            Description = description;
         }
 
         public string Text { get; set; }
-        public string Description { get; set; }
     }
 }
 

@@ -139,13 +139,11 @@ namespace Rage
         public WeaponAsset Asset { get; private set; }
         public int Ammo { get; set; }
         public Entity AttachedTo { get; private set; }
-        public int AttachedBone { get; private set; }
         public Rotator AttachedRotation { get; private set; }
 
         public void AttachTo(Entity entity, int boneIndex, Vector3 offset, Rotator rotation)
         {
             AttachedTo = entity;
-            AttachedBone = boneIndex;
             AttachedRotation = rotation;
             Position = entity.GetOffsetPosition(offset);
         }
@@ -189,7 +187,7 @@ namespace Rage
         public void PlayAmbientSpeech(string speech) { LastSpeech = speech; }
         public void PlayAmbientSpeech(string voice, string speech, int variation, SpeechModifier modifier) { LastSpeech = speech; }
 
-        /// <summary>Seats the ped; seat -1 is the driver's.</summary>
+        /// <summary>Seats the ped, facing as the vehicle does; seat -1 is the driver's.</summary>
         public void WarpIntoVehicle(Vehicle vehicle, int seat)
         {
             if (CurrentVehicle != null) CurrentVehicle.Seats.Remove(SeatIndex);
@@ -198,6 +196,7 @@ namespace Rage
             CurrentVehicle = vehicle;
             SeatIndex = seat;
             Position = vehicle.Position;
+            Heading = vehicle.Heading;
         }
 
         public void LeaveVehicle()

@@ -33,8 +33,6 @@ namespace Rage
     {
         public int X { get; internal set; }
         public int Y { get; internal set; }
-        public bool IsLeftButtonDown { get; internal set; }
-        public int MouseWheelDelta { get; internal set; }
     }
 
     public static class Game
@@ -67,7 +65,7 @@ namespace Rage
 
         public static MouseState GetMouseState()
         {
-            return new MouseState { X = HostControl.MouseX, Y = HostControl.MouseY, IsLeftButtonDown = HostControl.MouseLeftDown, MouseWheelDelta = HostControl.MouseWheelDelta };
+            return new MouseState { X = HostControl.MouseX, Y = HostControl.MouseY };
         }
 
         /// <summary>The game's one-at-a-time hash of the lower-case name.</summary>
@@ -103,7 +101,6 @@ namespace Rage
     {
         public bool Hit { get; internal set; }
         public Vector3 HitPosition { get; internal set; }
-        public Entity HitEntity { get; internal set; }
     }
 
     /// <summary>A named street of the host's world, found by its nearest point.</summary>
@@ -193,7 +190,7 @@ namespace Rage
                 if (hitAlong < bestAlong)
                 {
                     bestAlong = hitAlong;
-                    best = new HitResult { Hit = true, HitPosition = start + dir * Math.Max(0f, hitAlong), HitEntity = entity };
+                    best = new HitResult { Hit = true, HitPosition = start + dir * Math.Max(0f, hitAlong) };
                 }
             }
 

@@ -1,6 +1,7 @@
 // Stand-in for the script hook's Rage library (not the real one). HostControl is the one class
-// through which the host example and the tests drive the stand-in: it builds and resets the world,
-// holds the keyboard, mouse and game-control state, runs frames and records what was shown.
+// through which the host example and the tests drive the stand-in: it resets the world (the host
+// example builds it), holds the keyboard, mouse and game-control state, runs frames and records
+// what was shown.
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -76,7 +77,6 @@ namespace Rage
         public static List<string> NativeCalls { get; private set; }
         /// <summary>Text drawn in the last finished frame, with its screen position.</summary>
         public static IList<string> LastFrameText { get; private set; }
-        public static int Frame { get; private set; }
 
         /// <summary>Empties the world and the records and puts a fresh player in it.</summary>
         public static void Reset()
@@ -110,7 +110,6 @@ namespace Rage
             Game.LocalPlayer = new Player();
             CameraPitch = 0f;
             CameraYawOffset = 0f;
-            Frame = 0;
         }
 
         /// <summary>Camera pitch in degrees; its yaw is the player's heading plus the offset.</summary>
@@ -172,15 +171,12 @@ namespace Rage
             if (!Drawers.Contains(drawer)) Drawers.Add(drawer);
         }
 
-        public static void RemoveDrawer(Action<Graphics> drawer) { Drawers.Remove(drawer); }
-
         /// <summary>
         /// One game frame: time moves on, vehicles move by their velocity, every fiber gets its
         /// turn, every drawer draws; keys pressed for one frame are then let go.
         /// </summary>
         public static void RunFrame()
         {
-            Frame++;
             KeysPressedThisFrame.Clear();
             KeysPressedThisFrame.UnionWith(KeysHeld.Where(k => !KeysHeldLastFrame.Contains(k)));
             int[] controlsHeld = Enumerable.Range(0, 400).Where(IsControlHeld).ToArray();
@@ -220,7 +216,7 @@ namespace Rage
         /// <summary>
         /// Drive tasks steer their vehicle toward the target; the player's pedals speed the
         /// player's car up (3 m/s²) or slow it down (8 m/s²); every vehicle then moves by its
-        /// velocity, and the peds in it with it.
+        /// velocity, and the peds in it with it, facing as it does.
         /// </summary>
         private static void MoveVehicles(float seconds)
         {
@@ -250,7 +246,11 @@ namespace Rage
                 }
 
                 if (!vehicle.IsPositionFrozen) vehicle.Position += vehicle.Velocity * seconds;
-                foreach (Ped ped in vehicle.Seats.Values) ped.Position = vehicle.Position;
+                foreach (Ped ped in vehicle.Seats.Values)
+                {
+                    ped.Position = vehicle.Position;
+                    ped.Heading = vehicle.Heading;
+                }
             }
         }
 

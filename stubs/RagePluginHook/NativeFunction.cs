@@ -85,9 +85,11 @@ namespace Rage.Native
             { "BEGIN_TEXT_COMMAND_DISPLAY_TEXT", a => _pendingText = string.Empty },
             { "ADD_TEXT_COMPONENT_SUBSTRING_PLAYER_NAME", a => _pendingText += a[0] },
             { "END_TEXT_COMMAND_DISPLAY_TEXT", a => { HostControl.RecordText(_pendingText, Float(a[0]) * HostControl.ScreenWidth, Float(a[1]) * HostControl.ScreenHeight); return null; } },
+            { "CREATE_CHECKPOINT", a => ++_lastCheckpoint },
         };
 
         private static string _pendingText = string.Empty;
+        private static int _lastCheckpoint;
 
         public override bool TryInvokeMember(InvokeMemberBinder binder, object[] args, out object result)
         {

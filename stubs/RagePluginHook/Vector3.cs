@@ -46,13 +46,11 @@ namespace Rage
     {
         public float Pitch;
         public float Roll;
-        public float Yaw;
 
         public Rotator(float pitch, float roll, float yaw)
         {
             Pitch = pitch;
             Roll = roll;
-            Yaw = yaw;
         }
     }
 

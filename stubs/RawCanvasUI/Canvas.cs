@@ -18,8 +18,6 @@ namespace RawCanvasUI
         /// <summary>While true the canvas takes the mouse; the host shows this as a cursor line.</summary>
         public bool IsInteractive { get; set; }
 
-        public string TexturesFolder { get; private set; }
-
         public void Add(IWidget widget)
         {
             widget.Parent = this;
@@ -31,7 +29,6 @@ namespace RawCanvasUI
         {
             if (!File.Exists(stylesheetPath)) throw new FileNotFoundException("Stylesheet not found.", stylesheetPath);
             XDocument.Load(stylesheetPath);
-            TexturesFolder = texturesFolder;
             HostControl.AddDrawer(Draw);
         }
 

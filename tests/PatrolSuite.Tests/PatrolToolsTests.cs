@@ -69,6 +69,7 @@ namespace PatrolSuite.Tests
                 session.Run("press NumPad8", "wait 6", "press Return");
                 Assert.True(WaitFor(session, () => session.Messages.Contains("Traffic stop repositioned."), 1500));
                 Assert.True(Vector3.Distance(sultan.Position, new Vector3(0.5f, 9f, 0f)) < 8f);
+                Assert.Contains("DELETE_CHECKPOINT(", Calls());
 
                 Open(session, "Traffic Stop Moves [Idle]");
                 session.Select("Mimic Move: Off");
