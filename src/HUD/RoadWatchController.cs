@@ -152,12 +152,13 @@ namespace PatrolSuite.HUD
 
         public bool IsPlacementMode { get { return _placementMode; } }
 
-        public void BeginPlacement()
+        /// <summary>Starts placement with a display selected: 0 radar, 1 plate reader, 2 ALPR.</summary>
+        public void BeginPlacement(int placementTargetIndex = 0)
         {
             if (!IsEnabled()) { Logger.Info("RoadWatch is disabled."); return; }
             _visible = true;
             _placementMode = true;
-            _placementTargetIndex = 0;
+            _placementTargetIndex = placementTargetIndex;
             _statusLine = "Move RoadWatch: Tab cycles Radar/Plate/ALPR, drag selected, wheel resizes, Enter saves";
             Game.DisplaySubtitle("Move RoadWatch: Tab cycles displays, drag selected, wheel/PageUp/PageDown resize, Home resets, Enter saves.", 4200);
         }

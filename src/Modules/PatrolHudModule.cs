@@ -220,14 +220,14 @@ namespace PatrolSuite.Modules
         }
 
         /// <summary>
-        /// With road watch on, the plate reader is part of its panel, so road watch's placement
-        /// opens; otherwise the standalone plate reader's.
+        /// With road watch on, the plate reader is one of its displays, so road watch's placement
+        /// opens with the plate reader selected; otherwise the standalone plate reader's.
         /// </summary>
         public void OpenAlprPlacementEditor()
         {
             if (Context.Config.PatrolHud.EnableRoadWatch && _roadWatch != null)
             {
-                _roadWatch.BeginPlacement();
+                _roadWatch.BeginPlacement(1);
             }
             else if (_alpr != null)
             {

@@ -223,8 +223,10 @@ namespace PatrolSuite.Tests
                 Place(session, "Place patrol HUD", "press Right", "scroll -1", "press Back");
                 Place(session, "Place speed limit sign", "press Up", "press Escape");
                 Place(session, "Place road watch", "press Tab", "press Left", "press Return");
+                // With road watch on, the plate reader is placed as one of its displays.
+                Place(session, "Place plate reader", "press Left", "press Return");
                 string ini = File.ReadAllText(session.ConfigPath);
-                foreach (string saved in new[] { "RadarDisplayX=1420", "RadarDisplayY=740", "RadarDisplayScale=105", "HudX=23", "HudScale=95", "SpeedLimitSignY=932", "RoadWatchPlateReaderPanelX=758" })
+                foreach (string saved in new[] { "RadarDisplayX=1420", "RadarDisplayY=740", "RadarDisplayScale=105", "HudX=23", "HudScale=95", "SpeedLimitSignY=932", "RoadWatchPlateReaderPanelX=756" })
                     Assert.Contains(saved, ini);
                 Assert.Contains("placement saved.", session.Messages);
             }
