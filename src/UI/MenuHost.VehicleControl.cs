@@ -20,12 +20,11 @@ namespace PatrolSuite.UI
             AddItem(windows, () => "Roll All Windows Up", module.RollAllWindowsUp);
 
             UIMenu fuel = AddSubMenu(menu, () => "Fuel: " + module.FuelStatusText, "Fuel", "Vehicle Control");
-            AddItem(fuel, () => "Fuel System: " + OnOff(_context.Config.VehicleControl.EnableFuelSystem), module.ToggleFuelSystem);
+            AddItem(fuel, () => "Fuel System: " + OnOff(_context.Config.VehicleControl.EnableFuelSystem) + " | Status: " + module.FuelStatusText, module.ToggleFuelSystem);
             AddItem(fuel, () => "Pump Blips: " + OnOff(_context.Config.VehicleControl.FuelShowPumpBlips), module.ToggleFuelPumpBlips);
             AddItem(fuel, () => "Mark Pump Here", module.MarkFuelPumpHere);
             AddItem(fuel, () => "Delete Nearest Pump", module.DeleteNearestFuelPump);
             AddItem(fuel, () => "Route to Nearest Pump", module.RouteToNearestFuelPump);
-            AddItem(fuel, () => "Status: " + module.FuelStatusText, null);
 
             AddItem(menu, () => "Move Vehicle Status Display" + Editing(module.IsVehicleStatusDisplayPlacementActive), ClosingMenus(module.OpenVehicleStatusDisplayPlacementEditor));
             AddItem(menu, () => "Move Fuel Display" + Editing(module.IsFuelDisplayPlacementActive), ClosingMenus(module.OpenFuelDisplayPlacementEditor));
