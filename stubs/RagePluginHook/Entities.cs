@@ -169,7 +169,6 @@ namespace Rage
         public bool KeepTasks { get; set; }
         public bool BlockPermanentEvents { get; set; }
         public bool IsRagdoll { get; set; }
-        public bool IsCuffed { get; set; }
         public TaskInvoker Tasks { get; private set; }
         public WeaponInventory Inventory { get; private set; }
         public Vehicle CurrentVehicle { get; internal set; }
@@ -381,7 +380,6 @@ namespace Rage
         public bool HasSiren { get; set; }
         public bool IsSirenOn { get; set; }
         public bool IsSirenSilent { get; set; }
-        public bool IsHornActive { get; set; }
         public bool AreBrakeLightsOn { get; set; }
         public VehicleIndicatorLightsStatus IndicatorLightsStatus { get; set; }
         public bool IsStolen { get; set; }
