@@ -77,8 +77,8 @@ namespace PatrolSuite.UI
         }
 
         /// <summary>
-        /// Keeps the item texts of an open menu in step with the states they show, then lets
-        /// RAGENativeUI answer the menu keys and draw the open menu.
+        /// Opens what an item chose on the last tick, keeps the item texts of an open menu in step
+        /// with the states they show, then lets RAGENativeUI answer the menu keys and draw it.
         /// </summary>
         public void Process()
         {
