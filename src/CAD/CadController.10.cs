@@ -184,8 +184,10 @@ namespace PatrolSuite.CAD
                     if (!string.IsNullOrWhiteSpace(chargeOrOffense) && !SafeText(entry.ChargeOrOffense).Equals(chargeOrOffense, StringComparison.OrdinalIgnoreCase)) continue;
                     if (!string.IsNullOrWhiteSpace(subject) && SafeText(entry.Subject).IndexOf(subject, StringComparison.OrdinalIgnoreCase) < 0) continue;
                     if (!string.IsNullOrWhiteSpace(plate) && SafeText(entry.Subject).IndexOf(plate, StringComparison.OrdinalIgnoreCase) < 0) continue;
-                    // This index is the position in the unfiltered 50-case list.
-                    _courtCaseIndex = i;
+                    // This index is the position among the cases listed on the matching case's tab.
+                    int position = 0;
+                    for (int j = 0; j < i; j++) if (cases[j] != null && cases[j].Resolved == entry.Resolved) position++;
+                    _courtCaseIndex = position;
                     _activeCourtTab = entry.Resolved ? "Resolved" : "Pending";
                     return;
                 }
