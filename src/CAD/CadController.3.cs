@@ -514,9 +514,10 @@ namespace PatrolSuite.CAD
                 ExecuteSelectedPauseComputerRow(rows);
             }
 
-            // When Back, Escape or Delete fires, the *WasDown fields are not saved on this frame.
-            // They keep their old values, so any key held then can fire again as a fresh press on
-            // a later frame.
+            // When Back, Escape or Delete closes a detail card, only the Back and Delete *WasDown
+            // fields are saved on this frame. When it closes the computer, none are saved; fields
+            // not saved keep their old values, so a key held then can fire again as a fresh press
+            // on a later frame.
             if ((backDown && !_pauseBackWasDown) || (deleteDown && !_pauseDeleteWasDown))
             {
                 // Back or Delete first closes an open legal detail card. Only when no card is open
@@ -524,6 +525,8 @@ namespace PatrolSuite.CAD
                 if (_legalDetailWindowOpen)
                 {
                     CloseLegalDetailWindow();
+                    _pauseBackWasDown = backDown;
+                    _pauseDeleteWasDown = deleteDown;
                 }
                 else
                 Close();

@@ -341,6 +341,15 @@ namespace PatrolSuite.Tests
                 Cad.Type(session, "4ABC123");
                 Assert.Contains("4ABC123 @954,", session.Screen);
 
+                // Back held on a detail card closes the card, not the computer.
+                session.Run("press Q", "press Return");
+                Cad.Type(session, "Tom Becker");
+                session.Run("click 320 750");
+                Assert.Contains("Fine / Bond", session.Screen);
+                session.Run("hold Back", "wait 6", "release Back");
+                Assert.DoesNotContain("Fine / Bond", session.Screen);
+                Assert.Contains("PAUSED / INPUT LOCKED", session.Screen);
+
                 session.Run("press Delete");
                 Assert.DoesNotContain("PAUSED / INPUT LOCKED", session.Screen);
                 Assert.False(Game.IsPaused);
