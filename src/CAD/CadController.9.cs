@@ -179,7 +179,12 @@ namespace PatrolSuite.CAD
                 // a lookup.
                 if (!string.IsNullOrWhiteSpace(_manualPlateLookup))
                 {
+                    _activeVehicleLookupHit = null;
                     _manualVehicleLookupRecord = ResolveManualPlateLookup(_manualPlateLookup);
+                    if (_manualVehicleLookupRecord != null)
+                    {
+                        _recordContext.SetVehicle(_manualVehicleLookupRecord);
+                    }
                     _activeVehicleTab = "Vehicle";
                     _lastCadStatus = "Vehicle plate search submitted.";
                 }
@@ -369,6 +374,7 @@ namespace PatrolSuite.CAD
                     {
                         // Only people that resolve to a record are added to the identified list.
                         // An unresolved name still switches to the Profile tab.
+                        _recordContext.SetPerson(_manualPedLookupRecord);
                         AddRecent(_recentIdentifiedPeople, _manualPedLookupRecord.FullName);
                     }
                     _activePersonTab = "Profile";
