@@ -56,9 +56,11 @@ namespace PatrolSuite.Config
 
         public void Save(string path)
         {
-            // Throws if the path has no directory part, because GetDirectoryName then returns null
-            // or an empty string.
-            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            // A path with no directory part is written to the current directory, because
+            // GetDirectoryName then returns null or an empty string.
+            string directory = Path.GetDirectoryName(path);
+            if (!string.IsNullOrEmpty(directory))
+                Directory.CreateDirectory(directory);
             using (StreamWriter writer = new StreamWriter(path, false))
             {
                 foreach (string section in _sectionOrder)
