@@ -1224,8 +1224,8 @@ namespace PatrolSuite.Data
             int seed = StableHash(key + "|COMPUPRO-LOCAL-HISTORY");
             Random random = new Random(seed);
             // Any warrant or notes text containing "warrant", "wanted" or "active" counts as
-            // wanted. A note such as "license active" therefore also selects the stronger history
-            // table.
+            // wanted, but for a "no active" warrant status. A note such as "license active"
+            // therefore also selects the stronger history table.
             bool wanted = IsWantedOrWarranted(record);
 
             // Keep this data non-punitive by default, but emulate a local CompuPro
@@ -1263,7 +1263,9 @@ namespace PatrolSuite.Data
         private static bool IsWantedOrWarranted(CompuProPedRecord record)
         {
             if (record == null) return false;
-            string text = (record.WarrantStatus ?? string.Empty) + " " + (record.Notes ?? string.Empty);
+            string status = record.WarrantStatus ?? string.Empty;
+            if (status.IndexOf("no active", StringComparison.OrdinalIgnoreCase) >= 0) status = string.Empty;
+            string text = status + " " + (record.Notes ?? string.Empty);
             return text.IndexOf("warrant", StringComparison.OrdinalIgnoreCase) >= 0 ||
                    text.IndexOf("wanted", StringComparison.OrdinalIgnoreCase) >= 0 ||
                    text.IndexOf("active", StringComparison.OrdinalIgnoreCase) >= 0;
@@ -1704,6 +1706,7 @@ namespace PatrolSuite.Data
             _shiftHistory.Clear();
             _caseFiles.Clear();
             _seizedEvidence.Clear();
+            _officerNotes.Clear();
             _impoundReports.Clear();
             _localPersonHistories.Clear();
             _roadWatchPlateReads.Clear();
