@@ -326,7 +326,8 @@ namespace PatrolSuite.HUD
             }
 
             Vehicle patrolVehicle;
-            if (!EmergencyVehicleGuard.IsPlayerInEmergencyVehicle(out patrolVehicle) || !SafeEntity.Exists(patrolVehicle))
+            // The guard hands out the player's vehicle even when it is no emergency vehicle.
+            if ((!EmergencyVehicleGuard.IsPlayerInEmergencyVehicle(out patrolVehicle) && _context.Config.PatrolHud.AlprRequiresEmergencyVehicle) || !SafeEntity.Exists(patrolVehicle))
             {
                 return;
             }

@@ -300,5 +300,16 @@ namespace PatrolSuite.Tests
                 Assert.Contains(World.Blips, b => b.Name == "Patrol Suite ALPR Hit: 7XYZ890 - Stolen Vehicle");
             }
         }
+
+        [Fact]
+        public void PlateReaderReadsFromAnyCarWhenNoEmergencyVehicleIsRequired()
+        {
+            using (GameSession session = Start("EnableRoadWatch=false;AlprRequiresEmergencyVehicle=false"))
+            {
+                session.Player.WarpIntoVehicle(new Vehicle(new Model("sultan"), new Vector3(-4f, 0f, 0f), 0f), -1);
+                session.Run("press LControlKey+Q", "wait 60");
+                Assert.Contains("2TRK555", session.Screen);
+            }
+        }
     }
 }
