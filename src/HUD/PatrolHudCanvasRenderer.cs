@@ -71,6 +71,10 @@ namespace PatrolSuite.HUD
             {
                 if (_canvas != null)
                     _canvas.IsInteractive = false;
+                // The canvas stays loaded, so the dropped widget is hidden rather than left
+                // drawing the last sign under the pair the next Update builds.
+                if (_widget != null)
+                    _widget.IsVisible = false;
             }
             catch
             {
