@@ -1948,7 +1948,7 @@ namespace PatrolSuite.HUD
 
             // Optional developer fallback only: when no integrated plugin can answer,
             // keep using the old RoadWatch mock bank so the HUD can still be tested.
-            if (!providerAuthoritative)
+            if (!providerAuthoritative && IsClearFlag(providerFlag))
             {
                 providerFlag = BuildMockFlag(plate);
             }

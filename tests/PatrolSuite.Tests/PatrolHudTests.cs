@@ -169,11 +169,11 @@ namespace PatrolSuite.Tests
                 // Catching up with the blista brings it into the reader's range.
                 session.Run("hold W", "wait 1650", "release W", "wait 70");
                 Assert.Contains("7XYZ890", session.Screen);
-                Assert.Contains("BOLO VEHICLE", session.Screen);
+                Assert.Contains("STOLEN VEHICLE", session.Screen);
                 AlprHitRecord hit = DataStore().GetRecentAlprHits(Game.GameTime, 12).Single();
                 Assert.Equal("7XYZ890", hit.Plate);
-                Assert.Equal("BOLO Vehicle", hit.ReturnStatus);
-                Assert.Contains("status=\"BOLO Vehicle\"", RuntimeData(session));
+                Assert.Equal("Stolen Vehicle", hit.ReturnStatus);
+                Assert.Contains("status=\"Stolen Vehicle\"", RuntimeData(session));
 
                 session.Run("press LControlKey+Q");
                 Assert.DoesNotContain("ONLINE", session.Screen);
