@@ -394,19 +394,23 @@ namespace PatrolSuite.Providers.Records
         private static bool IsActiveWarrant(string value)
         {
             return !string.IsNullOrWhiteSpace(value)
+                && !value.Trim().StartsWith("No ", StringComparison.OrdinalIgnoreCase)
+                && value.IndexOf("no active", StringComparison.OrdinalIgnoreCase) < 0
+                && value.IndexOf("no warrant", StringComparison.OrdinalIgnoreCase) < 0
+                && value.IndexOf("inactive", StringComparison.OrdinalIgnoreCase) < 0
                 && (value.IndexOf("active", StringComparison.OrdinalIgnoreCase) >= 0
                     || value.IndexOf("warrant", StringComparison.OrdinalIgnoreCase) >= 0);
         }
 
         /// <summary>
-        /// This is a substring match, so text such as "Invalid" also counts as clear because it
-        /// contains "valid".
+        /// This is a substring match; "valid" counts only when the text does not contain
+        /// "invalid".
         /// </summary>
         private static bool IsClear(string value)
         {
             return string.IsNullOrWhiteSpace(value)
                 || value.IndexOf("clear", StringComparison.OrdinalIgnoreCase) >= 0
-                || value.IndexOf("valid", StringComparison.OrdinalIgnoreCase) >= 0
+                || (value.IndexOf("valid", StringComparison.OrdinalIgnoreCase) >= 0 && value.IndexOf("invalid", StringComparison.OrdinalIgnoreCase) < 0)
                 || value.IndexOf("no flag", StringComparison.OrdinalIgnoreCase) >= 0;
         }
     }
