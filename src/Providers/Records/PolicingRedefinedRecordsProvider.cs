@@ -82,10 +82,10 @@ namespace PatrolSuite.Providers.Records
                 object vinObj = RecordReflection.GetMemberValue(record, "Vin");
 
                 fallback.OwnerName = RecordReflection.Text(RecordReflection.GetMemberValue(owner, "FullName"), fallback.OwnerName);
-                fallback.RegistrationStatus = FormatDocumentStatus(RecordReflection.GetMemberValue(registration, "Status"), "Registration");
-                fallback.RegistrationExpiration = RecordReflection.DateText(RecordReflection.GetMemberValue(registration, "ExpirationDate"));
-                fallback.InsuranceStatus = FormatDocumentStatus(RecordReflection.GetMemberValue(insurance, "Status"), "Insurance");
-                fallback.InsuranceExpiration = RecordReflection.DateText(RecordReflection.GetMemberValue(insurance, "ExpirationDate"));
+                fallback.RegistrationStatus = registration != null ? FormatDocumentStatus(RecordReflection.GetMemberValue(registration, "Status"), "Registration") : fallback.RegistrationStatus;
+                fallback.RegistrationExpiration = registration != null ? RecordReflection.DateText(RecordReflection.GetMemberValue(registration, "ExpirationDate")) : fallback.RegistrationExpiration;
+                fallback.InsuranceStatus = insurance != null ? FormatDocumentStatus(RecordReflection.GetMemberValue(insurance, "Status"), "Insurance") : fallback.InsuranceStatus;
+                fallback.InsuranceExpiration = insurance != null ? RecordReflection.DateText(RecordReflection.GetMemberValue(insurance, "ExpirationDate")) : fallback.InsuranceExpiration;
                 fallback.Vin = FormatVin(vinObj);
 
                 // The flags are rebuilt from scratch here, so the native hit text is dropped
@@ -318,9 +318,9 @@ namespace PatrolSuite.Providers.Records
 
         private static bool IsClear(string value)
         {
-            // Any text containing "valid", "clear" or "no flag" counts as clear, so such statuses
-            // are never added as flags.
-            return string.IsNullOrWhiteSpace(value) || value.IndexOf("clear", StringComparison.OrdinalIgnoreCase) >= 0 || value.IndexOf("valid", StringComparison.OrdinalIgnoreCase) >= 0 || value.IndexOf("no flag", StringComparison.OrdinalIgnoreCase) >= 0;
+            // Any text containing "valid" (but not "invalid"), "clear" or "no flag" counts as clear,
+            // so such statuses are never added as flags.
+            return string.IsNullOrWhiteSpace(value) || value.IndexOf("clear", StringComparison.OrdinalIgnoreCase) >= 0 || (value.IndexOf("valid", StringComparison.OrdinalIgnoreCase) >= 0 && value.IndexOf("invalid", StringComparison.OrdinalIgnoreCase) < 0) || value.IndexOf("no flag", StringComparison.OrdinalIgnoreCase) >= 0;
         }
 
         private static string AppendNote(string existing, string addition)
