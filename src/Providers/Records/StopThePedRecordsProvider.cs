@@ -569,7 +569,7 @@ namespace PatrolSuite.Providers.Records
 
         private static bool IsActiveWarrant(string value)
         {
-            return !string.IsNullOrWhiteSpace(value) && value.IndexOf("active", StringComparison.OrdinalIgnoreCase) >= 0;
+            return !string.IsNullOrWhiteSpace(value) && value.IndexOf("active", StringComparison.OrdinalIgnoreCase) >= 0 && value.IndexOf("no active", StringComparison.OrdinalIgnoreCase) < 0;
         }
 
         private static string AppendSentence(string existing, string addition)
@@ -616,8 +616,7 @@ namespace PatrolSuite.Providers.Records
         }
 
         /// <summary>
-        /// Skips anything IsClear matches, so a status like "Valid" or "Invalid" is never shown as
-        /// a flag.
+        /// Skips anything IsClear matches, so a status like "Valid" is never shown as a flag.
         /// </summary>
         private static void AppendFlag(ref string flags, ref bool flagged, string flag)
         {
@@ -633,9 +632,8 @@ namespace PatrolSuite.Providers.Records
 
         private static bool IsClear(string value)
         {
-            // Matches on substrings, so "valid" also matches "Invalid" and "Expired"-free texts
-            // containing it.
-            return string.IsNullOrWhiteSpace(value) || value.IndexOf("clear", StringComparison.OrdinalIgnoreCase) >= 0 || value.IndexOf("valid", StringComparison.OrdinalIgnoreCase) >= 0 || value.IndexOf("no flag", StringComparison.OrdinalIgnoreCase) >= 0;
+            // Matches on substrings; "valid" counts only when the text does not contain "invalid".
+            return string.IsNullOrWhiteSpace(value) || value.IndexOf("clear", StringComparison.OrdinalIgnoreCase) >= 0 || (value.IndexOf("valid", StringComparison.OrdinalIgnoreCase) >= 0 && value.IndexOf("invalid", StringComparison.OrdinalIgnoreCase) < 0) || value.IndexOf("no flag", StringComparison.OrdinalIgnoreCase) >= 0;
         }
     }
 }
