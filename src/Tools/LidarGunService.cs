@@ -430,8 +430,8 @@ namespace PatrolSuite.Tools
         }
 
         /// <summary>
-        /// Placement mode takes over Tick before any weapon checks. All edge flags reset to "up" so
-        /// keys already held do not exit the editor instantly.
+        /// Placement mode takes over Tick before any weapon checks. All edge flags start as "held"
+        /// so keys already held do not exit the editor instantly.
         /// </summary>
         public void OpenDisplayPlacementEditor()
         {
@@ -443,10 +443,10 @@ namespace PatrolSuite.Tools
 
             _displayPlacementMode = true;
             _displayPlacementDragging = false;
-            _leftMouseWasDown = false;
-            _enterWasDown = false;
-            _placementBackWasDown = false;
-            _escapeWasDown = false;
+            _leftMouseWasDown = true;
+            _enterWasDown = true;
+            _placementBackWasDown = true;
+            _escapeWasDown = true;
             _lastPlacementHelpTime = 0;
             SeedDisplayPlacementCursor();
         }

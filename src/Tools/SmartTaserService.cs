@@ -487,14 +487,14 @@ namespace PatrolSuite.Tools
                 return;
             }
 
-            // Input edge flags are cleared so that a click or Enter held while opening the editor
+            // Input edge flags start as held so that a click or Enter held while opening the editor
             // is not treated as a new action.
             _displayPlacementMode = true;
             _displayPlacementDragging = false;
-            _leftMouseWasDown = false;
-            _enterWasDown = false;
-            _placementBackWasDown = false;
-            _escapeWasDown = false;
+            _leftMouseWasDown = true;
+            _enterWasDown = true;
+            _placementBackWasDown = true;
+            _escapeWasDown = true;
             _lastPlacementHelpTime = 0;
             SeedDisplayPlacementCursor();
             ShowSmartTaserNotification("Display placement mode opened.");
