@@ -553,6 +553,7 @@ namespace PatrolSuite.Tools
                 }
                 catch
                 {
+                    bonePosition.Z -= 0.25f;
                 }
 
                 wheelPoints.Add(new WheelContactPoint
