@@ -38,6 +38,7 @@ namespace PatrolSuite.Tools
         private bool _hasYieldFlagSnapshot;
 
         private bool _cancelRequested;
+        private int _stopGeneration;
 
         private bool _enterWasDown;
         private bool _cancelWasDown;
@@ -431,6 +432,8 @@ namespace PatrolSuite.Tools
 
             Game.DisplayNotification("~b~Patrol Suite~s~: Suspect moving to selected stop position.");
 
+            int generation = _stopGeneration;
+
             GameFiber.StartNew(() =>
             {
                 try
@@ -439,8 +442,8 @@ namespace PatrolSuite.Tools
 
                     // This runs on its own fiber, about every 500 ms. It stops on arrival, after
                     // 45 s, on a cancel request, or when the stop is no longer valid. The finally
-                    // block always resets the controller to Idle, whatever the outcome.
-                    while (!_cancelRequested && StillValidPulloverState())
+                    // block resets the controller to Idle unless a later stop has taken over.
+                    while (!_cancelRequested && generation == _stopGeneration && StillValidPulloverState())
                     {
                         float distance = Vector3.Distance(_suspectVehicle.Position, destination);
 
@@ -472,7 +475,7 @@ namespace PatrolSuite.Tools
                     // The stop and the success notice only happen for a natural finish: arrival,
                     // timeout, or a lost pullover. An officer cancel skips them because
                     // CancelMovement has already stopped the car.
-                    if (!_cancelRequested && StillValidSuspectState())
+                    if (!_cancelRequested && generation == _stopGeneration && StillValidSuspectState())
                     {
                         StopSuspectVehicle();
                         Game.DisplayNotification("~b~Patrol Suite~s~: Traffic stop repositioned.");
@@ -484,7 +487,8 @@ namespace PatrolSuite.Tools
                 }
                 finally
                 {
-                    CleanupActiveState(false);
+                    if (generation == _stopGeneration)
+                        CleanupActiveState(false);
                 }
             }, "PatrolSuite_TrafficStopSelectedLocationMove");
         }
@@ -879,6 +883,7 @@ namespace PatrolSuite.Tools
 
             _mode = RepositionMode.Idle;
             _cancelRequested = false;
+            _stopGeneration++;
 
             _enterWasDown = false;
             _cancelWasDown = false;

@@ -84,6 +84,16 @@ namespace PatrolSuite.Tests
                 session.Run("press Back");
                 Assert.Contains("Traffic stop movement cancelled.", session.Messages);
                 Assert.Single(HostControl.Messages, m => m.Contains("Suspect moving"));
+
+                // A move cancelled under way does not go on into the next choice of location.
+                Open(session, "Traffic Stop Moves [Idle]");
+                session.Select("Move To Selected Location");
+                session.Run("press Return");
+                Open(session, "Traffic Stop Moves [Moving Suspect]");
+                session.Select("Cancel Move");
+                session.Select("Move To Selected Location");
+                session.Run("wait 400");
+                Assert.Single(HostControl.Messages, m => m.Contains("Traffic stop repositioned."));
             }
         }
 
