@@ -53,7 +53,7 @@ namespace PatrolSuite.VehicleControl
                     if (_brakingReverse)
                     {
                         Game.DisableControlAction(2, GameControl.VehicleAccelerate, true);
-                        v.SET_VEHICLE_FORWARD_SPEED(vehicle, vehicle.Speed * 0.98f);
+                        v.SET_VEHICLE_FORWARD_SPEED(vehicle, -vehicle.Speed * 0.98f);
                         v.SET_VEHICLE_BRAKE_LIGHTS(vehicle, true);
                     }
                 }
