@@ -210,7 +210,7 @@ namespace PatrolSuite.VehicleControl
                     // at a fifth of the cascading threshold instead of wiping it out in one tick.
                     if (mappedDamage > currentEngineHealth)
                     {
-                        mappedDamage = Math.Max(0.0f, currentEngineHealth - (_context.Config.VehicleControl.CascadingFailureThreshold / 5.0f));
+                        mappedDamage = Math.Max(engineDelta, _lastEngineHealth - (_context.Config.VehicleControl.CascadingFailureThreshold / 5.0f));
                     }
 
                     // Measured from the previous engine health, so the game's own engine loss is

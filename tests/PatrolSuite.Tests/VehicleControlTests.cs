@@ -156,6 +156,11 @@ namespace PatrolSuite.Tests
                 string torque = HostControl.NativeCalls.Last(c => c.StartsWith("SET_VEHICLE_ENGINE_TORQUE_MULTIPLIER(Vehicle police, "));
                 Assert.True(float.Parse(torque.Split(' ').Last().TrimEnd(')'), System.Globalization.CultureInfo.InvariantCulture) <= 0.78f);
 
+                // A crash that takes more than the engine has left is not undone: it stops at the safeguard.
+                car.EngineHealth = 100f;
+                session.Run("wait 30");
+                Assert.Equal(220f, car.EngineHealth);
+
                 Vehicle unit = new Vehicle(new Model("sheriff"), new Vector3(3f, 12f, 0f), 0f) { HasSiren = true, Class = 18, IsEngineOn = true };
                 new Ped(new Model("s_m_y_sheriff_01"), unit.Position, 0f).WarpIntoVehicle(unit, -1);
                 session.Run("press R", "wait 40");
