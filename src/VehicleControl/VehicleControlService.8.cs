@@ -170,17 +170,17 @@ namespace PatrolSuite.VehicleControl
         }
 
         /// <summary>
-        /// Clearing all previous-down flags means a key or button already held when the editor
+        /// Setting all previous-down flags means a key or button already held when the editor
         /// opens is not read as a new press. Setting the help time to 0 makes the hint appear on
         /// the first frame.
         /// </summary>
         private void StartDisplayPlacementEditor()
         {
             _displayPlacementDragging = false;
-            _leftMouseWasDown = false;
-            _enterWasDown = false;
-            _placementBackWasDown = false;
-            _escapeWasDown = false;
+            _leftMouseWasDown = true;
+            _enterWasDown = true;
+            _placementBackWasDown = true;
+            _escapeWasDown = true;
             _lastPlacementHelpTime = 0;
             SeedDisplayPlacementCursor();
         }

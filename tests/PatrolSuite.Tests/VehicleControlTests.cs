@@ -194,6 +194,12 @@ namespace PatrolSuite.Tests
         {
             using (GameSession session = Start("[VehicleControl]\nEnableFuelSystem=true\n"))
             {
+                // The Enter that chose the editor, still held as it opens, does not close it.
+                OpenMenu(session);
+                session.Run("press Up", "hold Return", "wait 6", "release Return");
+                Assert.Contains("MOVE FUEL UI", session.Screen);
+                session.Run("press Escape");
+
                 OpenMenu(session, "Move Vehicle Status Display");
                 Assert.DoesNotContain("MENU", session.Screen);
                 Assert.Contains("MOVE VEHICLE STATUS UI", session.Screen);
