@@ -109,7 +109,7 @@ namespace PatrolSuite.VehicleControl
 
             try
             {
-                float engine = GetEngineStatusPercent(vehicle);
+                float engine = vehicle.IsEngineOn ? GetEngineStatusPercent(vehicle) : Math.Min(Clamp((vehicle.EngineHealth / 1000f) * 100f, 0f, 100f), GetDriveHealthPercent(vehicle));
                 float oil = GetOilStatusPercent(vehicle);
 
                 // A breakdown happens at 16% or lower on either the engine tile or the oil tile,
@@ -176,8 +176,8 @@ namespace PatrolSuite.VehicleControl
         {
             try
             {
-                // An engine that is off reads as 0%. Because of this, ApplyCriticalStatusFailures
-                // treats a switched-off engine as at or below 16%.
+                // An engine that is off reads as 0%. ApplyCriticalStatusFailures reads the health
+                // directly for a switched-off engine instead.
                 if (SafeEntity.Exists(vehicle) && !vehicle.IsEngineOn)
                 {
                     return 0f;
