@@ -343,10 +343,9 @@ namespace PatrolSuite.CAD
             }
             else if (_keyboardInputField == "Department")
             {
-                // This limit comes from PauseComputerTabH, not from the 36 in
-                // GetKeyboardInputSaveLimit. Since the result was already cut to that limit, this
-                // line can only shorten it further.
-                _context.Config.PatrolLinkCad.OfficerDepartment = CleanRuntimeString(result, PauseComputerTabH);
+                // The same limit of 36 as in GetKeyboardInputSaveLimit, which has already cut the
+                // result to it.
+                _context.Config.PatrolLinkCad.OfficerDepartment = CleanRuntimeString(result, 36);
                 SaveCadConfigQuietly();
                 _lastCadStatus = "Officer department saved.";
             }

@@ -33,7 +33,7 @@ namespace PatrolSuite.CAD
             int x, y, w, h;
             SetBounds(1270, 346, 30, 30, out x, out y, out w, out h);
             if (IsPointInside(mx, my, x, y, w, h)) { CloseLegalDetailWindow(); return true; }
-            SetBounds(1098, 648, 190, PauseComputerRowH, out x, out y, out w, out h);
+            SetBounds(1098, 648, 190, 34, out x, out y, out w, out h);
             if (IsPointInside(mx, my, x, y, w, h)) { CloseLegalDetailWindow(); return true; }
             // Any click while the detail window is open counts as handled, including clicks
             // outside both buttons, so nothing underneath reacts while the window is up.
@@ -297,7 +297,7 @@ namespace PatrolSuite.CAD
             for (int row = 0; row < visibleCount; row++)
             {
                 int actualIndex = visibleStart + row;
-                SetBounds(588, 460 + row * PauseComputerRowH, PauseComputerShellX, 30, out x, out y, out w, out h);
+                SetBounds(588, 460 + row * 34, 258, 30, out x, out y, out w, out h);
                 if (!IsPointInside(mouseX, mouseY, x, y, w, h)) continue;
                 if (citation)
                 {
@@ -329,7 +329,7 @@ namespace PatrolSuite.CAD
                     for (int row = 0; row < searchCount; row++)
                     {
                         int actualIndex = itemScroll + row;
-                        SetBounds(868, 460 + row * PauseComputerRowH, 390, 30, out x, out y, out w, out h);
+                        SetBounds(868, 460 + row * 34, 390, 30, out x, out y, out w, out h);
                         if (IsPointInside(mouseX, mouseY, x, y, w, h))
                         {
                             // Adding does not check for duplicates. The same offense can be
@@ -348,7 +348,7 @@ namespace PatrolSuite.CAD
                     for (int row = 0; row < searchCount; row++)
                     {
                         int actualIndex = itemScroll + row;
-                        SetBounds(868, 460 + row * PauseComputerRowH, 390, 30, out x, out y, out w, out h);
+                        SetBounds(868, 460 + row * 34, 390, 30, out x, out y, out w, out h);
                         if (IsPointInside(mouseX, mouseY, x, y, w, h))
                         {
                             _arrestSelectedCharges.Add(results[actualIndex]);
@@ -367,7 +367,7 @@ namespace PatrolSuite.CAD
                     for (int row = 0; row < count; row++)
                     {
                         int actualIndex = itemScroll + row;
-                        SetBounds(868, 460 + row * PauseComputerRowH, 390, 30, out x, out y, out w, out h);
+                        SetBounds(868, 460 + row * 34, 390, 30, out x, out y, out w, out h);
                         if (IsPointInside(mouseX, mouseY, x, y, w, h))
                         {
                             _citationSelectedOffenses.Add(offenses[actualIndex]);
@@ -383,7 +383,7 @@ namespace PatrolSuite.CAD
                     for (int row = 0; row < count; row++)
                     {
                         int actualIndex = itemScroll + row;
-                        SetBounds(868, 460 + row * PauseComputerRowH, 390, 30, out x, out y, out w, out h);
+                        SetBounds(868, 460 + row * 34, 390, 30, out x, out y, out w, out h);
                         if (IsPointInside(mouseX, mouseY, x, y, w, h))
                         {
                             _arrestSelectedCharges.Add(charges[actualIndex]);
@@ -411,7 +411,7 @@ namespace PatrolSuite.CAD
                 return true;
             }
 
-            SetBounds(588, 822, 168, PauseComputerRowH, out x, out y, out w, out h);
+            SetBounds(588, 822, 168, 34, out x, out y, out w, out h);
             if (IsPointInside(mouseX, mouseY, x, y, w, h))
             {
                 if (citation) BeginKeyboardInput("CitationNotes", _citationNotes, 600);
@@ -419,7 +419,7 @@ namespace PatrolSuite.CAD
                 return true;
             }
 
-            SetBounds(770, 822, 170, PauseComputerRowH, out x, out y, out w, out h);
+            SetBounds(770, 822, 170, 34, out x, out y, out w, out h);
             if (IsPointInside(mouseX, mouseY, x, y, w, h))
             {
                 // In citation mode this button attaches evidence. In arrest mode it clears every
@@ -433,7 +433,7 @@ namespace PatrolSuite.CAD
                 return true;
             }
 
-            SetBounds(958, 822, 226, PauseComputerRowH, out x, out y, out w, out h);
+            SetBounds(958, 822, 226, 34, out x, out y, out w, out h);
             if (IsPointInside(mouseX, mouseY, x, y, w, h))
             {
                 if (citation) SubmitCitation();
@@ -505,14 +505,14 @@ namespace PatrolSuite.CAD
                 return true;
             }
 
-            SetBounds(972, 776, 178, PauseComputerRowH, out x, out y, out w, out h);
+            SetBounds(972, 776, 178, 34, out x, out y, out w, out h);
             if (IsPointInside(mx, my, x, y, w, h))
             {
                 CloseReportSelectedWindow();
                 return true;
             }
 
-            SetBounds(1167, 776, 220, PauseComputerRowH, out x, out y, out w, out h);
+            SetBounds(1167, 776, 220, 34, out x, out y, out w, out h);
             if (IsPointInside(mx, my, x, y, w, h))
             {
                 if (citationMode)
@@ -537,8 +537,8 @@ namespace PatrolSuite.CAD
             for (int i = 0; i < visibleCount; i++)
             {
                 int groupIndex = _reportSelectedScroll + i;
-                // Rows are 42 units apart, starting at 376, and each one spans the tab height.
-                SetBounds(748, 376 + (i * 42), 654, PauseComputerTabH, out x, out y, out w, out h);
+                // Rows are 42 units apart, starting at 376, and each one is 36 high.
+                SetBounds(748, 376 + (i * 42), 654, 36, out x, out y, out w, out h);
                 if (!IsPointInside(mx, my, x, y, w, h)) continue;
                 // Removes only one item from the clicked group. The window closes itself once the
                 // last group is gone.
@@ -603,7 +603,7 @@ namespace PatrolSuite.CAD
             if (!TryGetWindowMousePosition(out mx, out my)) return false;
 
             int x, y, w, h;
-            SetBounds(588, 460, PauseComputerShellX, 170, out x, out y, out w, out h);
+            SetBounds(588, 460, 258, 170, out x, out y, out w, out h);
             bool overCategories = IsPointInside(mx, my, x, y, w, h);
             SetBounds(868, 460, 390, 170, out x, out y, out w, out h);
             bool overItems = IsPointInside(mx, my, x, y, w, h);

@@ -234,7 +234,7 @@ namespace PatrolSuite.CAD
             }
 
             // The Vehicle tab repeats owner and impound actions at a second row whose top is
-            // PauseComputerDetailsX. Both positions stay live, so a click on either row works.
+            // 742. Both positions stay live, so a click on either row works.
             if (_activeVehicleTab == "Vehicle")
             {
                 SetBounds(588, 786, 190, 42, out buttonLeft, out buttonTop, out buttonWidth, out buttonHeight);
@@ -265,14 +265,14 @@ namespace PatrolSuite.CAD
                     return true;
                 }
 
-                SetBounds(588, PauseComputerDetailsX, 190, 42, out buttonLeft, out buttonTop, out buttonWidth, out buttonHeight);
+                SetBounds(588, 742, 190, 42, out buttonLeft, out buttonTop, out buttonWidth, out buttonHeight);
                 if (IsPointInside(mouseX, mouseY, buttonLeft, buttonTop, buttonWidth, buttonHeight))
                 {
                     OpenVehicleOwnerLookup();
                     return true;
                 }
 
-                SetBounds(812, PauseComputerDetailsX, 210, 42, out buttonLeft, out buttonTop, out buttonWidth, out buttonHeight);
+                SetBounds(812, 742, 210, 42, out buttonLeft, out buttonTop, out buttonWidth, out buttonHeight);
                 if (IsPointInside(mouseX, mouseY, buttonLeft, buttonTop, buttonWidth, buttonHeight))
                 {
                     SubmitImpoundReport();
@@ -407,7 +407,7 @@ namespace PatrolSuite.CAD
             }
 
             // The Actions tab places its buttons at fixed rows 396, 474 and 542. The evidence row
-            // uses PauseComputerRowH as its height instead of 42.
+            // is 34 high instead of 42.
             if (_activePersonTab == "Actions")
             {
                 SetBounds(588, 396, 220, 44, out buttonLeft, out buttonTop, out buttonWidth, out buttonHeight);
@@ -438,21 +438,21 @@ namespace PatrolSuite.CAD
                     return true;
                 }
 
-                SetBounds(588, 542, 210, PauseComputerRowH, out buttonLeft, out buttonTop, out buttonWidth, out buttonHeight);
+                SetBounds(588, 542, 210, 34, out buttonLeft, out buttonTop, out buttonWidth, out buttonHeight);
                 if (IsPointInside(mouseX, mouseY, buttonLeft, buttonTop, buttonWidth, buttonHeight))
                 {
                     BeginSeizedEvidenceInput("Narcotics");
                     return true;
                 }
 
-                SetBounds(812, 542, 190, PauseComputerRowH, out buttonLeft, out buttonTop, out buttonWidth, out buttonHeight);
+                SetBounds(812, 542, 190, 34, out buttonLeft, out buttonTop, out buttonWidth, out buttonHeight);
                 if (IsPointInside(mouseX, mouseY, buttonLeft, buttonTop, buttonWidth, buttonHeight))
                 {
                     BeginSeizedEvidenceInput("Weapon");
                     return true;
                 }
 
-                SetBounds(1036, 542, 220, PauseComputerRowH, out buttonLeft, out buttonTop, out buttonWidth, out buttonHeight);
+                SetBounds(1036, 542, 220, 34, out buttonLeft, out buttonTop, out buttonWidth, out buttonHeight);
                 if (IsPointInside(mouseX, mouseY, buttonLeft, buttonTop, buttonWidth, buttonHeight))
                 {
                     BeginSeizedEvidenceInput("Other Evidence");
@@ -602,7 +602,7 @@ namespace PatrolSuite.CAD
             // The History tab lists only shift history entries whose category is "Firearm", up to
             // 10 rows starting at raw top 392.
             if (_activeFirearmTab == "History" &&
-                TryHandleFilteredShiftHistoryClick(mouseX, mouseY, "Firearm", 588, 392, 670, PauseComputerRowH, 10))
+                TryHandleFilteredShiftHistoryClick(mouseX, mouseY, "Firearm", 588, 392, 670, 34, 10))
             {
                 return true;
             }
@@ -640,7 +640,7 @@ namespace PatrolSuite.CAD
             List<AlprHitRecord> alprAlerts = GetCadAlprAlerts();
             for (int i = 0; i < alprAlerts.Count && i < 8; i++)
             {
-                SetBounds(584, 387 + (i * 42), 298, PauseComputerRowH, out rowLeft, out rowTop, out rowW, out rowH);
+                SetBounds(584, 387 + (i * 42), 298, 34, out rowLeft, out rowTop, out rowW, out rowH);
                 if (IsPointInside(mouseX, mouseY, rowLeft, rowTop, rowW, rowH))
                 {
                     // The recent-plates loop below is still reached when an alert row was not hit,
@@ -652,7 +652,7 @@ namespace PatrolSuite.CAD
 
             for (int i = 0; i < _recentVehicleSearches.Count && i < 8; i++)
             {
-                SetBounds(944, 387 + (i * 42), 328, PauseComputerRowH, out rowLeft, out rowTop, out rowW, out rowH);
+                SetBounds(944, 387 + (i * 42), 328, 34, out rowLeft, out rowTop, out rowW, out rowH);
                 if (IsPointInside(mouseX, mouseY, rowLeft, rowTop, rowW, rowH))
                 {
                     _manualPlateLookup = _recentVehicleSearches[i];
@@ -681,11 +681,11 @@ namespace PatrolSuite.CAD
             int rowH;
             List<string> people = BuildCurrentShiftPeople();
 
-            // Up to 10 current-shift people are listed. The list top comes from PauseComputerRowW
-            // as it stands, with a 42-unit pitch.
+            // Up to 10 current-shift people are listed. The list starts at 430,
+            // with a 42-unit pitch.
             for (int i = 0; i < people.Count && i < 10; i++)
             {
-                SetBounds(584, PauseComputerRowW + (i * 42), 670, PauseComputerRowH, out rowLeft, out rowTop, out rowW, out rowH);
+                SetBounds(584, 430 + (i * 42), 670, 34, out rowLeft, out rowTop, out rowW, out rowH);
                 if (IsPointInside(mouseX, mouseY, rowLeft, rowTop, rowW, rowH))
                 {
                     _manualPersonLookup = people[i];
@@ -714,7 +714,7 @@ namespace PatrolSuite.CAD
             List<CachedFirearmRecord> cachedFirearms = _context == null || _context.DataStore == null ? new List<CachedFirearmRecord>() : _context.DataStore.GetRecentFirearmCache(8);
             for (int i = 0; i < cachedFirearms.Count && i < 8; i++)
             {
-                SetBounds(588, 392 + (i * 42), 670, PauseComputerRowH, out rowLeft, out rowTop, out rowW, out rowH);
+                SetBounds(588, 392 + (i * 42), 670, 34, out rowLeft, out rowTop, out rowW, out rowH);
                 if (IsPointInside(mouseX, mouseY, rowLeft, rowTop, rowW, rowH))
                 {
                     _manualFirearmLookup = cachedFirearms[i].SerialNumber;
@@ -750,7 +750,7 @@ namespace PatrolSuite.CAD
             List<CitationRecord> recentCitations = _context.DataStore.GetRecentCitations(20);
             for (int i = 0; i < recentCitations.Count && i < 4; i++)
             {
-                SetBounds(588, 392 + (i * 42), 315, PauseComputerRowH, out rowBoundsLeft, out rowBoundsTop, out rowBoundsWidth, out rowBoundsHeight);
+                SetBounds(588, 392 + (i * 42), 315, 34, out rowBoundsLeft, out rowBoundsTop, out rowBoundsWidth, out rowBoundsHeight);
                 if (IsPointInside(mouseX, mouseY, rowBoundsLeft, rowBoundsTop, rowBoundsWidth, rowBoundsHeight))
                 {
                     OpenCitationRecord(recentCitations[i]);
@@ -761,7 +761,7 @@ namespace PatrolSuite.CAD
             List<ArrestReportRecord> arrestReports = _context.DataStore.GetRecentArrestReports(20);
             for (int i = 0; i < arrestReports.Count && i < 4; i++)
             {
-                SetBounds(934, 392 + (i * 42), 315, PauseComputerRowH, out rowBoundsLeft, out rowBoundsTop, out rowBoundsWidth, out rowBoundsHeight);
+                SetBounds(934, 392 + (i * 42), 315, 34, out rowBoundsLeft, out rowBoundsTop, out rowBoundsWidth, out rowBoundsHeight);
                 if (IsPointInside(mouseX, mouseY, rowBoundsLeft, rowBoundsTop, rowBoundsWidth, rowBoundsHeight))
                 {
                     OpenArrestRecord(arrestReports[i]);

@@ -18,7 +18,7 @@ namespace PatrolSuite.CAD
             // last tab instead of throwing.
             var currentTab = PauseComputerTabs[Clamp(_pauseComputerTabIndex, 0, PauseComputerTabs.Length - 1)];
 
-            DrawPauseTextPx(currentTab, 764, 204, MainLeft, palette.AccentR, palette.AccentG, palette.AccentB, 248, false);
+            DrawPauseTextPx(currentTab, 764, 204, 0.285f, palette.AccentR, palette.AccentG, palette.AccentB, 248, false);
             DrawPauseTextPx(GetActiveRecordsName(), 1156, 206, 0.215f, 230, 238, 246, 230, false);
 
             // Clamping keeps a stale row index in range after the list shrinks. With no rows,
@@ -144,11 +144,11 @@ namespace PatrolSuite.CAD
             int clearX = 1556;
             int clearY = 248;
             DrawPauseRectPx(clearX + 30, clearY + 11, 60, 22, palette.SelectedR, palette.SelectedG, palette.SelectedB, 216);
-            DrawPauseTextPx("CLEAR", clearX + 30, clearY + 5, 0.165f, palette.AccentTextR, palette.AccentTextG, palette.AccentTextB, PauseComputerAlertRailW, true);
+            DrawPauseTextPx("CLEAR", clearX + 30, clearY + 5, 0.165f, palette.AccentTextR, palette.AccentTextG, palette.AccentTextB, 240, true);
 
             if (alerts == null || alerts.Count == 0)
             {
-                DrawPauseRectPx(1508, 342, 212, 80, palette.SidebarR, palette.SidebarG, palette.SidebarB, PauseComputerRowY);
+                DrawPauseRectPx(1508, 342, 212, 80, palette.SidebarR, palette.SidebarG, palette.SidebarB, 218);
                 DrawPauseTextPx("NO ACTIVE HITS", 1508, 323, 0.208f, 228, 236, 244, 232, true);
                 DrawPauseTextPx("ALPR and Plate Reader alerts", 1508, 348, 0.162f, 188, 202, 216, 220, true);
                 DrawPauseTextPx("will appear here.", 1508, 368, 0.162f, 188, 202, 216, 220, true);
@@ -189,10 +189,10 @@ namespace PatrolSuite.CAD
             // Two hits with the same plate are both highlighted.
             bool selected = _activeVehicleLookupHit != null && string.Equals(_activeVehicleLookupHit.Plate, hit.Plate, StringComparison.OrdinalIgnoreCase);
 
-            DrawPauseRectPx(centerX, centerY, w, h, selected ? palette.SelectedR : palette.SidebarR, selected ? palette.SelectedG : palette.SidebarG, selected ? palette.SelectedB : palette.SidebarB, selected ? 230 : PauseComputerRowY);
+            DrawPauseRectPx(centerX, centerY, w, h, selected ? palette.SelectedR : palette.SidebarR, selected ? palette.SelectedG : palette.SidebarG, selected ? palette.SelectedB : palette.SidebarB, selected ? 230 : 218);
             DrawPauseRectPx(x + 4, centerY, 7, h - 8, statusColor.R, statusColor.G, statusColor.B, 238);
             DrawPauseTextPx(Shorten(SafePauseValue(hit.Plate, "UNKNOWN"), 10), x + 16, y + 8, 0.245f, 246, 248, 250, 245, false);
-            DrawPauseTextPx(Shorten(SafePauseValue(hit.ReturnStatus, "ALPR Alert"), 20), x + 16, y + 32, 0.173f, statusColor.R, statusColor.G, statusColor.B, PauseComputerAlertRailW, false);
+            DrawPauseTextPx(Shorten(SafePauseValue(hit.ReturnStatus, "ALPR Alert"), 20), x + 16, y + 32, 0.173f, statusColor.R, statusColor.G, statusColor.B, 240, false);
             DrawPauseTextPx(Shorten(GetVehicleDisplayName(hit), 18), x + 16, y + 50, 0.154f, 204, 214, 224, 220, false);
 
             // The close button is placed 46 px in from the card's right edge.
@@ -200,7 +200,7 @@ namespace PatrolSuite.CAD
             int closeX = x + w - 46;
             int closeY = y + 6;
             DrawPauseRectPx(closeX + 18, closeY + 10, 36, 22, palette.PanelR, palette.PanelG, palette.PanelB, 230);
-            DrawPauseTextPx("X", closeX + 18, closeY + 4, 0.172f, 255, 150, 130, PauseComputerAlertRailW, true);
+            DrawPauseTextPx("X", closeX + 18, closeY + 4, 0.172f, 255, 150, 130, 240, true);
         }
         /// <summary>
         /// Returns true for any click inside the rail box, even one that hits no button or card, so
@@ -337,7 +337,7 @@ namespace PatrolSuite.CAD
             DrawPauseRectPx(x + 3, y + 29, 6, 48, palette.AccentR, palette.AccentG, palette.AccentB, 130);
             DrawPauseTextPx(label, x + 16, y + 10, 0.212f, 106, 202, 255, 238, false);
             DrawPauseTextPx(Shorten(value, 46), x + 190, y + 8, 0.292f, statusR, statusG, statusB, 248, false);
-            DrawPauseTextPx(Shorten(detail, PauseComputerShellY), x + 16, y + 34, 0.188f, 230, 230, 230, 220, false);
+            DrawPauseTextPx(Shorten(detail, 86), x + 16, y + 34, 0.188f, 230, 230, 230, 220, false);
             // Each line takes 58 px plus a 7 px gap, so 65 px. Starting at 314, the seventh line
             // begins at 704.
             y += h + 7;

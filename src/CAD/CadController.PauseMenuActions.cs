@@ -408,7 +408,7 @@ namespace PatrolSuite.CAD {
             BeginPauseKeyboardInput("ArrestNotes", _arrestNotes ?? string.Empty, 600, "Edit arrest narrative, then press ENTER.");
         }
         private void PauseAddOfficerNote() {
-            BeginPauseKeyboardInput("PauseOfficerNote", string.Empty, PauseComputerAlertRailW, "Add an officer note to the selected Pause context.");
+            BeginPauseKeyboardInput("PauseOfficerNote", string.Empty, 240, "Add an officer note to the selected Pause context.");
         }
         /// <summary>
         /// The field key carries the source after a colon, for example "PauseCaseAttachment:Case

@@ -479,11 +479,11 @@ namespace PatrolSuite.CAD
         }
 
         /// <summary>
-        /// Cards are stacked 130 pixels apart per index, starting at the shell offset.
+        /// Cards are stacked 130 pixels apart per index, starting at 258.
         /// </summary>
         private void GetAlertCardBoundsPixels(int index, out int left, out int top, out int width, out int height)
         {
-            SetBounds(1292, PauseComputerShellX + index * 130, 322, 112, out left, out top, out width, out height);
+            SetBounds(1292, 258 + index * 130, 322, 112, out left, out top, out width, out height);
         }
 
         private void GetAlertCloseBoundsPixels(int index, out int left, out int top, out int width, out int height)

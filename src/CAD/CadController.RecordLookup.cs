@@ -283,7 +283,7 @@ namespace PatrolSuite.CAD
             TerminalRenderer.DrawText(placement ? "MOVE COMPUPRO" : "COMPUPRO", WorkspaceLeft + 0.017f, WorkspaceTop + 0.010f, 0.385f, 235, 245, 255, 255, false);
             TerminalRenderer.DrawText(GetCadAgencyTitle().ToUpperInvariant(), 0.500f, WorkspaceTop + 0.007f, 0.350f, p.AccentTextR, p.AccentTextG, p.AccentTextB, 255, true);
             TerminalRenderer.DrawText(GetHeaderStatusText(), WorkspaceLeft + 0.017f, WorkspaceTop + 0.040f, 0.205f, 160, 195, 220, 230, false);
-            TerminalRenderer.DrawText(GetGameClockText(), WorkspaceLeft + WorkspaceWidth - 0.048f, WorkspaceTop + 0.010f, 0.260f, 210, 225, 238, PauseComputerAlertRailW, false);
+            TerminalRenderer.DrawText(GetGameClockText(), WorkspaceLeft + WorkspaceWidth - 0.048f, WorkspaceTop + 0.010f, 0.260f, 210, 225, 238, 240, false);
 
             DrawTopButton(0.670f, "Officer Profile");
             DrawTopButton(0.770f, "Settings");
@@ -310,7 +310,7 @@ namespace PatrolSuite.CAD
                 selected ? 255 : 210,
                 selected ? 255 : 225,
                 selected ? 255 : 238,
-                PauseComputerAlertRailW, true);
+                240, true);
         }
 
         private void DrawFooter(bool placement)
@@ -340,7 +340,7 @@ namespace PatrolSuite.CAD
                 bool isCursor = _activePage == "Home" && i == _selectedIndex && _selectedAlprAlertIndex < 0;
                 bool isActive = _activePage == _homeItems[i];
 
-                int r = isCursor ? PauseComputerTabH : (isActive ? (int)22 : (int)10);
+                int r = isCursor ? 36 : (isActive ? (int)22 : (int)10);
                 int g = isCursor ? (int)78 : (isActive ? (int)55 : (int)28);
                 int b = isCursor ? (int)112 : (isActive ? (int)78 : (int)42);
 
@@ -355,7 +355,7 @@ namespace PatrolSuite.CAD
                     isCursor ? (int)255 : (int)205,
                     isCursor ? (int)255 : (int)220,
                     isCursor ? (int)255 : (int)232,
-                    PauseComputerAlertRailW, false);
+                    240, false);
             }
         }
 
@@ -410,13 +410,13 @@ namespace PatrolSuite.CAD
                 selected ? status.G : Math.Max((int)65, status.G / 2),
                 selected ? status.B : Math.Max((int)35, status.B / 2),
                 228);
-            TerminalRenderer.DrawRect(cx, cy, w, h, 11, 24, PauseComputerRowH, 236);
+            TerminalRenderer.DrawRect(cx, cy, w, h, 11, 24, 34, 236);
             TerminalRenderer.DrawRect(cx, y + 0.017f, w, 0.034f, darkR, darkG, darkB, 238);
 
             TerminalRenderer.DrawText("!  ALPR Alert", x + 0.010f, y + 0.005f, 0.235f,
                 status.R, status.G, status.B, 255, false);
             TerminalRenderer.DrawText(Shorten(hit.Plate, 10), x + w - 0.065f, y + 0.005f, 0.225f, 255, 235, 115, 255, false);
-            TerminalRenderer.DrawText("X", x + w - 0.018f, y + 0.004f, 0.235f, 255, PauseComputerAlertRailW, 190, 255, false);
+            TerminalRenderer.DrawText("X", x + w - 0.018f, y + 0.004f, 0.235f, 255, 240, 190, 255, false);
 
             TerminalRenderer.DrawText("Return", x + 0.012f, y + 0.043f, 0.205f, 130, 160, 185, 230, false);
             TerminalRenderer.DrawText(Shorten(hit.ReturnStatus, 18), x + 0.064f, y + 0.043f, 0.205f, status.R, status.G, status.B, 245, false);
