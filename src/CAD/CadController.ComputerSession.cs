@@ -314,10 +314,10 @@ namespace PatrolSuite.CAD
         private static void DrawPauseRectPx(int centerX, int centerY, int width, int height, int r, int g, int b, int a)
         {
             PatrolSuite.UI.TerminalRenderer.DrawRect(
-                (float)centerX / 1920f,
-                (float)centerY / 1080f,
-                (float)width / 1920f,
-                (float)height / 1080f,
+                (float)centerX / VirtualScreenWidth,
+                (float)centerY / VirtualScreenHeight,
+                (float)width / VirtualScreenWidth,
+                (float)height / VirtualScreenHeight,
                 r,
                 g,
                 b,
@@ -332,8 +332,8 @@ namespace PatrolSuite.CAD
         {
             PatrolSuite.UI.TerminalRenderer.DrawText(
                 text ?? string.Empty,
-                (float)x / 1920f,
-                (float)y / 1080f,
+                (float)x / VirtualScreenWidth,
+                (float)y / VirtualScreenHeight,
                 scale,
                 r,
                 g,

@@ -293,7 +293,7 @@ namespace PatrolSuite.CAD
             // Shows at most five category rows, starting at the scroll offset. With 7 categories
             // and a scroll of 4, only 3 rows are hit-tested. The outer Max keeps the count at zero
             // if the scroll ever passes the end.
-            int visibleCount = Math.Max(0, Math.Min(5, categories.Count - visibleStart));
+            int visibleCount = Math.Max(0, Math.Min(ReportVisibleRows, categories.Count - visibleStart));
             for (int row = 0; row < visibleCount; row++)
             {
                 int actualIndex = visibleStart + row;
@@ -325,7 +325,7 @@ namespace PatrolSuite.CAD
                 if (citation)
                 {
                     List<OffenseDefinition> results = GetCitationSearchResults(search);
-                    int searchCount = Math.Max(0, Math.Min(5, results.Count - itemScroll));
+                    int searchCount = Math.Max(0, Math.Min(ReportVisibleRows, results.Count - itemScroll));
                     for (int row = 0; row < searchCount; row++)
                     {
                         int actualIndex = itemScroll + row;
@@ -344,7 +344,7 @@ namespace PatrolSuite.CAD
                 else
                 {
                     List<ChargeDefinition> results = GetArrestSearchResults(search);
-                    int searchCount = Math.Max(0, Math.Min(5, results.Count - itemScroll));
+                    int searchCount = Math.Max(0, Math.Min(ReportVisibleRows, results.Count - itemScroll));
                     for (int row = 0; row < searchCount; row++)
                     {
                         int actualIndex = itemScroll + row;
@@ -363,7 +363,7 @@ namespace PatrolSuite.CAD
                 if (citation)
                 {
                     List<OffenseDefinition> offenses = GetCitationOffensesForCategory(selectedCategory);
-                    int count = Math.Max(0, Math.Min(5, offenses.Count - itemScroll));
+                    int count = Math.Max(0, Math.Min(ReportVisibleRows, offenses.Count - itemScroll));
                     for (int row = 0; row < count; row++)
                     {
                         int actualIndex = itemScroll + row;
@@ -379,7 +379,7 @@ namespace PatrolSuite.CAD
                 else
                 {
                     List<ChargeDefinition> charges = GetArrestChargesForCategory(selectedCategory);
-                    int count = Math.Max(0, Math.Min(5, charges.Count - itemScroll));
+                    int count = Math.Max(0, Math.Min(ReportVisibleRows, charges.Count - itemScroll));
                     for (int row = 0; row < count; row++)
                     {
                         int actualIndex = itemScroll + row;
@@ -633,20 +633,20 @@ namespace PatrolSuite.CAD
             try
             {
                 IList<string> categories = citation ? GetCitationCategoryNames() : GetArrestCategoryNames();
-                int categoryMax = Math.Max(0, categories.Count - 5);
+                int categoryMax = Math.Max(0, categories.Count - ReportVisibleRows);
                 if (citation)
                 {
                     _citationCategoryScroll = Clamp(_citationCategoryScroll, 0, categoryMax);
-                    if (!string.IsNullOrWhiteSpace(_citationReportSearch)) _citationItemScroll = Clamp(_citationItemScroll, 0, Math.Max(0, GetCitationSearchResults(_citationReportSearch).Count - 5));
+                    if (!string.IsNullOrWhiteSpace(_citationReportSearch)) _citationItemScroll = Clamp(_citationItemScroll, 0, Math.Max(0, GetCitationSearchResults(_citationReportSearch).Count - ReportVisibleRows));
                     else if (_citationOpenCategoryIndex < 0) _citationItemScroll = 0;
-                    else _citationItemScroll = Clamp(_citationItemScroll, 0, Math.Max(0, GetCitationOffensesForCategory(_citationOpenCategoryIndex).Count - 5));
+                    else _citationItemScroll = Clamp(_citationItemScroll, 0, Math.Max(0, GetCitationOffensesForCategory(_citationOpenCategoryIndex).Count - ReportVisibleRows));
                 }
                 else
                 {
                     _arrestCategoryScroll = Clamp(_arrestCategoryScroll, 0, categoryMax);
-                    if (!string.IsNullOrWhiteSpace(_arrestReportSearch)) _arrestItemScroll = Clamp(_arrestItemScroll, 0, Math.Max(0, GetArrestSearchResults(_arrestReportSearch).Count - 5));
+                    if (!string.IsNullOrWhiteSpace(_arrestReportSearch)) _arrestItemScroll = Clamp(_arrestItemScroll, 0, Math.Max(0, GetArrestSearchResults(_arrestReportSearch).Count - ReportVisibleRows));
                     else if (_arrestOpenCategoryIndex < 0) _arrestItemScroll = 0;
-                    else _arrestItemScroll = Clamp(_arrestItemScroll, 0, Math.Max(0, GetArrestChargesForCategory(_arrestOpenCategoryIndex).Count - 5));
+                    else _arrestItemScroll = Clamp(_arrestItemScroll, 0, Math.Max(0, GetArrestChargesForCategory(_arrestOpenCategoryIndex).Count - ReportVisibleRows));
                 }
             }
             catch { }

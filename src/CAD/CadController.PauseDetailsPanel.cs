@@ -208,7 +208,7 @@ namespace PatrolSuite.CAD
         /// </summary>
         private bool TryHandlePauseAlertRailMouseClick(int mouseX, int mouseY)
         {
-            if (!IsPointInside(mouseX, mouseY, PauseComputerAlertRailX, 190, PauseComputerAlertRailW, 610))
+            if (!IsPointInside(mouseX, mouseY, PauseComputerAlertRailX, PauseComputerAlertRailY, PauseComputerAlertRailW, PauseComputerAlertRailH))
             {
                 return false;
             }

@@ -585,7 +585,7 @@ namespace PatrolSuite.CAD
             int listX = PauseComputerShellX + 28;
             // The list column is 430 px wide. Clicks left of it, right of it or above the first
             // row are ignored.
-            if (x < listX || x > listX + 430 || y < PauseComputerRowY)
+            if (x < listX || x > listX + PauseComputerRowW || y < PauseComputerRowY)
             {
                 return;
             }
@@ -593,7 +593,7 @@ namespace PatrolSuite.CAD
             // These values must match the list renderer: 15 visible rows at 37 px pitch. If they
             // drift apart, clicks select the wrong row.
             const int visibleRows = 15;
-            int clickedVisibleRow = (y - PauseComputerRowY) / 37;
+            int clickedVisibleRow = (y - PauseComputerRowY) / (PauseComputerRowH + PauseComputerRowGap);
             // Scrolling keeps the selected row on the last visible line. For example, with the
             // selection at index 20, the first shown row is 20 − 15 + 1 = 6, so a click 2 rows
             // down (y offset 74–110) selects index 8.

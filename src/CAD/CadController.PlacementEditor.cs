@@ -223,11 +223,11 @@ namespace PatrolSuite.CAD
             float transformedLeft = anchorX + ((leftNorm - 0.5f) * scale);
             float transformedTop = anchorY + ((topNorm - 0.5f) * scale);
             // Width and height are never less than 1 pixel, even for tiny normalized sizes.
-            width = Math.Max(1, (int)Math.Round(widthNorm * 1920f * scale));
-            height = Math.Max(1, (int)Math.Round(heightNorm * 1080f * scale));
+            width = Math.Max(1, (int)Math.Round(widthNorm * VirtualScreenWidth * scale));
+            height = Math.Max(1, (int)Math.Round(heightNorm * VirtualScreenHeight * scale));
 
-            left = (int)Math.Round(transformedLeft * 1920f);
-            top = (int)Math.Round(transformedTop * 1080f);
+            left = (int)Math.Round(transformedLeft * VirtualScreenWidth);
+            top = (int)Math.Round(transformedTop * VirtualScreenHeight);
         }
 
         /// <summary>
