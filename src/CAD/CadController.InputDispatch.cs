@@ -25,13 +25,13 @@ namespace PatrolSuite.CAD
             try
             {
                 string plate;
-                string vehicle;
-                string person;
+                string firearm;
                 string subject;
-                GetPauseContextValues(out subject, out plate, out vehicle, out person);
-                // Matches case files against the current pause-menu subject, plate and vehicle, up
+                string person;
+                GetPauseContextValues(out person, out plate, out firearm, out subject);
+                // Matches case files against the current pause-menu person, plate and firearm, up
                 // to max entries.
-                List<EvidenceCaseFileRecord> files = _context.DataStore.GetCaseFilesForContext(subject, plate, vehicle, max);
+                List<EvidenceCaseFileRecord> files = _context.DataStore.GetCaseFilesForContext(person, plate, firearm, max);
                 if (files.Count == 0)
                 {
                     AddPauseInfo(menu, "Context Files", "None", "No case files are linked to the current context.");

@@ -505,8 +505,8 @@ namespace PatrolSuite.CAD
             }
 
             string sourcePlate;
-            string sourceFirearm;
-            if (TryGetBestTrafficStopSessionPlate(out sourcePlate, out sourceFirearm))
+            string sourceVehicleName;
+            if (TryGetBestTrafficStopSessionPlate(out sourcePlate, out sourceVehicleName))
             {
                 return sourcePlate;
             }

@@ -520,7 +520,7 @@ namespace PatrolSuite.CAD
         /// A traffic stop session takes priority. It counts as active when the flag is set, the
         /// session page is open, or LSPD First Response reports a pullover. Outside a session, or
         /// when the session yields neither a name nor a plate, the current record context keys are
-        /// used instead. The VIN is read but not used for filtering.
+        /// used instead. The firearm serial is read but not used for filtering.
         /// </summary>
         private List<global::PatrolSuite.Data.SeizedEvidenceRecord> GetCurrentContextSeizedEvidence(int maxItems)
         {
@@ -551,8 +551,8 @@ namespace PatrolSuite.CAD
             {
                 string personName;
                 string vehicleKey;
-                string vin;
-                GetCurrentRecordContextKeys(out personName, out vehicleKey, out vin);
+                string firearm;
+                GetCurrentRecordContextKeys(out personName, out vehicleKey, out firearm);
                 sessionPersonName = personName;
                 sessionVehicleKey = vehicleKey;
             }

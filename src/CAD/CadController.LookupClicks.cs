@@ -903,11 +903,11 @@ namespace PatrolSuite.CAD
                 }
 
                 int rowLeft;
-                int rowTop2;
+                int rowTop;
                 int rowWidth;
                 int rowHeight;
-                SetBounds(rawLeft, rawTop + (shown * 42), rawWidth, rawHeight, out rowLeft, out rowTop2, out rowWidth, out rowHeight);
-                if (IsPointInside(mouseX, mouseY, rowLeft, rowTop2, rowWidth, rowHeight))
+                SetBounds(rawLeft, rawTop + (shown * 42), rawWidth, rawHeight, out rowLeft, out rowTop, out rowWidth, out rowHeight);
+                if (IsPointInside(mouseX, mouseY, rowLeft, rowTop, rowWidth, rowHeight))
                 {
                     OpenShiftHistoryEntry(entry);
                     return true;

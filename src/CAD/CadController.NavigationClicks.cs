@@ -218,8 +218,8 @@ namespace PatrolSuite.CAD
             {
                 string personName;
                 string plate;
-                string vin;
-                GetCurrentRecordContextKeys(out personName, out plate, out vin);
+                string firearm;
+                GetCurrentRecordContextKeys(out personName, out plate, out firearm);
                 if (string.IsNullOrWhiteSpace(personName) && string.IsNullOrWhiteSpace(plate))
                 {
                     _lastCadStatus = "Select a person/vehicle or open an active traffic stop before adding evidence.";
@@ -283,8 +283,8 @@ namespace PatrolSuite.CAD
                 {
                     string contextPerson;
                     string contextPlate;
-                    string contextVin;
-                    GetCurrentRecordContextKeys(out contextPerson, out contextPlate, out contextVin);
+                    string contextFirearm;
+                    GetCurrentRecordContextKeys(out contextPerson, out contextPlate, out contextFirearm);
                     personName = contextPerson;
                     plate = contextPlate;
                 }
@@ -385,8 +385,8 @@ namespace PatrolSuite.CAD
                 int y = monthMode ? 332 + i * 48 : 332 + i * 42;
                 int rawWidth = monthMode ? 84 : 670;
                 int rawHeight = monthMode ? 40 : 34;
-                int left0 = monthMode ? 650 : 588;
-                SetBounds(left0, y, rawWidth, rawHeight, out left, out top, out width, out height);
+                int rawLeft = monthMode ? 650 : 588;
+                SetBounds(rawLeft, y, rawWidth, rawHeight, out left, out top, out width, out height);
 
                 if (IsPointInside(mouseX, mouseY, left, top, width, height))
                 {
