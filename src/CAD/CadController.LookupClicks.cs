@@ -847,7 +847,6 @@ namespace PatrolSuite.CAD
             {
                 CompuProPedRecord lookupPerson = _recordContext.CurrentPerson ?? _manualPedLookupRecord;
                 if (lookupPerson == null && !string.IsNullOrWhiteSpace(subject)) lookupPerson = ResolveManualPersonLookup(subject);
-                string _;
                 localEntries = BuildDisplayLocalPersonHistoryEntries(lookupPerson, out _);
             }
             catch

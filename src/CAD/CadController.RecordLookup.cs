@@ -301,9 +301,9 @@ namespace PatrolSuite.CAD
             float h = 0.032f;
 
             TerminalRenderer.DrawRect(x, y, w, h,
-                selected ? p.SelectedR : (int)18,
-                selected ? p.SelectedG : (int)42,
-                selected ? p.SelectedB : (int)62,
+                selected ? p.SelectedR : 18,
+                selected ? p.SelectedG : 42,
+                selected ? p.SelectedB : 62,
                 225);
 
             TerminalRenderer.DrawText(label, x, y - 0.012f, 0.205f,
@@ -340,9 +340,9 @@ namespace PatrolSuite.CAD
                 bool isCursor = _activePage == "Home" && i == _selectedIndex && _selectedAlprAlertIndex < 0;
                 bool isActive = _activePage == _homeItems[i];
 
-                int r = isCursor ? 36 : (isActive ? (int)22 : (int)10);
-                int g = isCursor ? (int)78 : (isActive ? (int)55 : (int)28);
-                int b = isCursor ? (int)112 : (isActive ? (int)78 : (int)42);
+                int r = isCursor ? 36 : (isActive ? 22 : 10);
+                int g = isCursor ? 78 : (isActive ? 55 : 28);
+                int b = isCursor ? 112 : (isActive ? 78 : 42);
 
                 TerminalRenderer.DrawRect(0.186f, y, 0.112f, 0.043f, r, g, b, isCursor ? 238 : 205);
 
@@ -352,9 +352,9 @@ namespace PatrolSuite.CAD
                 }
 
                 TerminalRenderer.DrawText(_homeItems[i], 0.148f, y - 0.014f, 0.235f,
-                    isCursor ? (int)255 : (int)205,
-                    isCursor ? (int)255 : (int)220,
-                    isCursor ? (int)255 : (int)232,
+                    isCursor ? 255 : 205,
+                    isCursor ? 255 : 220,
+                    isCursor ? 255 : 232,
                     240, false);
             }
         }
@@ -399,16 +399,16 @@ namespace PatrolSuite.CAD
             Color status = GetAlprStatusColor(hit.ReturnStatus);
             // The header tint is a darkened status colour with a floor, e.g. a status red of 240
             // gives max(8, 34) = 34.
-            int darkR = Math.Max((int)8, status.R / 7);
-            int darkG = Math.Max((int)12, status.G / 8);
-            int darkB = Math.Max((int)18, status.B / 9);
+            int darkR = Math.Max(8, status.R / 7);
+            int darkG = Math.Max(12, status.G / 8);
+            int darkB = Math.Max(18, status.B / 9);
 
             // Unselected cards use a half-bright border with per-channel floors, so dark status
             // colours still show an outline.
             TerminalRenderer.DrawRect(cx, cy, w + 0.005f, h + 0.007f,
-                selected ? status.R : Math.Max((int)80, status.R / 2),
-                selected ? status.G : Math.Max((int)65, status.G / 2),
-                selected ? status.B : Math.Max((int)35, status.B / 2),
+                selected ? status.R : Math.Max(80, status.R / 2),
+                selected ? status.G : Math.Max(65, status.G / 2),
+                selected ? status.B : Math.Max(35, status.B / 2),
                 228);
             TerminalRenderer.DrawRect(cx, cy, w, h, 11, 24, 34, 236);
             TerminalRenderer.DrawRect(cx, y + 0.017f, w, 0.034f, darkR, darkG, darkB, 238);
@@ -424,9 +424,9 @@ namespace PatrolSuite.CAD
             TerminalRenderer.DrawText(Shorten(GetVehicleDisplayName(hit), 18), x + 0.064f, y + 0.067f, 0.202f, 208, 225, 235, 235, false);
 
             TerminalRenderer.DrawRect(cx, y + h - 0.018f, w - 0.020f, 0.026f,
-                selected ? status.R : Math.Max((int)90, status.R / 2),
-                selected ? status.G : Math.Max((int)70, status.G / 2),
-                selected ? status.B : Math.Max((int)20, status.B / 2),
+                selected ? status.R : Math.Max(90, status.R / 2),
+                selected ? status.G : Math.Max(70, status.G / 2),
+                selected ? status.B : Math.Max(20, status.B / 2),
                 228);
             TerminalRenderer.DrawText("Open Vehicle Search", x + 0.028f, y + h - 0.031f, 0.203f, 255, 245, 182, 250, false);
         }
