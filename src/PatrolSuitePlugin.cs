@@ -86,14 +86,14 @@ namespace PatrolSuite
 
                 // While patrol hotkeys are blocked, the menu toggle and menu processing are
                 // skipped, but modules still tick.
-                bool chatOpen = _context != null && _context.ShouldBlockPatrolHotkeys;
+                bool hotkeysBlocked = _context != null && _context.ShouldBlockPatrolHotkeys;
 
-                if (!chatOpen && _input != null && _input.WasMainMenuPressed())
+                if (!hotkeysBlocked && _input != null && _input.WasMainMenuPressed())
                 {
                     _menu.ToggleMainMenu();
                 }
 
-                if (!chatOpen && _menu != null)
+                if (!hotkeysBlocked && _menu != null)
                 {
                     _menu.Process();
                 }

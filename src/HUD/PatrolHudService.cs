@@ -141,8 +141,8 @@ namespace PatrolSuite.HUD
             Vector3 velocity = mover.Velocity;
             float heading = velocity.Length() > 1f ? (float)(Math.Atan2(-velocity.X, velocity.Y) * 180.0 / Math.PI) : mover.Heading;
             int bearing = ((int)Math.Round(360f - heading) % 360 + 360) % 360;
-            string[] bounds = { "Northbound", "Eastbound", "Southbound", "Westbound" };
-            return bounds[(int)Math.Round(bearing / 90.0) % 4];
+            string[] directions = { "Northbound", "Eastbound", "Southbound", "Westbound" };
+            return directions[(int)Math.Round(bearing / 90.0) % 4];
         }
 
         private static string GetCrossStreet(Vector3 position, string street)

@@ -857,11 +857,11 @@ namespace PatrolSuite.HUD
                 state.RadarStatus = _radarStatusProvider == null ? "Offline" : Safe(_radarStatusProvider(), "Offline");
                 state.RadarSpeedUnit = _context.Config.PatrolHud.RadarUseMetric ? "KPH" : "MPH";
 
-                string radarTargetRaw = _radarReadoutProvider == null ? "--- MPH" : Safe(_radarReadoutProvider(), "--- MPH");
-                string radarPrimaryRaw = _radarTargetReadoutProvider == null ? radarTargetRaw : Safe(_radarTargetReadoutProvider(), radarTargetRaw);
+                string radarReadoutRaw = _radarReadoutProvider == null ? "--- MPH" : Safe(_radarReadoutProvider(), "--- MPH");
+                string radarTargetReadoutRaw = _radarTargetReadoutProvider == null ? radarReadoutRaw : Safe(_radarTargetReadoutProvider(), radarReadoutRaw);
                 string radarFastRaw = _radarFastReadoutProvider == null ? "--- MPH" : Safe(_radarFastReadoutProvider(), "--- MPH");
                 string radarLockRaw = _radarLockReadoutProvider == null ? "--- MPH" : Safe(_radarLockReadoutProvider(), "--- MPH");
-                state.TargetSpeed = state.RadarPowered && state.RadarTransmitting ? ExtractLeadingNumber(radarPrimaryRaw, "---") : "---";
+                state.TargetSpeed = state.RadarPowered && state.RadarTransmitting ? ExtractLeadingNumber(radarTargetReadoutRaw, "---") : "---";
                 state.FastSpeed = state.RadarPowered && state.RadarTransmitting ? ExtractLeadingNumber(radarFastRaw, "---") : "---";
                 state.LockSpeed = state.RadarPowered && state.RadarTransmitting ? ExtractLeadingNumber(radarLockRaw, "---") : "---";
                 state.RadarLocked = SafeBool(_radarLockedProvider) || state.RadarStatus.IndexOf("lock", StringComparison.OrdinalIgnoreCase) >= 0;
@@ -1101,14 +1101,14 @@ namespace PatrolSuite.HUD
         {
             try
             {
-                float laserHeading = playerVehicle.Heading;
+                float antennaHeading = playerVehicle.Heading;
                 if (!front)
                 {
-                    laserHeading += 180f;
-                    if (laserHeading >= 360f) laserHeading -= 360f;
+                    antennaHeading += 180f;
+                    if (antennaHeading >= 360f) antennaHeading -= 360f;
                 }
 
-                double diff = HeadingOffset(laserHeading, target.Heading);
+                double diff = HeadingOffset(antennaHeading, target.Heading);
                 string mode = Safe(_context.Config.PatrolHud.RadarPatrolMode, "Moving");
                 if (string.Equals(mode, "Moving", StringComparison.OrdinalIgnoreCase))
                 {
@@ -1526,19 +1526,19 @@ namespace PatrolSuite.HUD
                 }
                 _homeResetWasDown = homeDown;
 
-                int nudge = 0;
+                int nudgeX = 0;
                 int nudgeY = 0;
                 int step = Game.IsKeyDownRightNow(Keys.ShiftKey) || Game.IsKeyDownRightNow(Keys.LShiftKey) || Game.IsKeyDownRightNow(Keys.RShiftKey) ? 10 : 2;
-                if (Game.IsKeyDownRightNow(Keys.Left)) nudge -= step;
-                if (Game.IsKeyDownRightNow(Keys.Right)) nudge += step;
+                if (Game.IsKeyDownRightNow(Keys.Left)) nudgeX -= step;
+                if (Game.IsKeyDownRightNow(Keys.Right)) nudgeX += step;
                 if (Game.IsKeyDownRightNow(Keys.Up)) nudgeY -= step;
                 if (Game.IsKeyDownRightNow(Keys.Down)) nudgeY += step;
 
-                if (nudge != 0 || nudgeY != 0)
+                if (nudgeX != 0 || nudgeY != 0)
                 {
                     int maxX = Math.Max(0, VirtualWidth - panelWidth - 8);
                     int maxY = Math.Max(0, VirtualHeight - panelHeight - 8);
-                    x = Clamp(x + nudge, 0, maxX);
+                    x = Clamp(x + nudgeX, 0, maxX);
                     y = Clamp(y + nudgeY, 0, maxY);
                     SetSeparatePlacementValues(x, y, scaleValue);
                     _statusLine = "Moving " + GetPlacementTargetName() + " display";
@@ -1766,19 +1766,19 @@ namespace PatrolSuite.HUD
                 }
                 _homeResetWasDown = homeDown;
 
-                int nudge = 0;
+                int nudgeX = 0;
                 int nudgeY = 0;
                 int step = Game.IsKeyDownRightNow(Keys.ShiftKey) || Game.IsKeyDownRightNow(Keys.LShiftKey) || Game.IsKeyDownRightNow(Keys.RShiftKey) ? 10 : 2;
-                if (Game.IsKeyDownRightNow(Keys.Left)) nudge -= step;
-                if (Game.IsKeyDownRightNow(Keys.Right)) nudge += step;
+                if (Game.IsKeyDownRightNow(Keys.Left)) nudgeX -= step;
+                if (Game.IsKeyDownRightNow(Keys.Right)) nudgeX += step;
                 if (Game.IsKeyDownRightNow(Keys.Up)) nudgeY -= step;
                 if (Game.IsKeyDownRightNow(Keys.Down)) nudgeY += step;
 
-                if (nudge != 0 || nudgeY != 0)
+                if (nudgeX != 0 || nudgeY != 0)
                 {
                     int maxX = Math.Max(0, VirtualWidth - panelWidth - 8);
                     int maxY = Math.Max(0, VirtualHeight - panelHeight - 8);
-                    _context.Config.PatrolHud.RoadWatchPanelX = Clamp(_context.Config.PatrolHud.RoadWatchPanelX + nudge, 0, maxX);
+                    _context.Config.PatrolHud.RoadWatchPanelX = Clamp(_context.Config.PatrolHud.RoadWatchPanelX + nudgeX, 0, maxX);
                     _context.Config.PatrolHud.RoadWatchPanelY = Clamp(_context.Config.PatrolHud.RoadWatchPanelY + nudgeY, 0, maxY);
                     _statusLine = "Moving RoadWatch panel";
                 }
@@ -1885,8 +1885,8 @@ namespace PatrolSuite.HUD
                 var veh = Game.LocalPlayer.Character.CurrentVehicle;
                 if (!SafeEntity.Exists(veh)) return "--";
                 float mps = veh.Speed;
-                float rounded = metric ? mps * 3.6f : mps * 2.236936f;
-                return Math.Max(0, (int)Math.Round(rounded)).ToString();
+                float converted = metric ? mps * 3.6f : mps * 2.236936f;
+                return Math.Max(0, (int)Math.Round(converted)).ToString();
             }
             catch { return "--"; }
         }
@@ -2018,8 +2018,8 @@ namespace PatrolSuite.HUD
             if (string.IsNullOrWhiteSpace(text) || needles == null) return false;
             for (int i = 0; i < needles.Length; i++)
             {
-                string found = needles[i];
-                if (!string.IsNullOrWhiteSpace(found) && text.IndexOf(found, StringComparison.OrdinalIgnoreCase) >= 0) return true;
+                string needle = needles[i];
+                if (!string.IsNullOrWhiteSpace(needle) && text.IndexOf(needle, StringComparison.OrdinalIgnoreCase) >= 0) return true;
             }
             return false;
         }

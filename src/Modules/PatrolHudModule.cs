@@ -119,12 +119,12 @@ namespace PatrolSuite.Modules
 
             if (Context.Config.PatrolHud.Enabled && Context.Config.PatrolHud.EnableAlpr)
             {
-                bool enterDown = InputManager.IsKeyComboDown(
+                bool alprKeyDown = InputManager.IsKeyComboDown(
                     Context.Config.PatrolHud.OpenAlprKey,
                     Context.Config.PatrolHud.OpenAlprModifierKey);
 
                 // Acts only on the frame the key combo goes down, so holding it toggles once.
-                if (enterDown && !_alprKeyWasDown)
+                if (alprKeyDown && !_alprKeyWasDown)
                 {
                     if (roadWatchActive && _roadWatch != null)
                     {
@@ -136,7 +136,7 @@ namespace PatrolSuite.Modules
                     }
                 }
 
-                _alprKeyWasDown = enterDown;
+                _alprKeyWasDown = alprKeyDown;
             }
             else
             {

@@ -340,8 +340,8 @@ namespace PatrolSuite.Providers.Records
             {
                 if (RecordReflection.Bool(FirstObject(data, "IsOnParole", "OnParole"))) result = AppendSentence(result, "CDF: parole flag present.");
                 if (RecordReflection.Bool(FirstObject(data, "IsOnProbation", "OnProbation"))) result = AppendSentence(result, "CDF: probation flag present.");
-                string fines = RecordReflection.Text(FirstObject(data, "Citations", "PriorCitations", "CitationHistory"), string.Empty);
-                if (IsUseful(fines)) result = AppendSentence(result, "CDF citations: " + fines + ".");
+                string citations = RecordReflection.Text(FirstObject(data, "Citations", "PriorCitations", "CitationHistory"), string.Empty);
+                if (IsUseful(citations)) result = AppendSentence(result, "CDF citations: " + citations + ".");
                 string arrests = RecordReflection.Text(FirstObject(data, "Arrests", "PriorArrests", "ArrestHistory"), string.Empty);
                 if (IsUseful(arrests)) result = AppendSentence(result, "CDF arrests: " + arrests + ".");
             }

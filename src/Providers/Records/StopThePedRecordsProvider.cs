@@ -602,13 +602,13 @@ namespace PatrolSuite.Providers.Records
 
         private static void AppendEmergencyVehicleFlags(ref string flags, ref bool flagged, Rage.Vehicle vehicle)
         {
-            string individual = NativeRecordsProvider.GetEmergencyVehicleFlags(vehicle);
-            if (string.IsNullOrWhiteSpace(individual))
+            string emergencyFlags = NativeRecordsProvider.GetEmergencyVehicleFlags(vehicle);
+            if (string.IsNullOrWhiteSpace(emergencyFlags))
                 return;
 
             // The emergency flags arrive as one comma-separated string and are split so each piece
             // goes through AppendFlag.
-            string[] pieces = individual.Split(new [] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+            string[] pieces = emergencyFlags.Split(new [] { ',' }, StringSplitOptions.RemoveEmptyEntries);
             for (int i = 0; i < pieces.Length; i++)
             {
                 AppendFlag(ref flags, ref flagged, pieces[i]);
