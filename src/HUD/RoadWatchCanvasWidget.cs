@@ -190,28 +190,28 @@ namespace PatrolSuite.HUD
                 Stroke(g, R(x, radarY, w, h), Color.FromArgb(200, 90, 90, 90), 2f);
             }
 
-            // report means the unit is both enabled and powered; every indicator requires it. xmit
+            // powered means the unit is enabled and switched on; every indicator requires it. xmit
             // additionally requires transmitting, and only then is a target speed shown.
-            bool report = state.RadarEnabled && state.RadarPowered;
-            bool xmit = report && state.RadarTransmitting;
+            bool powered = state.RadarEnabled && state.RadarPowered;
+            bool xmit = powered && state.RadarTransmitting;
             DrawCustomReadout(g, x, radarY, 80, 82, xmit ? CustomSpeedText(state.TargetSpeed) : string.Empty, "orange", s);
             DrawCustomReadout(g, x, radarY, 290, 82, CustomLockText(state), "red", s);
             DrawCustomReadout(g, x, radarY, 500, 82, CustomPatrolText(state), "green", s);
 
             DrawCustomIndicator(g, x, radarY, "xmit", 69, 179, 35, 12, xmit, s);
-            DrawCustomIndicator(g, x, radarY, "front", 125, 179, 45, 12, report && state.RadarFrontAntenna, s);
-            DrawCustomIndicator(g, x, radarY, "rear", 184, 179, 36, 12, report && !state.RadarFrontAntenna, s);
-            DrawCustomIndicator(g, x, radarY, "AUTO", 278, 179, 38, 11, report && state.RadarAutoLock, s);
-            DrawCustomIndicator(g, x, radarY, "same", 330, 179, 39, 12, report && state.RadarSameMode, s);
-            DrawCustomIndicator(g, x, radarY, "lock", 393, 179, 37, 12, report && state.RadarLocked, s);
-            DrawCustomIndicator(g, x, radarY, "fast", 338, 38, 36, 12, report && (state.RadarFastTarget || state.RadarFastLocked), s);
+            DrawCustomIndicator(g, x, radarY, "front", 125, 179, 45, 12, powered && state.RadarFrontAntenna, s);
+            DrawCustomIndicator(g, x, radarY, "rear", 184, 179, 36, 12, powered && !state.RadarFrontAntenna, s);
+            DrawCustomIndicator(g, x, radarY, "AUTO", 278, 179, 38, 11, powered && state.RadarAutoLock, s);
+            DrawCustomIndicator(g, x, radarY, "same", 330, 179, 39, 12, powered && state.RadarSameMode, s);
+            DrawCustomIndicator(g, x, radarY, "lock", 393, 179, 37, 12, powered && state.RadarLocked, s);
+            DrawCustomIndicator(g, x, radarY, "fast", 338, 38, 36, 12, powered && (state.RadarFastTarget || state.RadarFastLocked), s);
             // A placeholder speed such as "--" becomes empty in CustomSpeedText, so no direction
             // arrow is lit without a real reading.
             bool hasTarget = xmit && !string.IsNullOrWhiteSpace(CustomSpeedText(state.TargetSpeed));
             bool closing = IsApproachMode(state);
             DrawCustomIndicator(g, x, radarY, "target_up", 228, 71, 18, 24, hasTarget && !closing, s);
             DrawCustomIndicator(g, x, radarY, "target_down", 228, 114, 18, 24, hasTarget && closing, s);
-            // Lock arrows do not check report or xmit, so they follow RadarLocked even while the
+            // Lock arrows do not check powered or xmit, so they follow RadarLocked even while the
             // unit is off.
             DrawCustomIndicator(g, x, radarY, "lock_up", 438, 71, 18, 24, state.RadarLocked && !closing, s);
             DrawCustomIndicator(g, x, radarY, "lock_down", 438, 114, 18, 24, state.RadarLocked && closing, s);
@@ -227,7 +227,6 @@ namespace PatrolSuite.HUD
             // The two top boxes split the radar width around the centre gap. At scale 1, (1130 -
             // 20) / 2 = 555 each.
             float topBoxW = (radarW - centerGap) / 2f;
-            float topBoxW2 = radarW;
             // The radar sits below the top row plus the gap. At scale 1 it starts 170 + 16 = 186
             // below y, and the whole block is 186 + 363 = 549 tall.
             float radarY = y + topH + topGap;
@@ -241,19 +240,19 @@ namespace PatrolSuite.HUD
                 Stroke(g, R(x, radarY, radarW, radarH), Color.FromArgb(200, 90, 90, 90), 2f);
             }
 
-            bool report = state.RadarEnabled && state.RadarPowered;
-            bool xmit = report && state.RadarTransmitting;
+            bool powered = state.RadarEnabled && state.RadarPowered;
+            bool xmit = powered && state.RadarTransmitting;
             DrawCustomReadout(g, x, radarY, 80, 82, xmit ? CustomSpeedText(state.TargetSpeed) : string.Empty, "orange", s);
             DrawCustomReadout(g, x, radarY, 290, 82, CustomLockText(state), "red", s);
             DrawCustomReadout(g, x, radarY, 500, 82, CustomPatrolText(state), "green", s);
 
             DrawCustomIndicator(g, x, radarY, "xmit", 69, 179, 35, 12, xmit, s);
-            DrawCustomIndicator(g, x, radarY, "front", 125, 179, 45, 12, report && state.RadarFrontAntenna, s);
-            DrawCustomIndicator(g, x, radarY, "rear", 184, 179, 36, 12, report && !state.RadarFrontAntenna, s);
-            DrawCustomIndicator(g, x, radarY, "AUTO", 278, 179, 38, 11, report && state.RadarAutoLock, s);
-            DrawCustomIndicator(g, x, radarY, "same", 330, 179, 39, 12, report && state.RadarSameMode, s);
-            DrawCustomIndicator(g, x, radarY, "lock", 393, 179, 37, 12, report && state.RadarLocked, s);
-            DrawCustomIndicator(g, x, radarY, "fast", 338, 38, 36, 12, report && (state.RadarFastTarget || state.RadarFastLocked), s);
+            DrawCustomIndicator(g, x, radarY, "front", 125, 179, 45, 12, powered && state.RadarFrontAntenna, s);
+            DrawCustomIndicator(g, x, radarY, "rear", 184, 179, 36, 12, powered && !state.RadarFrontAntenna, s);
+            DrawCustomIndicator(g, x, radarY, "AUTO", 278, 179, 38, 11, powered && state.RadarAutoLock, s);
+            DrawCustomIndicator(g, x, radarY, "same", 330, 179, 39, 12, powered && state.RadarSameMode, s);
+            DrawCustomIndicator(g, x, radarY, "lock", 393, 179, 37, 12, powered && state.RadarLocked, s);
+            DrawCustomIndicator(g, x, radarY, "fast", 338, 38, 36, 12, powered && (state.RadarFastTarget || state.RadarFastLocked), s);
             bool hasTarget = xmit && !string.IsNullOrWhiteSpace(CustomSpeedText(state.TargetSpeed));
             bool closing = IsApproachMode(state);
             DrawCustomIndicator(g, x, radarY, "target_up", 228, 71, 18, 24, hasTarget && !closing, s);
@@ -265,7 +264,7 @@ namespace PatrolSuite.HUD
             {
                 Text(g, "MOVE ROADWATCH", x, y + totalH + 14f * s, 12f * s, Color.FromArgb(235, 240, 215, 130), false);
                 // Default cursor spot: the horizontal middle of the block, 20·s below its top.
-                DrawSoftwareCursor(g, state.CursorVisible ? state.CursorX : (int)(x + topBoxW2 / 2f), state.CursorVisible ? state.CursorY : (int)(y + CustomTopBoxBaseGap * s));
+                DrawSoftwareCursor(g, state.CursorVisible ? state.CursorX : (int)(x + radarW / 2f), state.CursorVisible ? state.CursorY : (int)(y + 20f * s));
             }
         }
 
@@ -557,7 +556,7 @@ namespace PatrolSuite.HUD
             float readoutW = (w - 82f * s) / 3f;
             DrawSpeedBlock(g, x + 18f * s, readoutY, readoutW, 96f * s, "PATROL", Safe(st.PatrolSpeed, "--"), Safe(st.RadarSpeedUnit, "MPH"), Color.FromArgb(245, 90, 225, 100), s);
             DrawSpeedBlock(g, x + 30f * s + readoutW, readoutY, readoutW, 96f * s, "TARGET", Safe(st.TargetSpeed, "--"), Safe(st.RadarSpeedUnit, "MPH"), Color.FromArgb(245, 245, 82, 82), s);
-            DrawMiniRadarSweep(g, x + w - 86f * s, readoutY + (CustomTopBaseGap * s), 68f * s, powered && st.RadarTransmitting, s);
+            DrawMiniRadarSweep(g, x + w - 86f * s, readoutY + (16f * s), 68f * s, powered && st.RadarTransmitting, s);
         }
 
         private void DrawModeSwitchRow(Graphics g, float x, float y, float w, float h, string label, string left, string right, bool leftActive, bool rightActive, bool enabled, float s)
