@@ -825,8 +825,8 @@ namespace PatrolSuite.HUD
             float panelWidth = 0.178f * panelScale;
             float panelHeight = 0.112f * panelScale;
             float titleHeight = 0.022f * panelScale;
-            float maxLeft = 1920f - (panelWidth * 1920f) - 8f;
-            float maxTop = 1080f - (panelHeight * 1080f) - 8f;
+            float maxLeft = VirtualScreenWidth - (panelWidth * VirtualScreenWidth) - 8f;
+            float maxTop = VirtualScreenHeight - (panelHeight * VirtualScreenHeight) - 8f;
             float left = Clamp(_context.Config.PatrolHud.AlprPanelX, 0, (int)Math.Max(0, maxLeft)) / 1920f;
             float top = Clamp(_context.Config.PatrolHud.AlprPanelY, 0, (int)Math.Max(0, maxTop)) / 1080f;
 

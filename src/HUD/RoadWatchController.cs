@@ -2167,7 +2167,7 @@ namespace PatrolSuite.HUD
         {
             // Converts top-left pixel boxes to the centre-based normalised coordinates the
             // renderer expects.
-            PatrolSuite.UI.TerminalRenderer.DrawRect((px + (pw / 2f)) / 1920f, (py + (ph / 2f)) / 1080f, pw / 1920f, ph / 1080f, r, g, b, a);
+            PatrolSuite.UI.TerminalRenderer.DrawRect((px + (pw / 2f)) / VirtualWidth, (py + (ph / 2f)) / VirtualHeight, pw / VirtualWidth, ph / VirtualHeight, r, g, b, a);
         }
 
         internal static void Border(float px, float py, float pw, float ph, int r, int g, int b, int a)
@@ -2186,7 +2186,7 @@ namespace PatrolSuite.HUD
 
         internal static void Txt(string text, float px, float py, float scale, int r, int g, int b, bool centered)
         {
-            PatrolSuite.UI.TerminalRenderer.DrawText(Safe(text, " "), px / 1920f, py / 1080f, scale, r, g, b, 255, centered);
+            PatrolSuite.UI.TerminalRenderer.DrawText(Safe(text, " "), px / VirtualWidth, py / VirtualHeight, scale, r, g, b, 255, centered);
         }
 
         private sealed class RoadWatchRead

@@ -191,7 +191,7 @@ namespace PatrolSuite.CompuPro.RawCanvas
             List<string> items = s.NavigationItems ?? new List<string>();
             for (int i = 0; i < items.Count; i++)
             {
-                Button(g, items[i], 590, 294 + (i * 44), 700, 34, i == s.SelectedNavigationIndex && s.SelectedAlertIndex < 0);
+                Button(g, items[i], 590, 294 + (i * 44), 700, RowHeight, i == s.SelectedNavigationIndex && s.SelectedAlertIndex < 0);
             }
 
             Text(g, "ACTIVE SHIFT", 548, 748, 14, TextDim);
@@ -831,7 +831,7 @@ namespace PatrolSuite.CompuPro.RawCanvas
         {
             Text(g, label, 588, y, 13, TextDim);
             Text(g, Shorten(Safe(value, "Unknown"), 60), 760, y, 13, valueColor);
-            y += 34;
+            y += RowHeight;
         }
 
         private void FillPx(Graphics g, float x, float y, float w, float h, Color color)

@@ -89,7 +89,7 @@ namespace PatrolSuite.Providers.Records
                 fallback.Vin = FormatVin(vinObj);
 
                 // The flags are rebuilt from scratch here, so the native hit text is dropped
-                // unless line 372 adds it back.
+                // unless the source-hit check below adds it back.
                 bool flagged = false;
                 string flags = string.Empty;
                 // "Valid", "Unknown" and no-flag statuses are not added as flags.
