@@ -240,11 +240,11 @@ namespace PatrolSuite.Tools
         {
             Color bg = active ? Color.FromArgb(225, 26, 66, 38) : Color.FromArgb(225, 32, 35, 42);
             Color border = active ? Color.FromArgb(180, 88, 215, 112) : Color.FromArgb(150, 102, 112, 126);
-            Color label2 = active ? Color.FromArgb(235, 152, 245, 154) : Color.FromArgb(200, 160, 170, 184);
+            Color labelColor = active ? Color.FromArgb(235, 152, 245, 154) : Color.FromArgb(200, 160, 170, 184);
 
             Fill(g, x, y, 27f * s, 17f * s, bg);
             Stroke(g, R(x, y, 27f * s, 17f * s), border, 1f);
-            Text(g, label, x + 13.5f * s, y + 4f * s, 7.5f * s, label2, true);
+            Text(g, label, x + 13.5f * s, y + 4f * s, 7.5f * s, labelColor, true);
         }
 
         private RectangleF ToScreen(float x, float y, float w, float h)
@@ -298,8 +298,8 @@ namespace PatrolSuite.Tools
                 // Centring shifts the anchor left by half the measured width at the actual font
                 // size. Measuring at the virtual size would offset the text on any non-1080p
                 // parent.
-                SizeF size2 = Graphics.MeasureText(Safe(text, " "), UiFont, actual);
-                p.X -= size2.Width / 2f;
+                SizeF measured = Graphics.MeasureText(Safe(text, " "), UiFont, actual);
+                p.X -= measured.Width / 2f;
             }
 
             g.DrawText(Safe(text, " "), UiFont, actual, p, color, b);

@@ -44,10 +44,10 @@ namespace PatrolSuite.Tools
             state.EndAt = Math.Max(state.EndAt, now + (uint)_random.Next(3200, 5200));
             state.NextPulseAt = now + (uint)_random.Next(850, 1350);
             state.NextSpeechAt = now + (uint)_random.Next(650, 1100);
-            // Random.Next has an exclusive upper bound, so 1151 gives 650–1150 ms and 2401 gives
+            // Random.Next has an exclusive upper bound, so the + 1 gives 650–1150 ms and
             // 1450–2400 ms.
-            state.NextEyeGuardAt = now + (uint)_random.Next(650, 1151);
-            state.EyeGuardUntil = now + (uint)_random.Next(1450, 2401);
+            state.NextEyeGuardAt = now + (uint)_random.Next(EyeGuardReapplyMinMs, EyeGuardReapplyMaxMs + 1);
+            state.EyeGuardUntil = now + (uint)_random.Next(HeavyIrritationPulseMinMs, HeavyIrritationPulseMaxMs + 1);
         }
 
         private bool CanTriggerRagdoll(uint now)
@@ -60,13 +60,13 @@ namespace PatrolSuite.Tools
             // Fixed 3 s window, where zero means no window has started yet. At most two ragdolls
             // are allowed per window, and this method only checks. The caller must increment
             // _ragdollsThisWindow and set _lastRagdollAt.
-            if (_ragdollWindowStartedAt == 0 || now - _ragdollWindowStartedAt > 3000)
+            if (_ragdollWindowStartedAt == 0 || now - _ragdollWindowStartedAt > RagdollWindowMs)
             {
                 _ragdollWindowStartedAt = now;
                 _ragdollsThisWindow = 0;
             }
 
-            return _ragdollsThisWindow < 2;
+            return _ragdollsThisWindow < MaxRagdollsPerWindow;
         }
 
         /// <summary>
@@ -112,7 +112,7 @@ namespace PatrolSuite.Tools
 
             // Fallback chain: cover eyes, then rub eyes, then a standing stagger if neither
             // animation could play.
-            if (!TryPlayCoverEyesLoop(target, _random.Next(1450, 2401)))
+            if (!TryPlayCoverEyesLoop(target, _random.Next(HeavyIrritationPulseMinMs, HeavyIrritationPulseMaxMs + 1)))
             {
                 if (!TryPlayRubEyesLoop(target, _random.Next(1250, 2100)))
                     TryPlayStandingStagger(target, _random.Next(850, 1300));
@@ -121,8 +121,8 @@ namespace PatrolSuite.Tools
             // Recording the override time lets other code see that the ped's tasks were just
             // replaced.
             state.LastTaskOverrideAt = now;
-            state.EyeGuardUntil = now + (uint)_random.Next(1450, 2401);
-            state.NextEyeGuardAt = now + (uint)_random.Next(650, 1151);
+            state.EyeGuardUntil = now + (uint)_random.Next(HeavyIrritationPulseMinMs, HeavyIrritationPulseMaxMs + 1);
+            state.NextEyeGuardAt = now + (uint)_random.Next(EyeGuardReapplyMinMs, EyeGuardReapplyMaxMs + 1);
         }
 
         /// <summary>
@@ -220,7 +220,7 @@ namespace PatrolSuite.Tools
             state.CoweredFromShielding = true;
             state.HeavyFlinchPlayed = false;
             state.NextPulseAt = Game.GameTime + (uint)_random.Next(700, 1200);
-            state.NextEyeGuardAt = Game.GameTime + (uint)_random.Next(650, 1151);
+            state.NextEyeGuardAt = Game.GameTime + (uint)_random.Next(EyeGuardReapplyMinMs, EyeGuardReapplyMaxMs + 1);
         }
 
         private void ProcessAffectedStates()
@@ -469,9 +469,8 @@ namespace PatrolSuite.Tools
             if (state.ImpactType == SprayImpactType.Face)
                 score++;
 
-            // The ragdoll cooldown constant is reused here as a face exposure threshold in
-            // milliseconds.
-            if (state.FaceExposureMs >= RagdollGlobalCooldownMs || state.BodyExposureMs >= 1300)
+            // 700 ms of face exposure or 1300 ms of body exposure earns a point.
+            if (state.FaceExposureMs >= 700 || state.BodyExposureMs >= 1300)
                 score++;
 
             // A ped that already had the sustained drop always gets this point, whatever its face
@@ -479,7 +478,7 @@ namespace PatrolSuite.Tools
             if (state.FaceExposureMs >= GetSustainedFaceDropThresholdMs() || state.SustainedDropTriggered)
                 score++;
 
-            if (state.FaceExposureMs + state.BodyExposureMs >= GetSustainedTotalDropThresholdMs() + RagdollGlobalCooldownMs)
+            if (state.FaceExposureMs + state.BodyExposureMs >= GetSustainedTotalDropThresholdMs() + 700)
                 score++;
 
             return score;
@@ -494,8 +493,8 @@ namespace PatrolSuite.Tools
             {
                 // Falls back to the player character when the sprayer no longer exists, so the
                 // task always has a ped to face.
-                Ped internalPed = SafeEntity.Exists(sprayer) ? sprayer : Game.LocalPlayer.Character;
-                target.Tasks.PutHandsUp(durationMs, internalPed);
+                Ped sprayerOrPlayer = SafeEntity.Exists(sprayer) ? sprayer : Game.LocalPlayer.Character;
+                target.Tasks.PutHandsUp(durationMs, sprayerOrPlayer);
 
                 // For pursuit suspects the pursuit AI is re-enabled, and a surrender time of 0
                 // asks LSPDFR to surrender right away instead of relying on the task.
@@ -567,10 +566,10 @@ namespace PatrolSuite.Tools
 
             try
             {
-                Ped internalPed = SafeEntity.Exists(sprayer) ? sprayer : Game.LocalPlayer.Character;
+                Ped sprayerOrPlayer = SafeEntity.Exists(sprayer) ? sprayer : Game.LocalPlayer.Character;
                 // Flees from the sprayer at an 11 m safe distance. If the native throws, a stagger
                 // of at most 1200 ms is played instead.
-                NativeFunction.Natives.TASK_SMART_FLEE_PED(target, internalPed, 11.0f, durationMs, false, false);
+                NativeFunction.Natives.TASK_SMART_FLEE_PED(target, sprayerOrPlayer, 11.0f, durationMs, false, false);
             }
             catch
             {
@@ -707,7 +706,7 @@ namespace PatrolSuite.Tools
             }
 
             // The low warning shows at most once every 4.5 s, and only while some spray remains.
-            if (_canisterUnits <= CanisterLowUnits && _canisterUnits > 0 && now - _lastLowCanisterNotice > 4500)
+            if (_canisterUnits <= CanisterLowUnits && _canisterUnits > 0 && now - _lastLowCanisterNotice > LowCanisterNoticeCooldownMs)
             {
                 _lastLowCanisterNotice = now;
                 ShowOCSubtitle("Canister low (" + GetCanisterPercent() + "%). Return to a patrol vehicle to refill.", 950);
@@ -719,7 +718,7 @@ namespace PatrolSuite.Tools
         private void ShowDryCanisterNotice(uint now)
         {
             // Limits the dry sound and subtitle to once every 850 ms while the trigger is held.
-            if (now - _lastDrySprayNotice < 850)
+            if (now - _lastDrySprayNotice < DrySprayNoticeCooldownMs)
                 return;
 
             _lastDrySprayNotice = now;
@@ -754,7 +753,7 @@ namespace PatrolSuite.Tools
 
             // The refill is applied every time, but its sound and log are limited to once every
             // 4.5 s.
-            if (now - _lastRefillNotice > 4500)
+            if (now - _lastRefillNotice > RefillNoticeCooldownMs)
             {
                 _lastRefillNotice = now;
                 PlayRefillSound();
@@ -780,7 +779,7 @@ namespace PatrolSuite.Tools
             {
             }
 
-            if (SafeEntity.Exists(_cachedRefillVehicle) && now - _lastRefillVehicleScan < 500)
+            if (SafeEntity.Exists(_cachedRefillVehicle) && now - _lastRefillVehicleScan < RefillVehicleScanIntervalMs)
             {
                 try
                 {

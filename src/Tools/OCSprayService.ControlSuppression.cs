@@ -22,16 +22,16 @@ namespace PatrolSuite.Tools
                     return;
                 }
 
-                // With units left the weapon is given OcShotSuppressionSettleMs as its ammo count;
+                // With units left the weapon is given OcWeaponLoadedAmmo as its ammo count;
                 // an empty canister gets 0, so the game refuses to fire.
-                int settleMs = _canisterUnits > 0 ? OcShotSuppressionSettleMs : 0;
+                int loadedAmmo = _canisterUnits > 0 ? OcWeaponLoadedAmmo : 0;
                 int ammo = NativeFunction.Natives.GET_AMMO_IN_PED_WEAPON<int>(player, _weaponHash);
                 // Rewrite ammo only when it disagrees with the canister: empty canister but
                 // nonzero ammo, or units left but no ammo. Calling SET_PED_AMMO every frame when
                 // they already match is avoided.
                 if ((_canisterUnits <= 0 && ammo != 0) || (_canisterUnits > 0 && ammo <= 0))
                 {
-                    NativeFunction.Natives.SET_PED_AMMO(player, _weaponHash, settleMs);
+                    NativeFunction.Natives.SET_PED_AMMO(player, _weaponHash, loadedAmmo);
                 }
             }
             catch

@@ -84,7 +84,7 @@ namespace PatrolSuite.Tools
 
             // Unsigned subtraction stays correct when the tick counter wraps. Spraying is blocked
             // for 850 ms after equipping, e.g. equipped at 10000, so input is read from 10850.
-            if (unchecked(now - _equippedSince) < 850) return false;
+            if (unchecked(now - _equippedSince) < EquipGraceMs) return false;
 
             if (IsPedSwitchingWeapon(player)) return false;
 
@@ -159,7 +159,7 @@ namespace PatrolSuite.Tools
             if (IsPedCuffedOrUnavailable(state.Target)) return;
             // Non-immediate reactions are rate-limited to one task override per 650 ms. Immediate
             // ones bypass this, and both reset the timestamp below.
-            if (!immediate && unchecked(now - state.LastTaskOverrideAt) < 650) return;
+            if (!immediate && unchecked(now - state.LastTaskOverrideAt) < TaskOverrideGraceMs) return;
 
             int exposureMs = state.FaceExposureMs + state.BodyExposureMs;
             // Random.Next excludes the upper bound, so +1 makes it inclusive. Light exposure gives
@@ -169,7 +169,7 @@ namespace PatrolSuite.Tools
 
             // Cover-eyes is tried first only for immediate hits, sustained drops or high combined
             // exposure. Otherwise the chain starts at rub-eyes.
-            if (immediate || exposureMs >= RagdollGlobalCooldownMs || state.SustainedDropTriggered)
+            if (immediate || exposureMs >= 700 || state.SustainedDropTriggered)
             {
                 played = TryPlayCoverEyesLoop(state.Target, durationMs);
             }
@@ -195,7 +195,7 @@ namespace PatrolSuite.Tools
             // Wraps with the tick counter, consistent with the unchecked comparisons elsewhere.
             state.EyeGuardUntil = unchecked(now + (uint)durationMs);
             // Next re-gesture lands 650 to 1150 ms from now, independent of the reaction length.
-            state.NextEyeGuardAt = unchecked(now + (uint)_random.Next(650, 1151));
+            state.NextEyeGuardAt = unchecked(now + (uint)_random.Next(EyeGuardReapplyMinMs, EyeGuardReapplyMaxMs + 1));
         }
 
         private void PlayOCFlinch(Ped ped, bool faceHit, int durationMs)
@@ -264,9 +264,9 @@ namespace PatrolSuite.Tools
         {
             if (!SafeEntity.Exists(ped) || ped.IsDead || ped.IsPlayer) return false;
 
-            // Clamped to at most 2600 ms but never below RagdollGlobalCooldownMs, so a short
-            // request can play longer than asked.
-            int playMs = Math.Max(RagdollGlobalCooldownMs, Math.Min(durationMs, 2600));
+            // Clamped to at most 2600 ms but never below 700 ms, so a short request can play
+            // longer than asked.
+            int playMs = Math.Max(700, Math.Min(durationMs, 2600));
             return TryPlayFirstAnimation(
                 ped,
                 playMs,
@@ -278,7 +278,7 @@ namespace PatrolSuite.Tools
         {
             if (!SafeEntity.Exists(ped) || ped.IsDead || ped.IsPlayer) return false;
 
-            int playMs = Math.Max(RagdollGlobalCooldownMs, Math.Min(durationMs, HeavyIrritationPulseMaxMs));
+            int playMs = Math.Max(700, Math.Min(durationMs, HeavyIrritationPulseMaxMs));
             return TryPlayFirstAnimation(
                 ped,
                 playMs,
@@ -291,7 +291,7 @@ namespace PatrolSuite.Tools
         {
             if (!SafeEntity.Exists(ped) || ped.IsDead || ped.IsPlayer) return false;
 
-            int playMs = Math.Max(450, Math.Min(durationMs, SelfContamExposureThresholdMs));
+            int playMs = Math.Max(450, Math.Min(durationMs, 1250));
             return TryPlayFirstAnimation(
                 ped,
                 playMs,
@@ -312,7 +312,7 @@ namespace PatrolSuite.Tools
             if (!SafeEntity.Exists(ped) || ped.IsDead || ped.IsPlayer) return false;
 
             // Stagger uses flags 0, unlike the eye reactions, which all pass 48.
-            int playMs = Math.Max(500, Math.Min(durationMs, EyeGuardReapplyMaxMs));
+            int playMs = Math.Max(500, Math.Min(durationMs, 1150));
             return TryPlayFirstAnimation(
                 ped,
                 playMs,

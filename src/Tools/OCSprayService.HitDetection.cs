@@ -114,7 +114,7 @@ namespace PatrolSuite.Tools
         {
             // Between full rebuilds, the cached list is only pruned. The prune radius of 6.2 is
             // wider than the gather radius of 5.2, so peds at the edge do not flicker in and out.
-            if (now - _lastCandidateRefresh < 350u)
+            if (now - _lastCandidateRefresh < CandidateRefreshIntervalMs)
             {
                 PruneCandidatePeds(sprayer);
                 return;
@@ -311,7 +311,7 @@ namespace PatrolSuite.Tools
                 // The end time never passes 15.5 s after the first hit. If the state started at
                 // 1000 and ends at 14200, a further face refresh would give 17400, which is
                 // clamped to 16500.
-                uint hardCap = state.StartedAt + 15500u;
+                uint hardCap = state.StartedAt + MaxRefreshExtendMs;
                 uint refreshedEnd = state.EndAt + refreshBonus;
                 state.EndAt = refreshedEnd > hardCap ? hardCap : refreshedEnd;
 
@@ -333,7 +333,7 @@ namespace PatrolSuite.Tools
             impactType = SprayImpactType.Face;
             // Random.Next excludes its upper bound, hence the +1, giving 8500 to 12500 ms
             // inclusive.
-            int durationMs = _random.Next(SymptomFaceMinMs, 12500 + 1);
+            int durationMs = _random.Next(SymptomFaceMinMs, SymptomFaceMaxMs + 1);
 
             AffectedPedState newState = new AffectedPedState
             {

@@ -140,12 +140,12 @@ namespace PatrolSuite.Tools
                 // This applies only to the next particle call, so nothing may be placed between it
                 // and the START call.
                 NativeFunction.Natives.USE_PARTICLE_FX_ASSET_NEXT_CALL(SprayParticleDict);
-                _sprayParticleHandle = (int)NativeFunction.Natives.START_PARTICLE_FX_LOOPED_ON_ENTITY<int>(
+                _sprayParticleHandle = NativeFunction.Natives.START_PARTICLE_FX_LOOPED_ON_ENTITY<int>(
                     SprayParticleName,
                     weaponEntity,
-                    SprayParticleOffsetX, 0f, 0f,
-                    SprayParticleRotX, 0f, SprayParticleRotZ,
-                    0.50f,
+                    SprayParticleOffsetX, SprayParticleOffsetY, SprayParticleOffsetZ,
+                    SprayParticleRotX, SprayParticleRotY, SprayParticleRotZ,
+                    SprayParticleScale,
                     false, false, false);
 
                 _lastParticleWeaponEntity = weaponEntity;
@@ -256,7 +256,7 @@ namespace PatrolSuite.Tools
                     Percent = visiblePercent,
                     IsSpraying = _wasSpraying || string.Equals(_lastSprayModeText, "FACE EXPOSURE", StringComparison.OrdinalIgnoreCase),
                     IsEmpty = visiblePercent <= 0,
-                    IsLow = visiblePercent > 0 && visiblePercent <= InputAim,
+                    IsLow = visiblePercent > 0 && visiblePercent <= 25,
                     ModeText = _lastSprayModeText,
                     TargetText = ShortDebugText(_lastSprayTargetName),
                     SignalText = signalText,

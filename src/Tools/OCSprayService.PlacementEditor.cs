@@ -332,16 +332,16 @@ namespace PatrolSuite.Tools
                 NudgeDisplay(dx, dy);
             }
 
-            // The wheel changes scale by 5 percent per notch. The value is clamped with the same
-            // lower bound and the 150 cap that GetDisplayBoundsPixels uses.
+            // The wheel changes scale by 5 percent per notch. The value is clamped to the same
+            // 70..150 range that GetDisplayBoundsPixels uses.
             if (IsDisabledControlJustPressed(InputMouseWheelUp))
             {
-                _context.Config.PatrolTools.OCSprayDisplayScale = Clamp(_context.Config.PatrolTools.OCSprayDisplayScale + 5, InputVehicleAttack2, 150);
+                _context.Config.PatrolTools.OCSprayDisplayScale = Clamp(_context.Config.PatrolTools.OCSprayDisplayScale + 5, 70, 150);
             }
 
             if (IsDisabledControlJustPressed(InputMouseWheelDown))
             {
-                _context.Config.PatrolTools.OCSprayDisplayScale = Clamp(_context.Config.PatrolTools.OCSprayDisplayScale - 5, InputVehicleAttack2, 150);
+                _context.Config.PatrolTools.OCSprayDisplayScale = Clamp(_context.Config.PatrolTools.OCSprayDisplayScale - 5, 70, 150);
             }
 
             DrawOCCanisterMiniDisplay(now);
@@ -429,7 +429,7 @@ namespace PatrolSuite.Tools
 
         private void GetDisplayBoundsPixels(out int left, out int top, out int width, out int height)
         {
-            float scale = Clamp(GetOCSprayDisplayScale(), InputVehicleAttack2, 150) / 100.0f;
+            float scale = Clamp(GetOCSprayDisplayScale(), 70, 150) / 100.0f;
             // At scale 100 the box is 370 by 126. At scale 150 it is 555 by 189.
             width = (int)Math.Round(370.0f * scale);
             height = (int)Math.Round(126.0f * scale);
@@ -455,7 +455,7 @@ namespace PatrolSuite.Tools
 
         private int GetOCSprayDisplayScale()
         {
-            try { return Clamp(_context.Config.PatrolTools.OCSprayDisplayScale, InputVehicleAttack2, 150); }
+            try { return Clamp(_context.Config.PatrolTools.OCSprayDisplayScale, 70, 150); }
             catch { return 100; }
         }
 

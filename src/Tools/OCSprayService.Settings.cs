@@ -23,16 +23,14 @@ namespace PatrolSuite.Tools
                 }
 
                 var percent = GetCanisterPercent();
-                // Colour bands are 10% or less, then 11 to 25%, then above 25%; the 25 threshold
-                // reuses the InputAim constant's value, so changing that constant also moves this
-                // band.
-                var borderA = percent <= 10 ? 235 : percent <= InputAim ? 235 : 255;
-                var borderG = percent <= 10 ? 80 : percent <= InputAim ? 180 : 145;
-                var borderB = percent <= 10 ? InputVehicleAttack2 : percent <= InputAim ? 80 : InputVehicleAttack2;
+                // Colour bands are 10% or less, then 11 to 25%, then above 25%.
+                var borderA = percent <= 10 ? 235 : percent <= 25 ? 235 : 255;
+                var borderG = percent <= 10 ? 80 : percent <= 25 ? 180 : 145;
+                var borderB = percent <= 10 ? 70 : percent <= 25 ? 80 : 70;
 
-                // The configured scale percent is clamped to 70..150 (the lower bound is the value
-                // of InputVehicleAttack2), so 100 draws the panel at its base size.
-                var scale = Clamp(GetOCSprayDisplayScale(), InputVehicleAttack2, 150) / 100f;
+                // The configured scale percent is clamped to 70..150, so 100 draws the panel at its
+                // base size.
+                var scale = Clamp(GetOCSprayDisplayScale(), 70, 150) / 100f;
                 // Configured position is in 1920x1080 pixels and converted to the 0..1 screen
                 // fraction the renderer takes, so it keeps its place at any resolution.
                 var x = GetOCSprayDisplayX() / 1920f;
@@ -40,21 +38,21 @@ namespace PatrolSuite.Tools
                 var boxWidth = 0.165f * scale;
                 var boxHeight = 0.086f * scale;
 
-                TerminalRenderer.DrawRect(x, y, boxWidth, boxHeight, 4, 8, StateHardLimit, InputPhoneUp);
+                TerminalRenderer.DrawRect(x, y, boxWidth, boxHeight, 4, 8, 12, 172);
                 TerminalRenderer.DrawRect(x, y - 0.040f, boxWidth, 0.005f, 255, 112, 64, 220);
 
                 TerminalRenderer.DrawText("OC SPRAY", x - 0.076f, y - 0.033f, 0.245f * scale, 255, 180, 120, 245, false);
                 TerminalRenderer.DrawText(_lastSprayModeText, x - 0.076f, y - 0.012f, 0.190f * scale, 220, 235, 245, 230, false);
 
                 var barWidth = 0.130f;
-                TerminalRenderer.DrawRect(x - 0.003f, y + 0.016f, barWidth, 0.007f, 18, InputAttack, 30, 220);
+                TerminalRenderer.DrawRect(x - 0.003f, y + 0.016f, barWidth, 0.007f, 18, 24, 30, 220);
                 // The fill bar is shifted left by half its missing width so the filled part stays
                 // left-aligned inside the track; at 40% the fill is 0.052 wide and moves 0.039
                 // left.
                 TerminalRenderer.DrawRect(x - 0.003f - ((barWidth * (1f - (percent / 100f))) / 2f), y + 0.016f, barWidth * (percent / 100f), 0.007f, borderA, borderG, borderB, 235);
-                TerminalRenderer.DrawText(((string)(percent + "% CAN")), x + 0.036f, y - 0.033f, 0.210f * scale, borderA, borderG, borderB, 245, false);
+                TerminalRenderer.DrawText((percent + "% CAN"), x + 0.036f, y - 0.033f, 0.210f * scale, borderA, borderG, borderB, 245, false);
 
-                var targetLine = ShortDebugText((string)_lastSprayTargetName);
+                var targetLine = ShortDebugText(_lastSprayTargetName);
                 // Contact quality shows only while the spray visual window is open, clamped to
                 // 0..1 first; 0.734 shows "73% CONTACT", and once the window passes the line reads
                 // READY.
@@ -66,7 +64,7 @@ namespace PatrolSuite.Tools
 
                 if (_ocSprayDebug)
                 {
-                    TerminalRenderer.DrawRect(x, y + 0.075f, 0.170f, 0.034f, 4, 8, StateHardLimit, InputMeleeAttackLight);
+                    TerminalRenderer.DrawRect(x, y + 0.075f, 0.170f, 0.034f, 4, 8, 12, 140);
                     TerminalRenderer.DrawText("DBG " + _debugLastHitText, x - 0.080f, y + 0.061f, 0.165f * scale, 235, 215, 120, 230, false);
                     TerminalRenderer.DrawText(ShortDebugText(_debugLastExposureText), x - 0.080f, y + 0.076f, 0.150f * scale, 200, 210, 220, 220, false);
                 }
@@ -107,10 +105,10 @@ namespace PatrolSuite.Tools
 
         private void RefreshDebugFlag(uint now)
         {
-            // The config flag is reread at most every 2500 ms (500 x 5), so toggling debug takes
-            // up to that long to appear; unsigned subtraction keeps the check correct across tick
+            // The config flag is reread at most every 2500 ms, so toggling debug takes up to that
+            // long to appear; unsigned subtraction keeps the check correct across tick
             // wraparound.
-            if ((now - _lastDebugRefreshAt) < RefillVehicleScanIntervalMs * 5)
+            if ((now - _lastDebugRefreshAt) < DebugRefreshIntervalMs)
             {
                 return;
             }
@@ -137,7 +135,7 @@ namespace PatrolSuite.Tools
 
             // Blinding needs at least 500 ms of face exposure or, failing that, 1300 ms of body
             // exposure.
-            if (state.FaceExposureMs < RefillVehicleScanIntervalMs ? state.BodyExposureMs < 1300 : false)
+            if (state.FaceExposureMs < 500 ? state.BodyExposureMs < 1300 : false)
             {
                 return;
             }
@@ -148,13 +146,13 @@ namespace PatrolSuite.Tools
             {
                 // A face hit degrades harder than a body hit: accuracy 5 against 12, seeing range
                 // 5 against 10, hearing 7 against 12.
-                NativeFunction.Natives.SET_PED_ACCURACY(state.Target, state.ImpactType == SprayImpactType.Face ? 5 : StateHardLimit);
+                NativeFunction.Natives.SET_PED_ACCURACY(state.Target, state.ImpactType == SprayImpactType.Face ? 5 : 12);
             }
             catch { }
 
             try
             {
-                NativeFunction.Natives.SET_PED_SEEING_RANGE(state.Target, state.ImpactType == SprayImpactType.Face ? 5f : RefillVehicleScanIntervalMs / 50f);
+                NativeFunction.Natives.SET_PED_SEEING_RANGE(state.Target, state.ImpactType == SprayImpactType.Face ? 5f : 10f);
             }
             catch { }
 
@@ -250,7 +248,7 @@ namespace PatrolSuite.Tools
             // Exposure resets even while the 9 s notice cooldown blocks the effect, so within the
             // cooldown built-up exposure is discarded rather than held.
             _selfContamExposureMs = 0;
-            if ((now - _lastSelfContamNoticeAt) < 9000u)
+            if ((now - _lastSelfContamNoticeAt) < SelfContamCooldownMs)
             {
                 return;
             }
@@ -259,7 +257,7 @@ namespace PatrolSuite.Tools
 
             try
             {
-                NativeFunction.Natives.SHAKE_GAMEPLAY_CAM("SMALL_EXPLOSION_SHAKE", SprayStreamRadiusGrowth);
+                NativeFunction.Natives.SHAKE_GAMEPLAY_CAM("SMALL_EXPLOSION_SHAKE", 0.045f);
             }
             catch { }
 
@@ -324,7 +322,7 @@ namespace PatrolSuite.Tools
             }
             catch
             {
-                return 950;
+                return SustainedFaceDropThresholdMs;
             }
         }
 
@@ -332,7 +330,7 @@ namespace PatrolSuite.Tools
         {
             // The total-exposure threshold stays 650 ms above the face threshold and never falls
             // below 1650 ms; a 2 s face setting gives 2650.
-            return Math.Max(1650, GetSustainedFaceDropThresholdMs() + 650);
+            return Math.Max(SustainedTotalDropThresholdMs, GetSustainedFaceDropThresholdMs() + 650);
         }
 
         private bool IsCanisterDisplayEnabled()

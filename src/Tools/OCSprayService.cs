@@ -110,7 +110,7 @@ namespace PatrolSuite.Tools
         private const float SprayStreamBodyRadius = 0.52f;
         private const float SprayStreamFaceRadius = 0.34f;
         private const float SprayStreamRadiusGrowth = 0.045f;
-        private const int OcShotSuppressionSettleMs = 250;
+        private const int OcWeaponLoadedAmmo = 250;
         private const string SprayParticleDict = "core";
         private const string SprayParticleName = "exp_sht_extinguisher";
         private const float SprayParticleOffsetX = 0.10f;
@@ -400,12 +400,12 @@ namespace PatrolSuite.Tools
                 }
 
                 // The second argument of GiveNewWeapon is the ammo count. A non-empty canister
-                // gets OcShotSuppressionSettleMs (250) rounds and an empty one gets 0, so the game
+                // gets OcWeaponLoadedAmmo (250) rounds and an empty one gets 0, so the game
                 // weapon has nothing to fire when the canister is dry.
-                int suppressMs = _canisterUnits > 0 ? OcShotSuppressionSettleMs : 0;
+                int loadedAmmo = _canisterUnits > 0 ? OcWeaponLoadedAmmo : 0;
                 // The true argument equips the weapon immediately, so the equip time set next
                 // matches what the player holds.
-                player.Inventory.GiveNewWeapon(_ocWeaponAsset, (short)suppressMs, true);
+                player.Inventory.GiveNewWeapon(_ocWeaponAsset, (short)loadedAmmo, true);
                 _weaponPackAvailable = true;
                 _equippedSince = Game.GameTime;
                 SyncOCWeaponAmmo(player);
