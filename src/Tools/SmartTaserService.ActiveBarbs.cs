@@ -138,11 +138,10 @@ namespace PatrolSuite.Tools
 
             try
             {
-                Vector3 fireStart = start;
                 Vector3 fireEnd = start + (Normalize(direction) * ProbeMaxRange);
                 float bodyHitDistance;
 
-                if (TryFindProjectileBodyHit(ped, fireStart, fireEnd, out hitPoint, out bodyHitDistance))
+                if (TryFindProjectileBodyHit(ped, start, fireEnd, out hitPoint, out bodyHitDistance))
                 {
                     projection = Distance(start, hitPoint);
                     rayDistance = bodyHitDistance;
@@ -171,9 +170,7 @@ namespace PatrolSuite.Tools
                     chance = maxChance;
 
                 int roll = _random.Next(1, 101);
-                bool passed = roll <= chance;
-
-                return passed;
+                return roll <= chance;
             }
             catch
             {
@@ -206,8 +203,8 @@ namespace PatrolSuite.Tools
             try
             {
                 // Lateral spread grows with range. At 5 m: 0.052 + 0.0475 = 0.0995 m, then capped
-                // at ProbeLaneDistanceScale.
-                float lateralMeters = ClampFloat(0.052f + (distance * 0.0095f), 0.052f, ProbeLaneDistanceScale);
+                // at 0.155 m.
+                float lateralMeters = ClampFloat(0.052f + (distance * 0.0095f), 0.052f, 0.155f);
                 Vector3 target3dCenter = (target.Position + leftOffset + (target.Position + rightOffset)) * 0.5f;
                 Vector3 localCenter = target3dCenter - target.Position;
 

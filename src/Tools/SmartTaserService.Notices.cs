@@ -188,9 +188,8 @@ private bool IsPlayerNearBarbedTarget(Ped player, float range)
 
 private void ShowRemoveBarbsPromptIfNeeded(Ped player, float distance)
 {
-    // The prompt is shown only while barbs are active and the player is within
-    // ProbeSplitBaseRadius.
-    if (!HasActiveBarbs || distance > ProbeSplitBaseRadius)
+    // The prompt is shown only while barbs are active and the player is within 2.15 m.
+    if (!HasActiveBarbs || distance > 2.15f)
     {
         return;
     }
@@ -207,7 +206,7 @@ private void ShowRemoveBarbsPromptIfNeeded(Ped player, float distance)
     Vector3 bubblePosition = GetSmartTaserBarbPromptPosition(target);
     PatrolSuite.UI.PromptBubbleRenderer.DrawWorldBubble(
         bubblePosition,
-        SmartTaserSpacedAudioFolderName,
+        "Smart Taser",
         "Press " + keyLabel + " to remove barbs",
         6.5f,
         PatrolSuite.UI.PromptBubbleType.Taser);
@@ -236,24 +235,24 @@ private static Vector3 GetSmartTaserBarbPromptPosition(Ped target)
             return Vector3.Zero;
         }
 
-        Vector3 central = target.Position;
+        Vector3 root = target.Position;
         // These offsets are used only when a bone lookup fails, so the height rule below still has
         // two points to work with.
-        Vector3 fallbackRight = central + new Vector3(0.0f, 0.0f, 0.62f);
-        Vector3 fallbackLeft = central + new Vector3(0.0f, 0.0f, 0.88f);
-        Vector3 right = GetPedBonePoint(target, 24818, fallbackRight);
-        Vector3 left = GetPedBonePoint(target, 31086, fallbackLeft);
-        // Blend 62% root and 38% first bone point horizontally. Example: root X 0, bone X 1.0
+        Vector3 chestFallback = root + new Vector3(0.0f, 0.0f, 0.62f);
+        Vector3 headFallback = root + new Vector3(0.0f, 0.0f, 0.88f);
+        Vector3 chest = GetPedBonePoint(target, 24818, chestFallback);
+        Vector3 head = GetPedBonePoint(target, 31086, headFallback);
+        // Blend 62% root and 38% chest bone point horizontally. Example: root X 0, bone X 1.0
         // gives X 0.38.
-        float x = (central.X * 0.62f) + (right.X * 0.38f);
-        float y = (central.Y * 0.62f) + (right.Y * 0.38f);
+        float x = (root.X * 0.62f) + (chest.X * 0.38f);
+        float y = (root.Y * 0.62f) + (chest.Y * 0.38f);
         // Lift the prompt 0.24 above the higher of the two bone points, but never below 0.96 above
         // the root. Example: root Z 10.0 and bones at 10.7 and 10.9 give max(11.14, 10.96) =
         // 11.14.
-        float z = Math.Max(Math.Max(right.Z, left.Z) + 0.24f, central.Z + 0.96f);
+        float z = Math.Max(Math.Max(chest.Z, head.Z) + 0.24f, root.Z + 0.96f);
         // Cap the prompt at 1.92 above the root so a bad bone reading cannot float it off the
         // body.
-        float maxZ = central.Z + 1.92f;
+        float maxZ = root.Z + 1.92f;
         if (z > maxZ)
         {
             z = maxZ;
@@ -280,7 +279,7 @@ private void ShowDryFireNotice()
 {
     // Repeat dry-fire feedback is throttled to once per 900 ms. Sound and notice are suppressed
     // together.
-    if (Game.GameTime - _lastDryFireNoticeTime < 900)
+    if (Game.GameTime - _lastDryFireNoticeTime < DryFireNoticeCooldownMs)
     {
         return;
     }
@@ -299,7 +298,7 @@ private void ShowBarbNotice(string message)
 
     // Barb notices share a 900 ms throttle. Empty messages are dropped before they can consume the
     // window.
-    if (Game.GameTime - _lastBarbNoticeTime < 900)
+    if (Game.GameTime - _lastBarbNoticeTime < BarbNoticeCooldownMs)
     {
         return;
     }
@@ -311,7 +310,7 @@ private void ShowBarbNotice(string message)
 private void ShowVehicleReloadNotice()
 {
     // Reload notices throttle at 2500 ms.
-    if (Game.GameTime - _lastVehicleReloadNoticeTime < 2500)
+    if (Game.GameTime - _lastVehicleReloadNoticeTime < VehicleReloadNoticeCooldownMs)
     {
         return;
     }

@@ -70,11 +70,11 @@ namespace PatrolSuite.Tools
             {
                 for (Int32 i = 1; i <= 7; i++)
                 {
-                    // Seven point lights are placed along the beam, each spaced ArcRange farther
-                    // out after a 0.85 lead. Intensity rises and range shrinks with i.
-                    Vector3 cone = spotStart + (direction * (0.85f + ((Single)i * ArcRange)));
-                    Single intensity = 2.7f + ((Single)i * ProbeMaxSpreadMeters);
-                    Single range = ProbeSplitBaseRadius - ((Single)i * ProbeHeadCapsuleRadius);
+                    // Seven point lights are placed along the beam, each spaced 1.65 farther out
+                    // after a 0.85 lead. Intensity rises and range shrinks with i.
+                    Vector3 cone = spotStart + (direction * (0.85f + ((Single)i * 1.65f)));
+                    Single intensity = 2.7f + ((Single)i * 0.42f);
+                    Single range = 2.15f - ((Single)i * 0.170f);
                     // The range is kept at 0.65 or more so the far lights never get a zero or
                     // negative range.
                     if (range < 0.65f) range = 0.65f;

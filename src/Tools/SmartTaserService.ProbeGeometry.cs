@@ -23,10 +23,10 @@ namespace PatrolSuite.Tools
                 float tinyPulse = (float)Math.Sin(Game.GameTime * 0.028f) * 0.035f;
 
                 Vector3 a = point + new Vector3(-0.055f + tinyPulse, 0.010f, 0.030f);
-                Vector3 b = point + new Vector3(ProbeDirectionSpread - tinyPulse, -0.012f, -0.020f);
+                Vector3 b = point + new Vector3(0.060f - tinyPulse, -0.012f, -0.020f);
 
                 Vector3 c = point + new Vector3(0.018f, -0.058f + tinyPulse, 0.045f);
-                Vector3 d = point + new Vector3(-0.020f, ProbeDirectionSpread - tinyPulse, -0.035f);
+                Vector3 d = point + new Vector3(-0.020f, 0.060f - tinyPulse, -0.035f);
 
                 Vector3 e = point + new Vector3(0.028f, 0.018f, 0.070f);
                 Vector3 f = point + new Vector3(-0.032f, -0.016f, -0.060f);
@@ -264,7 +264,7 @@ namespace PatrolSuite.Tools
             Vector3 right = GetGameplayCameraRightVector();
             Vector3 up = GetGameplayCameraUpVector();
 
-            Vector3 first;
+            Vector3 muzzle;
             if (IsFirstPersonCamera())
             {
                 try
@@ -272,7 +272,7 @@ namespace PatrolSuite.Tools
                     Vector3 cameraPosition = GetGameplayCameraPosition();
                     // In first person the camera sits near the weapon, so the muzzle is placed
                     // 0.54 forward, slightly right and slightly down.
-                    first = cameraPosition + (forward * 0.54f) + (right * 0.082f) - (up * 0.112f);
+                    muzzle = cameraPosition + (forward * 0.54f) + (right * 0.082f) - (up * 0.112f);
                 }
                 catch
                 {
@@ -287,14 +287,14 @@ namespace PatrolSuite.Tools
                                 0.030f,
                                 -0.034f);
 
-                            first = handHint + (forward * 0.115f) + (right * 0.075f) - (up * 0.010f);
+                            muzzle = handHint + (forward * 0.115f) + (right * 0.075f) - (up * 0.010f);
                         }
                         catch
                         {
                             try
                             {
                                 Vector3 pos = GetGameplayCameraPosition();
-                                first = pos + (forward * 0.46f) + (right * 0.165f) - (up * 0.140f);
+                                muzzle = pos + (forward * 0.46f) + (right * 0.165f) - (up * 0.140f);
                             }
                             catch
                             {
@@ -302,11 +302,11 @@ namespace PatrolSuite.Tools
                                 {
                                     // Chest-height point on the player, matching the default used
                                     // for target hit points.
-                                    first = player.Position + new Vector3(0f, 0f, 0.82f);
+                                    muzzle = player.Position + new Vector3(0f, 0f, 0.82f);
                                 }
                                 else
                                 {
-                                    first = new Vector3(0f, 0f, 0f);
+                                    muzzle = new Vector3(0f, 0f, 0f);
                                 }
                             }
                         }
@@ -316,17 +316,17 @@ namespace PatrolSuite.Tools
                         try
                         {
                             Vector3 pos = GetGameplayCameraPosition();
-                            first = pos + (forward * 0.46f) + (right * 0.165f) - (up * 0.140f);
+                            muzzle = pos + (forward * 0.46f) + (right * 0.165f) - (up * 0.140f);
                         }
                         catch
                         {
                             if (SafeEntity.Exists(player))
                             {
-                                first = player.Position + new Vector3(0f, 0f, 0.82f);
+                                muzzle = player.Position + new Vector3(0f, 0f, 0.82f);
                             }
                             else
                             {
-                                first = new Vector3(0f, 0f, 0f);
+                                muzzle = new Vector3(0f, 0f, 0f);
                             }
                         }
                     }
@@ -345,18 +345,18 @@ namespace PatrolSuite.Tools
                             0.030f,
                             -0.034f);
 
-                        first = handHint + (forward * 0.115f) + (right * 0.075f) - (up * 0.010f);
+                        muzzle = handHint + (forward * 0.115f) + (right * 0.075f) - (up * 0.010f);
                     }
                     catch
                     {
                         try
                         {
                             Vector3 pos = GetGameplayCameraPosition();
-                            first = pos + (forward * 0.46f) + (right * 0.165f) - (up * 0.140f);
+                            muzzle = pos + (forward * 0.46f) + (right * 0.165f) - (up * 0.140f);
                         }
                         catch
                         {
-                            first = player.Position + new Vector3(0f, 0f, 0.82f);
+                            muzzle = player.Position + new Vector3(0f, 0f, 0.82f);
                         }
                     }
                 }
@@ -365,22 +365,22 @@ namespace PatrolSuite.Tools
                     try
                     {
                         Vector3 pos = GetGameplayCameraPosition();
-                        first = pos + (forward * 0.46f) + (right * 0.165f) - (up * 0.140f);
+                        muzzle = pos + (forward * 0.46f) + (right * 0.165f) - (up * 0.140f);
                     }
                     catch
                     {
                         if (SafeEntity.Exists(player))
                         {
-                            first = player.Position + new Vector3(0f, 0f, 0.82f);
+                            muzzle = player.Position + new Vector3(0f, 0f, 0.82f);
                         }
                         else
                         {
-                            first = new Vector3(0f, 0f, 0f);
+                            muzzle = new Vector3(0f, 0f, 0f);
                         }
                     }
                 }
             }
-            return first;
+            return muzzle;
         }
 
         /// <summary>

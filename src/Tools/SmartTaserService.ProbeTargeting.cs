@@ -60,7 +60,7 @@ namespace PatrolSuite.Tools
             try
             {
                 Ped aimed = GetCurrentAimedPed();
-                if (!SafeEntity.Exists(player) || !SafeEntity.Exists(aimed) || ((Entity)aimed).IsDead || IsPedInAnyVehicle(aimed)) return;
+                if (!SafeEntity.Exists(player) || !SafeEntity.Exists(aimed) || aimed.IsDead || IsPedInAnyVehicle(aimed)) return;
                 if (!IsAimedShotPlausible(player, aimed, start, centerDirection)) return;
                 // A dart already on another ped means the shot was split on purpose, and pulling
                 // it back would undo that.
@@ -157,12 +157,12 @@ namespace PatrolSuite.Tools
 
             try
             {
-                if (!SafeEntity.Exists(target) || ((Entity)target).IsDead) return attachment;
+                if (!SafeEntity.Exists(target) || target.IsDead) return attachment;
 
                 attachment.Attached = true;
                 attachment.Target = target;
                 attachment.WorldPoint = hitPoint;
-                attachment.Offset = hitPoint - ((Entity)target).Position;
+                attachment.Offset = hitPoint - target.Position;
                 SetProbeAttachmentBoneData(target, hitPoint, ref attachment);
             }
             catch { }
@@ -187,7 +187,7 @@ namespace PatrolSuite.Tools
 
                 // The fallbacks chain from an estimated root 0.82 m above the ped position, so a
                 // ped with no resolvable bones still gets a rough upright skeleton.
-                Vector3 root = ((Entity)ped).Position + new Vector3(0f, 0f, 0.82f);
+                Vector3 root = ped.Position + new Vector3(0f, 0f, 0.82f);
                 Vector3 spine2 = GetPedBonePoint(ped, 24818, root + new Vector3(0f, 0f, 0.10f));
                 Vector3 pelvis = GetPedBonePoint(ped, 11816, root - new Vector3(0f, 0f, 0.22f));
                 Vector3 head = GetPedBonePoint(ped, 31086, root + new Vector3(0f, 0f, 0.54f));
@@ -199,7 +199,7 @@ namespace PatrolSuite.Tools
                 Vector3 rightThigh = GetPedBonePoint(ped, 58271, pelvis);
                 Vector3 leftFoot = GetPedBonePoint(ped, 36864, leftThigh);
                 Vector3 rightFoot = GetPedBonePoint(ped, 63931, rightThigh);
-                float pedDistance = Distance(segmentStart, ((Entity)ped).Position);
+                float pedDistance = Distance(segmentStart, ped.Position);
                 float dartRadius = GetProbeDartHitboxRadius(pedDistance);
                 // Negative extraRadius is ignored, so the silhouette can only grow. For example,
                 // dartRadius 0.10 with extraRadius 0.05 gives expansion 0.15, and the torso
@@ -211,13 +211,13 @@ namespace PatrolSuite.Tools
 
                 CheckProbeCapsule(segmentStart, segmentEnd, pelvis, spine2, 0.365f + expansion, 0f, ref bestPoint, ref bestScore);
                 CheckProbeCapsule(segmentStart, segmentEnd, spine2, head, 0.245f + expansion, 0.08f, ref bestPoint, ref bestScore);
-                CheckProbeSphere(segmentStart, segmentEnd, spine2, 0.405f + expansion, ProbeCloseSpreadMeters, ref bestPoint, ref bestScore);
+                CheckProbeSphere(segmentStart, segmentEnd, spine2, 0.405f + expansion, 0.020f, ref bestPoint, ref bestScore);
                 CheckProbeSphere(segmentStart, segmentEnd, pelvis, 0.355f + expansion, 0.05f, ref bestPoint, ref bestScore);
 
                 CheckProbeCapsule(segmentStart, segmentEnd, spine2, leftUpperArm, 0.165f + expansion, 0.13f, ref bestPoint, ref bestScore);
                 CheckProbeCapsule(segmentStart, segmentEnd, spine2, rightUpperArm, 0.165f + expansion, 0.13f, ref bestPoint, ref bestScore);
-                CheckProbeCapsule(segmentStart, segmentEnd, leftUpperArm, leftHand, ProbeLimbCapsuleRadius + expansion, ProbeHeadCapsuleRadius, ref bestPoint, ref bestScore);
-                CheckProbeCapsule(segmentStart, segmentEnd, rightUpperArm, rightHand, ProbeLimbCapsuleRadius + expansion, ProbeHeadCapsuleRadius, ref bestPoint, ref bestScore);
+                CheckProbeCapsule(segmentStart, segmentEnd, leftUpperArm, leftHand, ProbeLimbCapsuleRadius + expansion, 0.170f, ref bestPoint, ref bestScore);
+                CheckProbeCapsule(segmentStart, segmentEnd, rightUpperArm, rightHand, ProbeLimbCapsuleRadius + expansion, 0.170f, ref bestPoint, ref bestScore);
 
                 CheckProbeCapsule(segmentStart, segmentEnd, pelvis, leftThigh, 0.19f + expansion, 0.12f, ref bestPoint, ref bestScore);
                 CheckProbeCapsule(segmentStart, segmentEnd, pelvis, rightThigh, 0.19f + expansion, 0.12f, ref bestPoint, ref bestScore);
@@ -322,9 +322,9 @@ namespace PatrolSuite.Tools
                 if (distance < 1.0f) distance = 1.0f;
                 float meters = 0.065f + distance * 0.026f;
                 meters = ClampFloat(meters, 0.065f, 0.72f);
-                return ClampFloat(meters / distance, 0.010f, 0.085f);
+                return ClampFloat(meters / distance, 0.010f, ProbeVerticalSpread);
             }
-            catch { return 0.085f; }
+            catch { return ProbeVerticalSpread; }
         }
 
         /// <summary>
@@ -386,9 +386,9 @@ namespace PatrolSuite.Tools
 
                 foreach (Ped ped in peds)
                 {
-                    if (!SafeEntity.Exists(ped) || ReferenceEquals(ped, player) || ((Entity)ped).IsDead || IsPedInAnyVehicle(ped)) continue;
+                    if (!SafeEntity.Exists(ped) || ReferenceEquals(ped, player) || ped.IsDead || IsPedInAnyVehicle(ped)) continue;
 
-                    float playerDistance = ((Entity)player).DistanceTo((ISpatial)ped);
+                    float playerDistance = player.DistanceTo(ped);
                     if (playerDistance > maxRange) continue;
 
                     Vector3 point = GetBestTaserHitPoint(player, ped);
@@ -431,7 +431,7 @@ namespace PatrolSuite.Tools
 
                 Ped best = null;
                 float bestScore = float.MaxValue;
-                float anchorDistance = ((Entity)player).DistanceTo((ISpatial)anchor);
+                float anchorDistance = player.DistanceTo(anchor);
                 float splitRadius = ClampFloat(ProbeSplitBaseRadius + anchorDistance * ProbeSplitDistanceScale, ProbeSplitBaseRadius, ProbeSplitMaxRadius);
                 float spread = GetProbeAngularSpread(anchorDistance);
                 float verticalSpread = GetProbeVerticalAngularSpread(anchorDistance);
@@ -443,17 +443,17 @@ namespace PatrolSuite.Tools
 
                 foreach (Ped ped in peds)
                 {
-                    if (!SafeEntity.Exists(ped) || ReferenceEquals(ped, player) || ReferenceEquals(ped, anchor) || ((Entity)ped).IsDead || IsPedInAnyVehicle(ped)) continue;
+                    if (!SafeEntity.Exists(ped) || ReferenceEquals(ped, player) || ReferenceEquals(ped, anchor) || ped.IsDead || IsPedInAnyVehicle(ped)) continue;
                     if ((current.Left.Attached && SafeEntity.Exists(current.Left.Target) && ReferenceEquals(current.Left.Target, ped)) ||
                         (current.Right.Attached && SafeEntity.Exists(current.Right.Target) && ReferenceEquals(current.Right.Target, ped)))
                     {
                         continue;
                     }
 
-                    float playerDistance = ((Entity)player).DistanceTo((ISpatial)ped);
+                    float playerDistance = player.DistanceTo(ped);
                     if (playerDistance > ProbeMaxRange) continue;
 
-                    float anchorPedDistance = ((Entity)anchor).DistanceTo((ISpatial)ped);
+                    float anchorPedDistance = anchor.DistanceTo(ped);
                     if (anchorPedDistance > splitRadius) continue;
 
                     Vector3 hit;
@@ -465,16 +465,16 @@ namespace PatrolSuite.Tools
                     float allowedLane = ClampFloat(ProbeLaneBaseWindow + playerDistance * ProbeLaneDistanceScale, ProbeLaneBaseWindow, ProbeLaneMaxWindow);
                     if (lateral > allowedLane) continue;
 
-                    Vector3 side = ((Entity)ped).Position - ((Entity)anchor).Position;
+                    Vector3 side = ped.Position - anchor.Position;
                     float sideValue = Dot(side, right);
                     // A ped on the side matching the dart, past a 0.08 m dead band, gets no
                     // penalty. Anything else gets +0.55, so a wrong-side ped wins only if it is
                     // clearly closer to the lane.
                     float wrongSidePenalty = (leftProbe && sideValue < -0.08f) || (!leftProbe && sideValue > 0.08f) ? 0.0f : 0.55f;
 
-                    // Lateral error is weighted by ProbeLaneBaseWindow, anchor proximity by 0.22
-                    // per metre, and depth only slightly at 0.03 per metre.
-                    float score = lateral * ProbeLaneBaseWindow + anchorPedDistance * 0.22f + along * 0.03f + wrongSidePenalty;
+                    // Lateral error is weighted by 1.30, anchor proximity by 0.22 per metre, and
+                    // depth only slightly at 0.03 per metre.
+                    float score = lateral * 1.30f + anchorPedDistance * 0.22f + along * 0.03f + wrongSidePenalty;
                     if (score < bestScore)
                     {
                         bestScore = score;
@@ -509,8 +509,8 @@ namespace PatrolSuite.Tools
         {
             try
             {
-                if (!SafeEntity.Exists(player) || !SafeEntity.Exists(target) || ((Entity)target).IsDead || IsPedInAnyVehicle(target)) return false;
-                float playerDistance = ((Entity)player).DistanceTo((ISpatial)target);
+                if (!SafeEntity.Exists(player) || !SafeEntity.Exists(target) || target.IsDead || IsPedInAnyVehicle(target)) return false;
+                float playerDistance = player.DistanceTo(target);
                 if (playerDistance > ProbeMaxRange) return false;
 
                 Vector3 point = GetBestTaserHitPoint(player, target);
@@ -539,7 +539,7 @@ namespace PatrolSuite.Tools
 
                 // The fallback passed for the bone position is the point implied by the root
                 // offset, which is the hit point itself if the bone cannot be read.
-                Vector3 bonePosition = GetPedBonePoint(target, boneId, ((Entity)target).Position + attachment.Offset);
+                Vector3 bonePosition = GetPedBonePoint(target, boneId, target.Position + attachment.Offset);
                 attachment.BoneId = boneId;
                 attachment.BoneOffset = worldPoint - bonePosition;
             }
@@ -575,7 +575,7 @@ namespace PatrolSuite.Tools
 
                 int best = 0;
                 float bestDistance = float.MaxValue;
-                Vector3 root = ((Entity)target).Position + new Vector3(0f, 0f, 0.82f);
+                Vector3 root = target.Position + new Vector3(0f, 0f, 0.82f);
 
                 for (int i = 0; i < bones.Length; i++)
                 {
@@ -603,18 +603,18 @@ namespace PatrolSuite.Tools
 
             try
             {
-                if (!SafeEntity.Exists(player) || !SafeEntity.Exists(target) || ((Entity)target).IsDead) return attachment;
+                if (!SafeEntity.Exists(player) || !SafeEntity.Exists(target) || target.IsDead) return attachment;
 
                 Vector3 bestPoint = GetBestTaserHitPoint(player, target);
                 float spread = GetProbeSpread(player, target);
-                Vector3 offset = bestPoint - ((Entity)target).Position;
+                Vector3 offset = bestPoint - target.Position;
                 offset.X += leftProbe ? -spread : spread;
                 offset.Z += leftProbe ? 0.030f : -0.030f;
 
                 attachment.Attached = true;
                 attachment.Target = target;
                 attachment.Offset = offset;
-                attachment.WorldPoint = ((Entity)target).Position + offset;
+                attachment.WorldPoint = target.Position + offset;
                 SetProbeAttachmentBoneData(target, attachment.WorldPoint, ref attachment);
             }
             catch { }
@@ -630,13 +630,13 @@ namespace PatrolSuite.Tools
         {
             try
             {
-                if (!SafeEntity.Exists(player) || !SafeEntity.Exists(aimedPed) || ((Entity)aimedPed).IsDead || IsPedInAnyVehicle(aimedPed)) return;
-                float playerDistance = ((Entity)player).DistanceTo((ISpatial)aimedPed);
+                if (!SafeEntity.Exists(player) || !SafeEntity.Exists(aimedPed) || aimedPed.IsDead || IsPedInAnyVehicle(aimedPed)) return;
+                float playerDistance = player.DistanceTo(aimedPed);
                 if (playerDistance > ProbeMaxRange) return;
 
                 Vector3 targetPoint = GetBestTaserHitPoint(player, aimedPed);
                 float lateral = DistancePointToRay(targetPoint, start, direction);
-                float allowed = ClampFloat(0.0f + playerDistance * ProbeCloseSpreadMeters, 0.45f, 1.05f);
+                float allowed = ClampFloat(0.0f + playerDistance * 0.020f, 0.45f, 1.05f);
                 if (lateral > allowed) return;
 
                 if (!result.Left.Attached) result.Left = CreateBackfilledProbeAttachment(player, aimedPed, true);
@@ -653,18 +653,18 @@ namespace PatrolSuite.Tools
             ProbeAttachment attachment = new ProbeAttachment();
             try
             {
-                if (!SafeEntity.Exists(player) || !SafeEntity.Exists(target) || ((Entity)target).IsDead) return attachment;
+                if (!SafeEntity.Exists(player) || !SafeEntity.Exists(target) || target.IsDead) return attachment;
 
                 Vector3 bestPoint = GetBestTaserHitPoint(player, target);
                 float spread = GetProbeSpread(player, target);
-                Vector3 offset = bestPoint - ((Entity)target).Position;
+                Vector3 offset = bestPoint - target.Position;
                 offset.X += leftProbe ? -spread : spread;
                 offset.Z += leftProbe ? 0.018f : -0.018f;
 
                 attachment.Attached = true;
                 attachment.Target = target;
                 attachment.Offset = offset;
-                attachment.WorldPoint = ((Entity)target).Position + offset;
+                attachment.WorldPoint = target.Position + offset;
                 SetProbeAttachmentBoneData(target, attachment.WorldPoint, ref attachment);
             }
             catch { }
@@ -688,7 +688,7 @@ namespace PatrolSuite.Tools
                 if (configuredSuccess < 1) configuredSuccess = 1;
                 if (configuredSuccess > 100) configuredSuccess = 100;
 
-                float playerDistance = SafeEntity.Exists(player) ? ((Entity)player).DistanceTo((ISpatial)referenceTarget) : 0f;
+                float playerDistance = SafeEntity.Exists(player) ? player.DistanceTo(referenceTarget) : 0f;
                 int shotChance = configuredSuccess;
 
                 if (playerDistance > 7.5f)
@@ -723,12 +723,12 @@ namespace PatrolSuite.Tools
                 if (result.Left.Attached && SafeEntity.Exists(result.Left.Target))
                 {
                     target = result.Left.Target;
-                    targetDistance = SafeEntity.Exists(player) ? ((Entity)player).DistanceTo((ISpatial)result.Left.Target) : 0f;
+                    targetDistance = SafeEntity.Exists(player) ? player.DistanceTo(result.Left.Target) : 0f;
                 }
 
                 if (result.Right.Attached && SafeEntity.Exists(result.Right.Target))
                 {
-                    float rightDistance = SafeEntity.Exists(player) ? ((Entity)player).DistanceTo((ISpatial)result.Right.Target) : 0f;
+                    float rightDistance = SafeEntity.Exists(player) ? player.DistanceTo(result.Right.Target) : 0f;
                     if (!SafeEntity.Exists(target) || rightDistance < targetDistance)
                     {
                         target = result.Right.Target;
@@ -763,24 +763,24 @@ namespace PatrolSuite.Tools
 
                 foreach (Ped ped in peds)
                 {
-                    if (!SafeEntity.Exists(ped) || ReferenceEquals(ped, player) || ((Entity)ped).IsDead || IsPedInAnyVehicle(ped)) continue;
+                    if (!SafeEntity.Exists(ped) || ReferenceEquals(ped, player) || ped.IsDead || IsPedInAnyVehicle(ped)) continue;
 
                     // 9999 is only a placeholder, since both branches assign it.
                     float playerDistance = 9999f;
 
                     try
                     {
-                        playerDistance = ((Entity)player).DistanceTo((ISpatial)ped);
+                        playerDistance = player.DistanceTo(ped);
                     }
                     catch
                     {
-                        playerDistance = Distance(start, ((Entity)ped).Position);
+                        playerDistance = Distance(start, ped.Position);
                     }
 
                     // The 34 m cull is independent of ProbeMaxRange and only limits the work done.
                     if (playerDistance > 34f) continue;
 
-                    Vector3 root = ((Entity)ped).Position + new Vector3(0f, 0f, 0.86f);
+                    Vector3 root = ped.Position + new Vector3(0f, 0f, 0.86f);
                     float along;
                     float root2D = DistancePointToRayWithProjection(root, start, direction, out along);
 
@@ -805,7 +805,7 @@ namespace PatrolSuite.Tools
                         attachment.Attached = true;
                         attachment.Target = ped;
                         attachment.WorldPoint = hit;
-                        attachment.Offset = hit - ((Entity)ped).Position;
+                        attachment.Offset = hit - ped.Position;
                         SetProbeAttachmentBoneData(ped, hit, ref attachment);
                     }
                 }
@@ -839,7 +839,7 @@ namespace PatrolSuite.Tools
             {
                 if (!SafeEntity.Exists(ped)) return false;
 
-                Vector3 root = ((Entity)ped).Position + new Vector3(0f, 0f, 0.82f);
+                Vector3 root = ped.Position + new Vector3(0f, 0f, 0.82f);
                 Vector3 spine2 = GetPedBonePoint(ped, 24818, root + new Vector3(0f, 0f, 0.10f));
                 Vector3 pelvis = GetPedBonePoint(ped, 11816, root - new Vector3(0f, 0f, 0.22f));
                 Vector3 head = GetPedBonePoint(ped, 31086, root + new Vector3(0f, 0f, 0.54f));
@@ -851,7 +851,7 @@ namespace PatrolSuite.Tools
                 Vector3 rightThigh = GetPedBonePoint(ped, 58271, pelvis);
                 Vector3 leftFoot = GetPedBonePoint(ped, 36864, leftThigh);
                 Vector3 rightFoot = GetPedBonePoint(ped, 63931, rightThigh);
-                float pedDistance = Distance(segmentStart, ((Entity)ped).Position);
+                float pedDistance = Distance(segmentStart, ped.Position);
                 float dartRadius = GetProbeDartHitboxRadius(pedDistance);
 
                 Vector3 bestPoint = Vector3.Zero;
@@ -869,8 +869,8 @@ namespace PatrolSuite.Tools
 
                 CheckProbeCapsule(segmentStart, segmentEnd, pelvis, leftThigh, 0.150f + dartRadius, 0.130f, ref bestPoint, ref bestScore);
                 CheckProbeCapsule(segmentStart, segmentEnd, pelvis, rightThigh, 0.150f + dartRadius, 0.130f, ref bestPoint, ref bestScore);
-                CheckProbeCapsule(segmentStart, segmentEnd, leftThigh, leftFoot, 0.125f + dartRadius, ProbeHeadCapsuleRadius, ref bestPoint, ref bestScore);
-                CheckProbeCapsule(segmentStart, segmentEnd, rightThigh, rightFoot, 0.125f + dartRadius, ProbeHeadCapsuleRadius, ref bestPoint, ref bestScore);
+                CheckProbeCapsule(segmentStart, segmentEnd, leftThigh, leftFoot, 0.125f + dartRadius, 0.170f, ref bestPoint, ref bestScore);
+                CheckProbeCapsule(segmentStart, segmentEnd, rightThigh, rightFoot, 0.125f + dartRadius, 0.170f, ref bestPoint, ref bestScore);
                 CheckProbeSphere(segmentStart, segmentEnd, head, 0.140f + dartRadius * 0.7f, 0.280f, ref bestPoint, ref bestScore);
 
                 if (bestScore < float.MaxValue)
@@ -893,9 +893,9 @@ namespace PatrolSuite.Tools
         {
             try
             {
-                return ClampFloat(0.085f + Math.Max(0.0f, distance) * ProbeDartHitboxDistanceScale, 0.085f, ProbeDartHitboxMaxRadius);
+                return ClampFloat(ProbeDartHitboxCloseRadius + Math.Max(0.0f, distance) * ProbeDartHitboxDistanceScale, ProbeDartHitboxCloseRadius, ProbeDartHitboxMaxRadius);
             }
-            catch { return 0.085f; }
+            catch { return ProbeDartHitboxCloseRadius; }
         }
 
         /// <summary>

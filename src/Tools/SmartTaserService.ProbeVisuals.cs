@@ -103,9 +103,9 @@ namespace PatrolSuite.Tools
                 byte red = energized ? (byte)255 : (byte)220;
                 byte green = energized ? (byte)246 : (byte)216;
                 byte blue = energized ? (byte)235 : (byte)178;
-                // The idle probe size follows ProbeCloseSpreadMeters, while energized probes use a
-                // fixed 0.032 plus a larger 0.058 halo.
-                float scale = energized ? 0.032f : ProbeCloseSpreadMeters;
+                // Idle probes are drawn at 0.020, while energized probes use a fixed 0.032 plus a
+                // larger 0.058 halo.
+                float scale = energized ? 0.032f : 0.020f;
 
                 if (energized)
                 {

@@ -52,7 +52,7 @@ namespace PatrolSuite.Tools
         {
             // GameTime is in milliseconds, so the notice shows at most once every 1100 ms however
             // often firing is blocked.
-            if (Rage.Game.GameTime - _lastExternalSafetyNoticeTime < 1100)
+            if (Rage.Game.GameTime - _lastExternalSafetyNoticeTime < ExternalSafetyNoticeCooldownMs)
             {
                 return;
             }

@@ -600,7 +600,7 @@ namespace PatrolSuite.Tools
 
             Keys removeKey = _context.Config.PatrolTools.SmartTaserRemoveBarbsKey;
             if (WasKeyPressed(removeKey, ref _lastRemoveBarbsKeyDown) &&
-                IsPlayerNearBarbedTarget(player, ProbeSplitBaseRadius))
+                IsPlayerNearBarbedTarget(player, 2.15f))
             {
                 RemoveBarbs("~y~Smart Taser~s~ barbs removed.", false);
             }
@@ -963,8 +963,8 @@ namespace PatrolSuite.Tools
                 float leftHorizontalOffset = horizontalSpread * RandomSignedSpreadScale(0.050f, 0.700f);
                 float rightHorizontalOffset = horizontalSpread * RandomSignedSpreadScale(0.050f, 0.700f);
 
-                float leftVerticalOffset = verticalSpread * RandomSpreadScale(0.82f, ProbeLaneBaseWindow);
-                float rightVerticalOffset = verticalSpread * RandomSpreadScale(0.82f, ProbeLaneBaseWindow);
+                float leftVerticalOffset = verticalSpread * RandomSpreadScale(0.82f, 1.30f);
+                float rightVerticalOffset = verticalSpread * RandomSpreadScale(0.82f, 1.30f);
 
                 Vector3 leftDirection = Normalize(projectileDirection +
                     spreadRight * leftHorizontalOffset +

@@ -4,7 +4,6 @@ using System.Drawing;
 using System.IO;
 using PatrolSuite.Core;
 using RawCanvasUI;
-using RawCanvasUI.Interfaces;
 using RawCanvasUI.Widgets;
 using Rage;
 
@@ -32,7 +31,7 @@ namespace PatrolSuite.Tools
             _canvas = new Canvas();
             _widget = new SmartTaserCanvasWidget();
             // The widget is added before Load so it takes part in the canvas load.
-            _canvas.Add((IWidget)_widget);
+            _canvas.Add(_widget);
             _canvas.Load(texturesPath, stylesheetPath);
             _loaded = true;
         }
@@ -342,9 +341,9 @@ namespace PatrolSuite.Tools
                         graphics.FillPolygon(shadow, shadowPoints);
                     }
 
-                    using (System.Drawing.Drawing2D.GraphicsPath path2 = new System.Drawing.Drawing2D.GraphicsPath())
+                    using (System.Drawing.Drawing2D.GraphicsPath boltPath = new System.Drawing.Drawing2D.GraphicsPath())
                     {
-                        path2.AddPolygon(BoltPoints());
+                        boltPath.AddPolygon(BoltPoints());
                         using (System.Drawing.Drawing2D.PathGradientBrush brush = new System.Drawing.Drawing2D.PathGradientBrush(BoltPoints()))
                         {
                             // Both gradient colours keep the requested alpha, so a translucent
@@ -352,11 +351,11 @@ namespace PatrolSuite.Tools
                             // fixed alpha.
                             brush.CenterColor = Color.FromArgb((int)color.A, 255, 245, 128);
                             brush.SurroundColors = new[] { Color.FromArgb((int)color.A, color.R, color.G, color.B) };
-                            graphics.FillPath(brush, path2);
+                            graphics.FillPath(brush, boltPath);
                         }
                         using (Pen outline = new Pen(Color.FromArgb(230, 255, 235, 90), 2f))
                         {
-                            graphics.DrawPath(outline, path2);
+                            graphics.DrawPath(outline, boltPath);
                         }
                     }
 
