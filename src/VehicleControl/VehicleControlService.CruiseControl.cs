@@ -247,8 +247,8 @@ namespace PatrolSuite.VehicleControl
         {
             try
             {
-                // Reuses the honk cooldown to limit how often this notice can appear.
-                if (Game.GameTime - _lastCruiseControlImpactNoticeAt < FriendlyHonkCooldownMs)
+                // This notice appears at most once every 1200 ms.
+                if (Game.GameTime - _lastCruiseControlImpactNoticeAt < 1200u)
                 {
                     return;
                 }

@@ -23,18 +23,18 @@ namespace PatrolSuite.VehicleControl
             {
                 dynamic v = NativeFunction.Natives;
                 Vector3 velocity = v.GET_ENTITY_SPEED_VECTOR<Vector3>(vehicle, true);
-                int forwardControl = v.GET_CONTROL_VALUE<int>(2, 72);
-                int backwardControl = v.GET_CONTROL_VALUE<int>(2, 71);
+                int brakeControl = v.GET_CONTROL_VALUE<int>(2, 72);
+                int accelerateControl = v.GET_CONTROL_VALUE<int>(2, 71);
 
                 // Positive local Y is forward travel; a pressed reverse pedal (control 72, over
                 // half of its 0-255 range) while rolling forward at 1 or more counts as braking
                 // forward.
-                if (velocity.Y >= 1.0f && forwardControl > 127)
+                if (velocity.Y >= 1.0f && brakeControl > 127)
                 {
                     _brakingForward = true;
                 }
 
-                if (velocity.Y <= -1.0f && backwardControl > 127)
+                if (velocity.Y <= -1.0f && accelerateControl > 127)
                 {
                     _brakingReverse = true;
                 }
@@ -95,7 +95,7 @@ namespace PatrolSuite.VehicleControl
                 // Steering input is blocked only while rolled past the threshold either way and
                 // slower than 2.
                 if ((roll > RolloverRollThreshold || roll < -RolloverRollThreshold) &&
-                    vehicle.Speed < 2f)
+                    vehicle.Speed < RolloverMaxSpeed)
                 {
                     Game.DisableControlAction(2, GameControl.VehicleMoveLeftRight, true);
                     Game.DisableControlAction(2, GameControl.VehicleMoveUpDown, true);

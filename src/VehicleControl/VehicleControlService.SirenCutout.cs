@@ -130,7 +130,7 @@ namespace PatrolSuite.VehicleControl
             try
             {
                 // Door index 0 is shut, and the false argument is passed unchanged to the native.
-                NativeFunction.Natives.SET_VEHICLE_DOOR_SHUT(_doorCloseVehicle, 0, false);
+                NativeFunction.Natives.SET_VEHICLE_DOOR_SHUT(_doorCloseVehicle, DriverDoorIndex, false);
             }
             catch
             {

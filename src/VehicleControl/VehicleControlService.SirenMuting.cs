@@ -239,12 +239,12 @@ namespace PatrolSuite.VehicleControl
 
             try
             {
-                for (int i = 0; i < 4; i++)
+                for (int i = 0; i < ElsCutoutPulseCount; i++)
                 {
                     SendKeyboardKeyDown(key);
-                    GameFiber.Wait(1);
+                    GameFiber.Wait(ElsCutoutPulseDownMs);
                     SendKeyboardKeyUp(key);
-                    GameFiber.Wait(1);
+                    GameFiber.Wait(ElsCutoutPulseUpMs);
                 }
             }
             catch (Exception ex)
@@ -586,7 +586,7 @@ namespace PatrolSuite.VehicleControl
                 }
 
                 float steeringAngle = Math.Abs(vehicle.SteeringAngle);
-                if (_signalTurnSeen && turnedDegrees >= AutoCancelTurnDegrees - 10f && steeringAngle <= 7f && vehicle.Speed >= 2f)
+                if (_signalTurnSeen && turnedDegrees >= AutoCancelTurnDegrees - 10f && steeringAngle <= AutoCancelReturnSteer && vehicle.Speed >= AutoCancelMinimumSpeed)
                     SetSignalMode(vehicle, SignalMode.Off, false);
             }
             catch { }
@@ -750,7 +750,7 @@ namespace PatrolSuite.VehicleControl
             // The comparison uses unsigned subtraction, and the hold start is set before this
             // check on the same tick, so the difference is never negative. A start of zero means
             // no hold is being timed.
-            if (!_engineOffHoldTriggered && _engineOffKeyHeldSince > 0u && now - _engineOffKeyHeldSince >= 900u && SafeEntity.Exists(vehicle))
+            if (!_engineOffHoldTriggered && _engineOffKeyHeldSince > 0u && now - _engineOffKeyHeldSince >= EngineOffHoldMs && SafeEntity.Exists(vehicle))
             {
                 _engineOffHoldTriggered = true;
                 // A vehicle that is already in manual engine-off, or whose engine is not running,

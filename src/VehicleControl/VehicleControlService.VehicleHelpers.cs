@@ -85,9 +85,9 @@ namespace PatrolSuite.VehicleControl
 
             try
             {
-                Ped driverInFront = vehicle.GetPedOnSeat(0);
-                bool playerInDriverSeat = SafeEntity.Exists(driverInFront) && driverInFront == player;
-                if (!playerInDriverSeat)
+                Ped frontPassenger = vehicle.GetPedOnSeat(FrontPassengerSeatIndex);
+                bool playerInFrontPassengerSeat = SafeEntity.Exists(frontPassenger) && frontPassenger == player;
+                if (!playerInFrontPassengerSeat)
                 {
                     return;
                 }
@@ -103,7 +103,7 @@ namespace PatrolSuite.VehicleControl
                 // so the shuffle does not start again right after being cancelled.
                 NativeFunction.Natives.SET_PED_CONFIG_FLAG(player, 184, true);
                 player.Tasks.ClearImmediately();
-                NativeFunction.Natives.SET_PED_INTO_VEHICLE(player, vehicle, 0);
+                NativeFunction.Natives.SET_PED_INTO_VEHICLE(player, vehicle, FrontPassengerSeatIndex);
             }
             catch
             {
@@ -121,16 +121,16 @@ namespace PatrolSuite.VehicleControl
             {
                 try
                 {
-                    float heading = vehicle.SteeringAngle;
+                    float steeringAngle = vehicle.SteeringAngle;
                     // Angles beyond 20 degrees either way snap to a full 40-degree lock, so -27 is
                     // remembered as -40 while 12 is kept as it is.
-                    if (heading > 20f) heading = 40f; else if (heading < -20f) heading = -40f;
+                    if (steeringAngle > 20f) steeringAngle = 40f; else if (steeringAngle < -20f) steeringAngle = -40f;
                     // Angles of 5 degrees or less are not remembered, so a nearly straight wheel
                     // never replaces an earlier stronger turn.
-                    if (Math.Abs(heading) > 5.0f)
+                    if (Math.Abs(steeringAngle) > 5.0f)
                     {
                         _rememberedSteeringVehicle = vehicle;
-                        _rememberedSteeringAngle = heading;
+                        _rememberedSteeringAngle = steeringAngle;
                     }
                 }
                 catch

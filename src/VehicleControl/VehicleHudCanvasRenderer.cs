@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using PatrolSuite.Core;
 using RawCanvasUI;
-using RawCanvasUI.Interfaces;
 
 namespace PatrolSuite.VehicleControl
 {
@@ -34,7 +33,7 @@ namespace PatrolSuite.VehicleControl
 
             _canvas = new Canvas();
             _widget = new VehicleHudCanvasWidget();
-            _canvas.Add((IWidget)_widget);
+            _canvas.Add(_widget);
             // Load runs after the widget is added, so the widget is part of the canvas when
             // textures and the stylesheet are read.
             _canvas.Load(texturesPath, stylesheetPath);

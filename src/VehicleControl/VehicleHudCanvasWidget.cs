@@ -227,7 +227,7 @@ namespace PatrolSuite.VehicleControl
         void TextShadow(Graphics g, string text, float x, float y, float size, Color color, bool centered, float s) { Text(g, text, x + 1f * s, y + 1f * s, size, Color.FromArgb(185, 0, 0, 0), centered); Text(g, text, x, y, size, color, centered); }
         void Text(Graphics g, string text, float x, float y, float size, Color color, bool centered)
         {
-            var parentBounds = Parent == null ? new RectangleF(0f, 0f, VirtualWidth, VirtualHeight) : ((RawCanvasUI.Interfaces.ISpatial)Parent).Bounds;
+            var parentBounds = Parent == null ? new RectangleF(0f, 0f, VirtualWidth, VirtualHeight) : Parent.Bounds;
             // Font size uses the smaller of the two axis factors so text keeps its proportions on
             // non-16:9 parents. For example, a 1280x1024 parent gives min(0.667, 0.948) = 0.667.
             var fontSize = (size * Math.Min(parentBounds.Width / VirtualWidth, parentBounds.Height / VirtualHeight));
@@ -241,7 +241,7 @@ namespace PatrolSuite.VehicleControl
         }
         RectangleF ToScreen(float x, float y, float w, float h)
         {
-            var parent = Parent == null ? new RectangleF(0f, 0f, VirtualWidth, VirtualHeight) : ((RawCanvasUI.Interfaces.ISpatial)Parent).Bounds;
+            var parent = Parent == null ? new RectangleF(0f, 0f, VirtualWidth, VirtualHeight) : Parent.Bounds;
             var sx = parent.Width / VirtualWidth;
             var sy = parent.Height / VirtualHeight;
             // Scales each axis on its own, so boxes stretch with the parent while text keeps its
@@ -250,7 +250,7 @@ namespace PatrolSuite.VehicleControl
         }
         PointF ToScreenPoint(float x, float y)
         {
-            var parent = Parent == null ? new RectangleF(0f, 0f, VirtualWidth, VirtualHeight) : ((RawCanvasUI.Interfaces.ISpatial)Parent).Bounds;
+            var parent = Parent == null ? new RectangleF(0f, 0f, VirtualWidth, VirtualHeight) : Parent.Bounds;
             return new PointF(parent.X + x * (parent.Width / VirtualWidth), parent.Y + y * (parent.Height / VirtualHeight));
         }
         static string Safe(string value, string fallback) { return string.IsNullOrWhiteSpace(value) ? fallback : value; }
