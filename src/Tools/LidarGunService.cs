@@ -330,13 +330,13 @@ namespace PatrolSuite.Tools
                 return;
             }
 
-            // lockPressedEdge is computed but no branch below reads it. Only the lock key edge
+            // triggerPressedEdge is computed but no branch below reads it. Only the lock key edge
             // acts.
-            bool lockPressedEdge = triggerDown && !_lastTriggerDown;
-            bool unlockPressedEdge = lockKeyDown && !_lastLockKeyDown;
+            bool triggerPressedEdge = triggerDown && !_lastTriggerDown;
+            bool lockKeyPressedEdge = lockKeyDown && !_lastLockKeyDown;
 
             // The lock key unlocks while a lock is active.
-            if (unlockPressedEdge && hasLock)
+            if (lockKeyPressedEdge && hasLock)
             {
                 ClearCurrentLock("Unlock");
                 _lastTriggerDown = triggerDown;
@@ -345,7 +345,7 @@ namespace PatrolSuite.Tools
             }
 
             // Without an active lock, the lock key captures a manual lock while scanning.
-            bool manualLockEligible = Settings.LidarLockOnEnabled && graceOver && canScan && !hasLock && unlockPressedEdge;
+            bool manualLockEligible = Settings.LidarLockOnEnabled && graceOver && canScan && !hasLock && lockKeyPressedEdge;
 
             if (manualLockEligible)
             {
@@ -1977,8 +1977,8 @@ namespace PatrolSuite.Tools
                 Vector3 toPlayer = Normalize(player.Position - vehicle.Position);
                 Vector3 forward = Normalize(NativeFunction.Natives.GET_ENTITY_FORWARD_VECTOR<Vector3>(vehicle));
                 float dot = Dot(forward, toPlayer);
-                float cross = Math.Abs(dot);
-                if (cross < 0.35f)
+                float alignment = Math.Abs(dot);
+                if (alignment < 0.35f)
                 {
                     return "CROSSING";
                 }
@@ -2056,9 +2056,9 @@ namespace PatrolSuite.Tools
 
             try
             {
-                Vector3 toTarget = Normalize(player.Position - vehicle.Position);
+                Vector3 toPlayer = Normalize(player.Position - vehicle.Position);
                 Vector3 hood = Normalize(NativeFunction.Natives.GET_ENTITY_FORWARD_VECTOR<Vector3>(vehicle));
-                float dot = Math.Abs(Dot(hood, toTarget));
+                float dot = Math.Abs(Dot(hood, toPlayer));
 
                 // Broad-side reads are deliberately bad.
                 if (dot < 0.25f) confidence -= 45;

@@ -904,7 +904,7 @@ namespace PatrolSuite.Tools
             }
         }
 
-        private bool TryGetEquippedLongWeapon(Ped player, out uint weaponHash)
+        private bool TryGetEquippedLongWeapon(Ped ped, out uint weaponHash)
         {
             weaponHash = 0;
 
@@ -912,8 +912,8 @@ namespace PatrolSuite.Tools
             {
                 // Both a descriptor and an existing weapon object are required. A descriptor with
                 // no object in hand counts as not holding.
-                WeaponDescriptor descriptor = player.Inventory.EquippedWeapon;
-                Weapon obj = player.Inventory.EquippedWeaponObject;
+                WeaponDescriptor descriptor = ped.Inventory.EquippedWeapon;
+                Weapon obj = ped.Inventory.EquippedWeaponObject;
 
                 if (descriptor == null || !SafeEntity.Exists(obj))
                 {
@@ -961,24 +961,24 @@ namespace PatrolSuite.Tools
             return 0;
         }
 
-        private bool PedStillHasWeapon(Ped player, uint weaponHash)
+        private bool PedStillHasWeapon(Ped ped, uint weaponHash)
         {
             try
             {
-                if (!SafeEntity.Exists(player) || weaponHash == 0)
+                if (!SafeEntity.Exists(ped) || weaponHash == 0)
                 {
                     return false;
                 }
 
                 // If the managed inventory lookup throws, the native HAS_PED_GOT_WEAPON check
                 // below is used instead. A second failure reads as not owned.
-                return player.Inventory.Weapons.Contains(new WeaponAsset(weaponHash));
+                return ped.Inventory.Weapons.Contains(new WeaponAsset(weaponHash));
             }
             catch
             {
                 try
                 {
-                    return NativeFunction.Natives.HAS_PED_GOT_WEAPON<bool>(player, weaponHash, false);
+                    return NativeFunction.Natives.HAS_PED_GOT_WEAPON<bool>(ped, weaponHash, false);
                 }
                 catch
                 {

@@ -671,10 +671,9 @@ namespace PatrolSuite.Tools
                 // X is shifted 0.5 to the side on top of the officer's offset. With the defaults
                 // (0, 8, -1), the marker sits 0.5 to the side, 8 ahead and 1 below the player's
                 // origin.
-                float forwardAdjust = _offsetX + 0.5f;
-                float distanceAdjust = _offsetY;
+                float sideOffset = _offsetX + 0.5f;
 
-                _selectedPosition = localPlayer.GetOffsetPosition(new Vector3(forwardAdjust, distanceAdjust, _offsetZ));
+                _selectedPosition = localPlayer.GetOffsetPosition(new Vector3(sideOffset, _offsetY, _offsetZ));
                 return;
             }
 
