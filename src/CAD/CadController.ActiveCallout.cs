@@ -564,9 +564,10 @@ namespace PatrolSuite.CAD
             }
 
             string normalized = value.Trim();
-            // Negative phrases are checked before positive ones, so "No active warrant" and
-            // "Warrant: none" count as inactive even though they contain "warrant".
+            // Negative phrases are checked before positive ones, so "No active warrant", "No
+            // warrants" and "Warrant: none" count as inactive even though they contain "warrant".
             if (normalized.IndexOf("no active", StringComparison.OrdinalIgnoreCase) >= 0) return false;
+            if (normalized.IndexOf("no warrant", StringComparison.OrdinalIgnoreCase) >= 0) return false;
             if (normalized.IndexOf("none", StringComparison.OrdinalIgnoreCase) >= 0) return false;
             if (normalized.IndexOf("clear", StringComparison.OrdinalIgnoreCase) >= 0) return false;
 

@@ -1224,8 +1224,8 @@ namespace PatrolSuite.Data
             int seed = StableHash(key + "|COMPUPRO-LOCAL-HISTORY");
             Random random = new Random(seed);
             // Any warrant or notes text containing "warrant", "wanted" or "active" counts as
-            // wanted, but for a "no active" warrant status. A note such as "license active"
-            // therefore also selects the stronger history table.
+            // wanted, but for a "no active" or "no warrant" status. A note such as "license
+            // active" therefore also selects the stronger history table.
             bool wanted = IsWantedOrWarranted(record);
 
             // Keep this data non-punitive by default, but emulate a local CompuPro
@@ -1264,7 +1264,7 @@ namespace PatrolSuite.Data
         {
             if (record == null) return false;
             string status = record.WarrantStatus ?? string.Empty;
-            if (status.IndexOf("no active", StringComparison.OrdinalIgnoreCase) >= 0) status = string.Empty;
+            if (status.IndexOf("no active", StringComparison.OrdinalIgnoreCase) >= 0 || status.IndexOf("no warrant", StringComparison.OrdinalIgnoreCase) >= 0) status = string.Empty;
             string text = status + " " + (record.Notes ?? string.Empty);
             return text.IndexOf("warrant", StringComparison.OrdinalIgnoreCase) >= 0 ||
                    text.IndexOf("wanted", StringComparison.OrdinalIgnoreCase) >= 0 ||

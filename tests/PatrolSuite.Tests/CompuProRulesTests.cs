@@ -56,7 +56,7 @@ namespace PatrolSuite.Tests
         [Fact]
         public void NameLookupsTakeALivePedByFullNameThenTheCacheThenAManualRecord()
         {
-            using (GameSession session = new GameSession())
+            using (GameSession session = new GameSession(Cad.Folder(null, "PatrolSuite.Data.xml", "<PatrolSuiteData><PedRecordCache><Ped name=\"Jane Doe\" provider=\"StopThePed\" warrants=\"No warrants\" /></PedRecordCache></PatrolSuiteData>")))
             {
                 Cad.Open(session);
                 // Part of a live ped's name gives the manual record.
@@ -69,6 +69,7 @@ namespace PatrolSuite.Tests
                 SearchName(session, "Tom Becker");
                 Assert.Contains("Tom Becker @760,336", session.Screen);
                 Assert.Contains("Active Warrant @760,472", session.Screen);
+                Assert.Contains("History: Active warrant detail available / Generated background priors: 2 prior item(s) @588,610", session.Screen);
 
                 SearchName(session, "Lena Ortiz");
                 Assert.Contains("LENA ORTIZ|Native / limited", Cached(session, "PedRecordCache", "name"));
@@ -76,6 +77,11 @@ namespace PatrolSuite.Tests
                 SearchName(session, "Lena Ortiz");
                 Assert.Contains("LENA ORTIZ @760,336", session.Screen);
                 Assert.Contains("CompuPro Cache / Native / limited @760,540", session.Screen);
+
+                // A cached clean record draws neither a warrant entry nor the wanted priors.
+                SearchName(session, "Jane Doe");
+                Assert.Contains("No warrants @760,472", session.Screen);
+                Assert.Contains("History: No generated background priors @588,610", session.Screen);
             }
         }
 
